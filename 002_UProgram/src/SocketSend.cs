@@ -1,0 +1,57 @@
+using System;
+using System.Text;
+using System.Net.Sockets;
+using System.Net;
+
+namespace U.Program
+{
+    public class SocketSend
+    {
+        Socket Client;
+        int port;
+
+        public SocketSend(int _port)
+        {
+            this.port = _port;
+            this.Client = BinSockets();
+        }
+        Socket BinSockets()
+        {
+            try
+            {
+                Random random = new Random();
+                Socket sockets = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
+                int localport = random.Next(10000, 40000);
+                IPAddress iap = IPAddress.Parse("127.0.0.1");
+                IPEndPoint localEnd = new IPEndPoint(iap, localport);
+                sockets.Bind(localEnd);
+                sockets.Connect(IPAddress.Parse("127.0.0.1"), this.port);
+                sockets.SendTimeout = 10000;
+                sockets.ReceiveTimeout = 30000;
+                return sockets;
+            }
+            catch
+            {
+                return BinSockets();
+            }
+        }
+
+        public void SendMsg(string msg)
+        {
+            byte[] info = System.Text.Encoding.Default.GetBytes(msg);
+            string length = info.Length.ToString("X");
+            for (int i = length.Length; i < 4; i++)
+            {
+                length = "0" + length;
+            }
+            byte[] infos = System.Text.Encoding.Default.GetBytes(length + msg);
+            Client.Send(infos);
+        }
+
+        public void Closes()
+        {
+            this.Client.Close();
+            this.Client.Dispose();
+        }
+    }
+}

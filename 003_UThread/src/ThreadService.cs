@@ -1,0 +1,118 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Threading;
+using System.Threading.Tasks;
+
+namespace U.Thread
+{
+    /// <summary>
+    /// Static members are separate for each closed type T. ThreadService&lt;int&gt; and
+    /// ThreadService&lt;string&gt; each have their own lists and their own timer.
+    /// </summary>
+    public class ThreadService<T>
+    {
+        public static List<ThreadFact<T>> S_Task;
+        public static List<ThreadControl<T>> S_Thread;
+        private static System.Timers.Timer T_CheckingThread;
+
+        static ThreadService()
+        {
+            S_Task = new List<ThreadFact<T>>();
+            S_Thread = new List<ThreadControl<T>>();
+            // The timer fires every 1000 ms on a thread-pool thread, so the cleanup pass can run
+            // at the same time as Instance adds to S_Task.
+            T_CheckingThread = new System.Timers.Timer(1000);
+            if (!T_CheckingThread.Enabled)
+            {
+                T_CheckingThread.Elapsed += T_CheckingThread_Elapsed;
+                T_CheckingThread.Start();
+            }
+        }
+        public static ThreadFact<T> Instance(Action<T> _start, T _obj, string GroupName)
+        {
+            ThreadFact<T> sk = new ThreadFact<T>(_start, _obj, GroupName);
+            S_Task.Add(sk);
+            return sk;
+        }
+
+        public static ThreadControl<T> InstanceControl(Action<T> _start, T _obj, string GroupName)
+        {
+            ThreadControl<T> sk = new ThreadControl<T>(_start, _obj, GroupName);
+            S_Thread.Add(sk);
+            return sk;
+        }
+        /// <summary>
+        /// This overload always creates the thread at AboveNormal priority.
+        /// </summary>
+        public static ThreadControl<T> InstanceControl(Action<T> _start, T _obj, string GroupName,bool flg)
+        {
+            ThreadControl<T> sk = new ThreadControl<T>(_start, _obj, GroupName,true);
+            S_Thread.Add(sk);
+            return sk;
+        }
+        static void T_CheckingThread_Elapsed(object sender, System.Timers.ElapsedEventArgs e)
+        {
+            try
+            {
+                // Only tasks in a final state are removed. Any exception is swallowed, so a failed
+                // pass is simply tried again on the next tick.
+                S_Task.RemoveAll(item => item.Status == TaskStatus.Canceled || item.Status == TaskStatus.Faulted || item.Status == TaskStatus.RanToCompletion);
+            }
+            catch
+            {
+            }
+        }
+        public static void StopTask(string Key)
+        {
+            // Stopping works on a snapshot of the list, so the list can be changed while the loop
+            // runs.
+            foreach (ThreadControl<T> sk in S_Thread.Where(com => com.GroupName == Key).ToArray())
+            {
+                sk.StopTask();
+            }
+            // After stopping, every entry in the group is dropped. TaskDeleteEnd stops the same
+            // threads but keeps their entries.
+            S_Thread.RemoveAll(item => item.GroupName == Key);
+        }
+
+        public static void StopTask(System.Threading.Thread thread)
+        {
+           
+            if (thread != null && thread.IsAlive)
+            {
+                  try
+                  {
+                      // Join blocks the caller until the aborted thread has actually exited.
+                      thread.Abort();
+                      thread.Join();
+                      System.Threading.Thread.ResetAbort();
+                  }
+                  catch (Exception)
+                  {
+                      System.Threading.Thread.ResetAbort();
+                  }
+             }
+        }
+
+        /// <summary>
+        /// Blocks the caller until the new thread has finished.
+        /// </summary>
+        public static void CreateJoinThread(Action<T> _start, T _obj, string GroupName)
+        {
+            ThreadControl<T> sk = InstanceControl(_start, _obj, GroupName);
+            sk.thread.Join();
+        }
+
+        public static void TaskDeleteEnd(string key)
+        {
+            foreach (ThreadControl<T> sk in ThreadService<T>.S_Thread.ToArray())
+            {
+                if (sk.GroupName == key)
+                {
+                    sk.StopTask();
+                }
+            }
+        }
+    }
+}
