@@ -9,6 +9,10 @@ namespace U.UsbHelp
         Installation=1,//装有系统
         InstallationErr=2,//系统安装失败
         Err=3,//安装失败
-        iTunes  =4
+        iTunes  =4,
+        Yes = 5,//驱动已安装
+        NotInstalled = 6,//未安装驱动
+        Installing = 7,//正在安装
+        Unknown = 8//设备不在
     }
 }
