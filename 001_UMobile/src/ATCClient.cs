@@ -9,6 +9,7 @@ namespace U.Mobile
     using System.Runtime.InteropServices;
 
     using U.MobileTool;
+    using static U.MobileTool.IphoneApi;
 
     /// <summary>
     /// Drives one sync session over the device's com.apple.atc connection. SyncData serializes
@@ -17,45 +18,6 @@ namespace U.Mobile
     /// </summary>
     public class ATCClient
     {
-        [DllImport("AirTrafficHost.dll", CallingConvention = CallingConvention.Cdecl)]
-        static extern int ATHostConnectionSendHostInfo(IntPtr airConn, IntPtr hostInfoDict);
-
-        [DllImport("AirTrafficHost.dll", CallingConvention = CallingConvention.Cdecl)]
-        static extern int ATHostConnectionRetain(IntPtr airConn);
-
-        [DllImport("AirTrafficHost.dll", CallingConvention = CallingConvention.Cdecl)]
-        static extern int ATHostConnectionSendPowerAssertion(IntPtr airConn, IntPtr cfBoolEnable);
-
-        [DllImport("AirTrafficHost.dll", CallingConvention = CallingConvention.Cdecl)]
-        static extern IntPtr ATHostConnectionCreateWithLibrary(IntPtr libraryID, IntPtr deviceID, IntPtr unknowPtr);
-
-        [DllImport("AirTrafficHost.dll", CallingConvention = CallingConvention.Cdecl)]
-        static extern IntPtr ATHostConnectionReadMessage(IntPtr airConn);
-
-        [DllImport("AirTrafficHost.dll", CallingConvention = CallingConvention.Cdecl)]
-        static extern int ATHostConnectionSendPing(IntPtr airConn);
-
-        [DllImport("AirTrafficHost.dll", CallingConvention = CallingConvention.Cdecl)]
-        static extern int ATHostConnectionSendSyncRequest(IntPtr airConn, IntPtr dataClassArray, IntPtr dataClassAnchors, IntPtr dictHostInfo);
-
-        [DllImport("AirTrafficHost.dll", CallingConvention = CallingConvention.Cdecl)]
-        static extern int ATHostConnectionSendSyncFailed(IntPtr airConn, int errorCode);
-
-        [DllImport("AirTrafficHost.dll", CallingConvention = CallingConvention.Cdecl)]
-        static extern int ATHostConnectionGetGrappaSessionId(IntPtr airConn);
-
-        [DllImport("AirTrafficHost.dll", CallingConvention = CallingConvention.Cdecl)]
-        static extern int ATHostConnectionSendMetadataSyncFinished(IntPtr airConn, IntPtr syncTypes, IntPtr dataClassAnchors);
-
-        [DllImport("AirTrafficHost.dll", CallingConvention = CallingConvention.Cdecl)]
-        static extern int ATHostConnectionSendAssetCompleted(IntPtr airConn, IntPtr cfStringAssetID, IntPtr cfStringdataClass, IntPtr cfAssetPath);
-
-        [DllImport("AirTrafficHost.dll", CallingConvention = CallingConvention.Cdecl)]
-        static extern int ATHostConnectionSendFileError(IntPtr airConn, IntPtr cfStringFileName, IntPtr cfStringdataClass, int errorCode);
-
-        [DllImport("AirTrafficHost.dll", CallingConvention = CallingConvention.Cdecl)]
-        static extern int ATHostConnectionSendFileProgress(IntPtr airConn, IntPtr cfStringAssetID, IntPtr cfStringdataClass, double assetProgress, double overallProgress);
-
         IntPtr atcConn;
         string libraryID;
         /// <summary>
@@ -380,14 +342,9 @@ namespace U.Mobile
                 string clientPref = "/iTunes_Control/iTunes/iTunesPrefs";
                 try
                 {
-                    if (this.device.FileTool.Exists(clientPref))
+                    string localPath = U.Tool.UTool.GetAppTempPathFile();
+                    if (this.device.FileTool.Exists(clientPref) && this.device.FileTool.DowFile(clientPref, localPath, null))
                     {
-                        string localPath = U.Tool.UTool.GetAppTempPathFile();
-                        if (!this.device.FileTool.DowFile(clientPref, localPath, null))
-                        {
-                            return string.Empty;
-                        }
-
                         using (FileStream sr = new FileStream(localPath, FileMode.Open))
                         {
                             // Needs the first 28 bytes; a shorter file leaves the ID empty and
@@ -717,7 +674,7 @@ namespace U.Mobile
 
                 if (this.syncer.DataClass == DataClass.Media)
                 {
-                    result = this.syncer.SendHashData(this.dataClassAnchor, ATHostConnectionGetGrappaSessionId(this.atcConn));
+                    result = this.syncer.SendHashData(this.dataClassAnchor, (int)ATHostConnectionGetGrappaSessionId(this.atcConn));
                     if (!result)
                     {
                         // Unlike a metadata failure, a hash failure sends no sync-failed notice to

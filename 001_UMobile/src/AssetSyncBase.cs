@@ -215,8 +215,7 @@ namespace U.Mobile
 				// SendMetaData has to succeed first on the same instance.
 				pcpath = U.Tool.UTool.GetAppTempPathFile();
 				U.Tool.UTool.SevaFile(pcpath, content);
-				device.FileTool.SendFile(pcpath, onDeviceFolder);
-				sendResult = true;
+				sendResult = device.FileTool.SendFile(pcpath, onDeviceFolder);
 			}
 			catch (Exception)
 			{
@@ -225,8 +224,8 @@ namespace U.Mobile
 		}
 
 		/// <summary>
-		/// Always writes to the Media hash path, whatever the data class is, and reports true
-		/// whenever no exception is thrown.
+		/// Always writes to the Media hash path, whatever the data class is, and reports whether
+		/// the upload succeeded.
 		/// </summary>
 		internal bool SendHashData(int dataClassAnchor, int sessionID)
 		{
@@ -235,8 +234,7 @@ namespace U.Mobile
 			bool retValue = false;
 			var hashOnDevice = string.Format(MEDIA_ATTACHMENT_HASH_PATH, dataClassAnchor.ToString("D8"));
 			device.Tool.CreateCigPlist((uint)sessionID, pcpath, hashSourcePath);
-			device.FileTool.SendFile(hashSourcePath, hashOnDevice);
-			retValue = true;
+			retValue = device.FileTool.SendFile(hashSourcePath, hashOnDevice);
 			return retValue;
 		}
 

@@ -195,10 +195,9 @@ namespace U.Mobile
                         list.Add(info);
                     }
 
-                    // Resets the counter before the next listing. closesocket is then passed this
-                    // zero rather than numSok.
-                    num = 0;
+                    // Closes the icon service and resets the counter before the next listing.
                     IphoneApi.closesocket(num);
+                    num = 0;
                 }
                 else
                 {
@@ -467,8 +466,8 @@ namespace U.Mobile
                         applist.Add(info);
                     }
 
-                     num = 0;                     
                      IphoneApi.closesocket(num);
+                     num = 0;
                 }
                 else
                 {
@@ -550,8 +549,9 @@ namespace U.Mobile
                     dictionary2.Add("Command", "Browse");
                     if (!iphoneMobile.send_message_managed(this.numSok, dictionary2))
                     {
-                        // The socket is closed on a failed send, but numSok keeps its value.
+                        // The socket is closed on a failed send, and the next call starts a new one.
                         IphoneApi.closesocket(this.numSok);
+                        this.numSok = 0;
                         return null;
                     }
                     // Collects all Browse batches keyed by bundle identifier. A later duplicate

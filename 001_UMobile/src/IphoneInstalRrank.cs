@@ -635,7 +635,7 @@ namespace U.Mobile
         /// <returns></returns>
         private int InstallIPAInZipMode(SoftwareInfo packageInfo,double ipaSize ,out string errorMsg,  delegateSendAction SendAction,InstalInfo info)
         {
-            int flag = 0;
+            int flag = -1;
             errorMsg = string.Empty;
 
             this.Mobile.FileTool.LoadSocket();
@@ -1146,9 +1146,9 @@ namespace U.Mobile
                                 try
                                 {
                                     ZipEntry ze = packageInfo.ContainerQueue.Dequeue();
-                                    // Only the word "Container" is removed. For example,
-                                    // "Container/Documents/a" becomes "/Documents/a".
-                                    containerFileName = ze.Name.Replace("Container", "");
+                                    // The "Container/" prefix is removed. For example,
+                                    // "Container/Documents/a" becomes "Documents/a".
+                                    containerFileName = ze.Name.Remove(0, "Container".Length + 1);
                                     if (ze != null &&
                                         ze.IsFile &&
                                         !string.IsNullOrEmpty(containerFileName) &&
@@ -1157,10 +1157,10 @@ namespace U.Mobile
                                         containerFileName != "Library/Preferences/.GlobalPreferences.plist")
                                     {
 
-                                        // On devices with VersionNumber 5000 or above, files from
+                                        // On devices with VersionNumber 500 or above, files from
                                         // "Library/SyncedPreferences" are written to
                                         // "Library/Preferences" instead.
-                                        int iosVersion = 5000;
+                                        int iosVersion = 500;
                                         if (this.Mobile.VersionNumber >= iosVersion && containerFileName.Contains("Library/SyncedPreferences"))
                                         {
                                             containerFileName = containerFileName.Replace("SyncedPreferences", "Preferences");

@@ -546,7 +546,7 @@ namespace U.UsbHelp
         {
             IntPtr deviceInfoSet = SetupApi.SetupDiGetClassDevs(IntPtr.Zero, enumerator, IntPtr.Zero, flag);
             // An invalid-handle result (-1) is mapped to zero.
-            if (deviceInfoSet.ToInt32() == -1)
+            if (deviceInfoSet.ToInt64() == -1)
             {
                 return IntPtr.Zero;
             }

@@ -130,8 +130,8 @@ namespace U.UsbHelp
                 m_DeviceList = new List<MainUsbDevice>();
             lock (m_DeviceList)
             {
-                // GetDevices returns null on a system error; SendMsg then treats the scan as empty
-                // and reports every known device as removed.
+                // GetDevices returns null on a system error; SendMsg then finds no arrivals, and its
+                // removal comparison throws while devices are known, so the tick reports nothing.
                 m_DeviceList = DeviceFunction.GetDevices("USB", 0x06, ComType);
                 SendMsg();  
             }

@@ -214,11 +214,6 @@ namespace U.MobileTool
             return 0;
         }
 
-        public static int AMDeviceIsPaired(IntPtr dev)
-        {
-            return Live(dev) == null ? 0 : 1;
-        }
-
         public static int AMDeviceValidatePairing(IntPtr dev)
         {
             Device d = Live(dev);
