@@ -86,7 +86,7 @@ namespace MelraFen
                 DownloadEventArgs e = new DownloadEventArgs();
                 e.DowName = newVersionList[DownIndex].VersionName;
                 e.DowImg = string.Empty;
-                e.DowUrl = "http://203.0.113.10:70/" + newVersionList[0].VersionFile;
+                e.DowUrl = ConfigurationManager.AppSettings["UpdateServer"] + newVersionList[0].VersionFile;
                 e.DowFileName = "Dome\\" + e.DowUrl.Substring(e.DowUrl.LastIndexOf("/") + 1);
                 e.DowTypeId = 3;
 
@@ -118,7 +118,7 @@ namespace MelraFen
                 DownloadEventArgs e = new DownloadEventArgs();
                 e.DowName = newVersionList[DownIndex].VersionName;
                 e.DowImg = string.Empty;
-                e.DowUrl = "http://203.0.113.10:70/" + newVersionList[DownIndex].VersionFile;
+                e.DowUrl = ConfigurationManager.AppSettings["UpdateServer"] + newVersionList[DownIndex].VersionFile;
                 e.DowFileName = "Dome\\" + e.DowUrl.Substring(e.DowUrl.LastIndexOf("/") + 1);
 
                 DownLoad dow = new DownLoad();
@@ -212,6 +212,8 @@ namespace MelraFen
                                     break;
                                 }
                             }
+                            streamWriter.Close();
+                            streamWriter = null;
                         }
                     }
                     catch
