@@ -83,10 +83,13 @@ namespace U.Program
                             SoftwareInfo si = new SoftwareInfo();
                             try
                             {
-                                si = this.LoadFile(path + file.Name);
-                                lock (soinfo.List)
+                                si = this.LoadFile(file.FullName);
+                                if (si != null)
                                 {
-                                    soinfo.List.Add(si); //保存文件名字 
+                                    lock (soinfo.List)
+                                    {
+                                        soinfo.List.Add(si); //保存文件名字 
+                                    }
                                 }
                             }
                             catch (SystemException ex)
@@ -116,16 +119,16 @@ namespace U.Program
             }
         }
 
-        public static SoftwareLibrary softwareLibrary;
+        public static Dictionary<SoftwareTypeEnum, SoftwareLibrary> softwareLibrary = new Dictionary<SoftwareTypeEnum, SoftwareLibrary>();
 
         public static SoftwareLibrary Instance(SoftwareTypeEnum _Stype)
         {
-            if (softwareLibrary == null)
+            if (!softwareLibrary.ContainsKey(_Stype))
             {
-                softwareLibrary = new SoftwareLibrary(_Stype);
+                softwareLibrary[_Stype] = new SoftwareLibrary(_Stype);
 
             }
-            return softwareLibrary;
+            return softwareLibrary[_Stype];
         }
 
         public SoftwareLibrary(SoftwareTypeEnum _Stype)

@@ -10,6 +10,22 @@ namespace U.MobileTool
     public class IphoneTool
     {
         /// <summary>
+        /// Reads a binary or XML property list file: dictionaries as Dictionary&lt;object, object&gt;,
+        /// arrays as object[], integers as long; null when the file is no property list.
+        /// </summary>
+        public object ManagedPropertyListFromXMLData(string plistFilePath)
+        {
+            try
+            {
+                return DeviceObject(Claunia.PropertyList.PropertyListParser.Parse(plistFilePath));
+            }
+            catch (Exception)
+            {
+                return null;
+            }
+        }
+
+        /// <summary>
         /// The UDID of a device handle.
         /// </summary>
         public string GetSerialNumber(IntPtr device)
