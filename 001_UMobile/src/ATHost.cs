@@ -12,6 +12,8 @@ using System.IO;
 using System.Windows.Forms;
 namespace U.Mobile
 {
+    using Thread = System.Threading.Thread;
+
     public class ATHost
     {
         private string artworkFolderOnDevice;
@@ -326,7 +328,7 @@ namespace U.Mobile
                         this.SetCreateFolder(syncFolder);
                         return syncFolder;
                     }
-                case DataClass.Voicememos:
+                case DataClass.VoiceMemo:
                     {
                         syncFolder = "/Airlock/VoiceMemo/";
                         this.SetCreateFolder(syncFolder);

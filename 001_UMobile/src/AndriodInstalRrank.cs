@@ -3,6 +3,7 @@ using U.MobileTool;
 using U.Tool;
 using U.Tool.SysWebServices;
 using U.Program;
+using UploadDataEngine.WebReference;
 using System.IO;
 
 namespace U.Mobile
@@ -172,7 +173,7 @@ namespace U.Mobile
                         instal = AndriodTool.Instance().installationApk(this.Mobile.Formingmobile, filname, fileloc, flag, de);
                         // Loaded only to learn the package name, which names the phone data folder
                         // the bundle's extra files go to.
-                        ss = U.Program.SoftwareLibrary.Instance(U.Program.SoftwareTypeEnum.安卓应用软件).LoadFile(filname);
+                        ss = U.Program.SoftwareLibrary.Instance(U.Program.SoftwareTypeEnum.Android).LoadFile(filname);
                         break;
                     }
                 }

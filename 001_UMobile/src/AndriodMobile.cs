@@ -780,7 +780,7 @@ namespace U.Mobile
                             {
                                 for (int i = 0; i < DeviceInfoList.Count; i++)
                                 {
-                                    if (DeviceInfoList[i].DeviceType == DeviceType.Mobile)
+                                    if (DeviceInfoList[i].DeviceType == MobileDeviceInfoEnum.System)
                                     {
                                         // Each internal-memory entry adds a "|"-terminated block.
                                         // Its used figure is total minus free, for example 16000 −

@@ -7,7 +7,8 @@ namespace U.Mobile
     /// </summary>
     public enum PackageType
     {
-        iPA, PXL, Deb,UnKnown
+        iPA, PXL, Deb,UnKnown,
+        Emuca, Original
     }
 
     /// <summary>

@@ -3,13 +3,10 @@ using System.IO;
 using System.Resources;
 using System.Windows.Forms;
 
-using Limitline.AppStore.MobileDevice;
-using Limitline.AppStore.MobileDevice.Entities;
 
 using U.Thread;
 using U.MobileTool;
 using U.Program;
-using U.Mobile.Constants;
 using U.UsbHelp;
 using U.Tool;
 

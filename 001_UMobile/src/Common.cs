@@ -52,15 +52,6 @@ namespace U.Mobile
     }
 
     /// <summary>
-    /// Values are fixed at 0 and 1; the member names carry no further meaning in this file.
-    /// </summary>
-    public enum DataDerivedImportState
-    {
-        LoadMobile1 = 0,
-        LoadMobile2 = 1
-    }
-
-    /// <summary>
     /// Values are explicit and not sequential. Changing a number changes the meaning of any stored
     /// or exchanged value.
     /// </summary>

@@ -5,7 +5,6 @@ using System.Collections.Generic;
 using System.Linq;
 using U.MobileTool;
 
-using U.Tool.IO;
 
 using U.LoggerService;
 using U.Thread;

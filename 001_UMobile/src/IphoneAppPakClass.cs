@@ -7,8 +7,6 @@ using System.IO.Compression;
 using System.Threading;
 using System.Windows.Forms;
 
-using Limitline.AppStore.MobileDevice;
-using Limitline.AppStore.MobileDevice.Entities;
 
 using U.MobileTool;
 using U.Program;

@@ -16,6 +16,8 @@ using UploadDataEngine.WebReference;
 
 namespace U.Mobile
 {
+    using Thread = System.Threading.Thread;
+
     /// <summary>
     /// Installs iPhone app packages on the connected device over the installation_proxy service.
     /// The payload goes into "PublicStaging" first. Any bundled "Container" entries are copied into
@@ -77,7 +79,7 @@ namespace U.Mobile
 
                 IphoneMobile iphone = Mobile as IphoneMobile;
 
-                SoftwareInfo packageInfo = SoftwareLibrary.Instance(SoftwareTypeEnum.IOS).LoadFile(Iinfo.FileName);
+                SoftwareInfo packageInfo = SoftwareLibrary.Instance(SoftwareTypeEnum.Ios).LoadFile(Iinfo.FileName);
                 if (packageInfo == null)
                 {
                     Iinfo.FailureText = "安装失败,文件解析失败";

@@ -3,9 +3,7 @@ using System.Threading;
 using System.Collections.Generic;
 
 using U.Thread;
-using U.Common;
 using U.LoggerService;
-using U.Tool.WindowsForm;
 
 namespace U.Mobile
 {

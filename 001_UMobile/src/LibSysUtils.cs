@@ -6,6 +6,8 @@ using System.Reflection;
 
 namespace U.Mobile
 {
+    using Thread = System.Threading.Thread;
+
     /// <summary>
     /// Process-wide helpers: lazily detected environment flags, memory trimming and short sleeps.
     /// </summary>

@@ -53,7 +53,7 @@ namespace U.Mobile
         /// <param name="repath"></param>
         /// <param name="newpath"></param>
         /// <returns></returns>
-        public abstract bool SendFile(string repath, string newpath, delegateSendAction SendAction);
+        public abstract bool SendFile(string repath, string newpath, delegateSendAction SendAction = null);
         /// <summary>
         /// 下载文件，newpath为源文件目录，repath为本地路径
         /// </summary>
