@@ -301,7 +301,7 @@ namespace U.Mobile
                 // below.
                 if (!info.Iswhink)
                 {
-                    if (instal.IndexOf("INSTALL_FAILED_MEDIA_UNAVAILABLE") != -1 || instal.IndexOf("INSTALL_FAILED_INVALID_INSTALL_LOCATION") != -1 || instal.IndexOf("INSTALL_FAILED_INVALID_APK") != -1 || instal.IndexOf("INSTALL_FAILED_INSUFFICIENT_STORAGE") != -1 || instal.IndexOf("INSTALL_FAILED_INVALID_URI") != 1)
+                    if (instal.IndexOf("INSTALL_FAILED_MEDIA_UNAVAILABLE") != -1 || instal.IndexOf("INSTALL_FAILED_INVALID_INSTALL_LOCATION") != -1 || instal.IndexOf("INSTALL_FAILED_INVALID_APK") != -1 || instal.IndexOf("INSTALL_FAILED_INSUFFICIENT_STORAGE") != -1 || instal.IndexOf("INSTALL_FAILED_INVALID_URI") != -1)
                     {
                         // The original position is saved so the retry branch can put it back once
                         // that retry has failed.
@@ -337,10 +337,8 @@ namespace U.Mobile
                         string name = AndriodTool.Instance().GetApkName(info.FileName);
                         AndriodTool.Instance().uninstallApk(this.Mobile.Formingmobile, name);
                         info.Iswhink = true;
-                        // There is no return after these recursive calls, so this call then falls
-                        // through to set IsFor and State to No and call InstalEnd after the retry
-                        // has already finished.
                         Instal(info);
+                        return;
                     }
                     else if (instal.IndexOf("INSTALL_FAILED_UPDATE_INCOMPATIBLE") != -1)
                     {
@@ -348,6 +346,7 @@ namespace U.Mobile
                         AndriodTool.Instance().uninstallApk(this.Mobile.Formingmobile, name);
                         info.Iswhink = true;
                         Instal(info);
+                        return;
                     }
                     else if (instal.IndexOf("INSTALL_FAILED_ALREADY_EXISTS") != -1)
                     {
@@ -356,6 +355,7 @@ namespace U.Mobile
                         AndriodTool.Instance().uninstallApk(this.Mobile.Formingmobile, name);
                         info.Iswhink = true;
                         Instal(info);
+                        return;
                     }
 
                 }

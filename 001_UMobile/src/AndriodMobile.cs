@@ -997,7 +997,7 @@ namespace U.Mobile
                         {
                             sb.Append("{emaillist}");
                             sb.AppendFormat("{{email}}{0}{{/email}}", card.EmailAddresses[j].Address);
-                            sb.AppendFormat("{{emailType}}{0}{{/emailType}}", GetDataString(card.EmailAddresses[j].Address));
+                            sb.AppendFormat("{{emailType}}{0}{{/emailType}}", GetDataString(card.EmailAddresses[j].EmailType));
                             sb.Append("{/emaillist}");
                         }
 
@@ -1059,7 +1059,7 @@ namespace U.Mobile
 
                         // Sends a batch when num reaches 5 or the file count. num is reset to 1
                         // and then incremented, so batches after the first hold only 4 contacts. A
-                        // last partial batch is sent only if num reaches the file count.
+                        // last partial batch is sent after the loop.
                         if (num >= 5 || num >= inf.Length)
                         {
                             ConnectionMobile.SendData(CommandCodeEnum.Import_Contact, new object[] { "{?xml version=\"1.0\" encoding=\"UTF8\"?}{root}" + sb.ToString() + "{/root}" });
@@ -1074,6 +1074,10 @@ namespace U.Mobile
                         num++;
                         Success++;
                     }
+                }
+                if (sb.Length > 0)
+                {
+                    ConnectionMobile.SendData(CommandCodeEnum.Import_Contact, new object[] { "{?xml version=\"1.0\" encoding=\"UTF8\"?}{root}" + sb.ToString() + "{/root}" });
                 }
             }
             catch

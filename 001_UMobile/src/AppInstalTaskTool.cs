@@ -351,9 +351,6 @@ namespace U.Mobile
                 catch (SystemException ex)
                 {
                     ULogger.Debug("DeleteTask错误" + ex.Message);
-                    // On failure the delete is retried once through the other overload, inside the
-                    // lock already held. Because C# locks are re-entrant, this does not deadlock.
-                    DeleteTask(DowName);
                 }
             }
         }

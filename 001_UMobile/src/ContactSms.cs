@@ -97,6 +97,11 @@ namespace U.Mobile
                try
                {
                        ContactInfo info = List[num];
+                       // Only the contacts whose Id is in idlist are exported.
+                       if (!idl.Contains(info.Id.ToString()))
+                       {
+                           continue;
+                       }
                        
                        vCard card = new vCard();
 

@@ -707,7 +707,7 @@ namespace U.Mobile
                                             // An exe or msi driver package is kept aside, and the
                                             // generic WinUSB inf package for the OS bitness is
                                             // offered in its place.
-                                            if (phone.DeviceFileName.ToLower().IndexOf(".exe") != -1 || phone.DeviceFileName.ToLower().IndexOf(".msi") != 1)
+                                            if (phone.DeviceFileName.ToLower().IndexOf(".exe") != -1 || phone.DeviceFileName.ToLower().IndexOf(".msi") != -1)
                                             {
                                                 if (phone.DeviceFileName.ToLower().IndexOf(".inf") == -1)
                                                 {
@@ -899,9 +899,10 @@ namespace U.Mobile
                 phone.ConnectionState = ConnectionStateEnum.TemporaryDisconnection;
                 if (phone.ControlerThread != null)
                 {
-                    // May abort the calling thread when called from the device's own control
-                    // thread.
-                    phone.ControlerThread.Abort();
+                    // Called from the device's own control thread, that thread is not aborted: it
+                    // ends by returning after this call.
+                    if (phone.ControlerThread != System.Threading.Thread.CurrentThread)
+                        phone.ControlerThread.Abort();
                     phone.ControlerThread = null;
                 }
                 if (flg)
@@ -1056,11 +1057,11 @@ namespace U.Mobile
         /// </summary>
         public void RefreshMobile()
         {
-            // Deletes every device, resets the slot and rescans USB; index skipping in the loop
-            // can leave some devices.
+            // Deletes every device, resets the slot and rescans USB; the loop runs backwards
+            // because each delete removes the device from the list.
             ThreadService<Mobile>.Instance((ar) =>
             {
-                for (int i = 0; i < MobileList.Count; i++)
+                for (int i = MobileList.Count - 1; i >= 0; i--)
                 {
                     DeleteDevice(MobileList[i]);
                 }

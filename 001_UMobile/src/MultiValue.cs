@@ -154,7 +154,7 @@ namespace U.Mobile
 					}));
                     // Address lines always use an item group, so the index goes up even for Home
                     // and Work.
-                    sb.AppendLine(string.Format("item{0}.X-ABADR={1}", itemIndex, this.GetEntry("CountryCode")));
+                    sb.AppendLine(string.Format("item{0}.X-ABADR:{1}", itemIndex, this.GetEntry("CountryCode")));
                     itemIndex++;
                     return;
                 }
@@ -171,7 +171,7 @@ namespace U.Mobile
 						this.GetEntry("ZIP"),
 						this.GetEntry("Country")
 					}));
-                    sb.AppendLine(string.Format("item{0}.X-ABADR={1}", itemIndex, this.GetEntry("CountryCode")));
+                    sb.AppendLine(string.Format("item{0}.X-ABADR:{1}", itemIndex, this.GetEntry("CountryCode")));
                     itemIndex++;
                     return;
                 }
@@ -189,7 +189,7 @@ namespace U.Mobile
 					this.GetEntry("Country")
 				}));
                 sb.AppendLine(string.Format("item{0}.X-ABLabel:{1}", itemIndex, this.Label));
-                sb.AppendLine(string.Format("item{0}.X-ABADR={1}", itemIndex, this.GetEntry("CountryCode")));
+                sb.AppendLine(string.Format("item{0}.X-ABADR:{1}", itemIndex, this.GetEntry("CountryCode")));
                 itemIndex++;
                 return;
             }
