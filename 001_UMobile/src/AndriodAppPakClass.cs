@@ -65,9 +65,9 @@ namespace U.Mobile
                 {
                     if (filetool == null)
                         filetool = new AndriodMobileFileTool(Mobile as AndriodMobile);
-                    // The staging folder is built on the C: drive from the root of the package
-                    // name, and is hidden so it stays out of the user's view.
-                    string Apppath = "c:\\"+Path.Combine(Path.GetPathRoot(com.ComPkgName), "Nt");
+                    // The staging folder is built at the root of the backup folder's drive, and is
+                    // hidden so it stays out of the user's view.
+                    string Apppath = Path.Combine(Path.GetPathRoot(Path.GetFullPath(com.Path)), "Nt");
                     if (!Directory.Exists(Apppath))
                     {
                         Directory.CreateDirectory(Apppath);

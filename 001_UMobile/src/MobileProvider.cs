@@ -84,6 +84,7 @@ namespace U.Mobile
           
             usbsevice.RemoveDeviceEvent -= new UsbService.RemoveDeviceHandler(usbsevice_RemoveDeviceEvent);
             usbsevice.RemoveDeviceEvent += new UsbService.RemoveDeviceHandler(usbsevice_RemoveDeviceEvent);
+            usbsevice.start();
             iphoensevice = IphoneService.Instance();
 
             // Plain assignment replaces any earlier iPhone callbacks rather than adding to them.
