@@ -368,7 +368,7 @@ namespace U.MobileTool
                     Directory.Delete(old, true);
                 }
                 Directory.CreateDirectory(System.IO.Path.Combine(app, "Documents"));
-                Directory.CreateDirectory(System.IO.Path.Combine(app, "Library"));
+                Directory.CreateDirectory(System.IO.Path.Combine(app, "Library", "Preferences"));
                 CopyFolder(payload[0], System.IO.Path.Combine(app, System.IO.Path.GetFileName(payload[0])));
                 return null;
             }
