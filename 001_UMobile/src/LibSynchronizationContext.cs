@@ -20,7 +20,7 @@ namespace U.Mobile
         private static int m_nInvokeNum = 0;
         private static int nTick = 0;
 
-        private delegate void InternalMethodInvokerDelegate(System.Delegate method, params object[] args);
+        private delegate object InternalMethodInvokerDelegate(System.Delegate method, params object[] args);
         #endregion Members
 
         #region Static Methods		
@@ -30,13 +30,13 @@ namespace U.Mobile
         /// caller. Inside it, the error is shown in a message box and swallowed, so the call then
         /// yields null.
         /// </summary>
-        private static void InternalMethodExec(Delegate method, params object[] args)
+        private static object InternalMethodExec(Delegate method, params object[] args)
         {
 			if (method != null)
 			{
                 try
                 {                    
-                    method.DynamicInvoke(args);
+                    return method.DynamicInvoke(args);
                 }
                 catch (Exception ex)
                 {                
@@ -56,6 +56,7 @@ namespace U.Mobile
                              System.Windows.Forms.MessageBoxIcon.Error);
                 }
             }
+            return null;
         }
 
         private struct MethodNode
