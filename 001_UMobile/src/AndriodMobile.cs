@@ -1126,6 +1126,7 @@ namespace U.Mobile
 
         public override void Installationdriver(string DeviceFile, U.MobileTool.delegateDownloadEveryFile DownloadEveryFile)
         {
+            Installationdriver(DeviceFile);
         }
 
         /// <summary>

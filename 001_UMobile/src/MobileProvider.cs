@@ -504,7 +504,7 @@ namespace U.Mobile
 
             // The device is dropped after the driver install so it is detected again with the new
             // driver.
-            phone.Installationdriver(phone.UsbDeviceFile, DownloadEveryFile);
+            phone.Installationdriver(phone.DeviceFile, DownloadEveryFile);
             DeleteDevice(phone);
         }
 
@@ -581,8 +581,7 @@ namespace U.Mobile
                         {
 
                             // With no Android ID the device cannot be retried, so it is put on the
-                            // ignore list and removed on a separate thread, since DeleteDevice
-                            // aborts the current one.
+                            // ignore list and removed on a separate thread.
                             if (string.IsNullOrEmpty(phone.AndroidUsbId))
                             {
                                 usbsevice.NotList.Add(phone.UsbDevice.Hid);

@@ -39,6 +39,32 @@ namespace U.Mobile.Tests
         }
 
         [Fact]
+        public void UnpluggedPhoneIsRemovedAndOneWithoutDriverGetsItByForcedInstall()
+        {
+            File.WriteAllText(U.UsbHelp.SetupApi.DeviceFile, "");
+            Assert.NotNull(Wait(() => f.Removed.Contains(f.Phone) ? "" : null));
+            int news = f.News.Count;
+            File.WriteAllText(U.UsbHelp.SetupApi.DeviceFile, PhoneFixture.Usb + "\n");
+            Mobile phone = Wait(() => f.News.Count > news ? f.News.Last() : null);
+            f.Provider.StartConnection(phone);
+            Assert.NotNull(Wait(() => phone.ConnectionState == ConnectionStateEnum.NotDrive ? phone : null));
+
+            string inf = Path.Combine(PhoneFixture.Data, "driver", "android_winusb.inf");
+            Directory.CreateDirectory(Path.GetDirectoryName(inf));
+            File.WriteAllText(inf, "[Google.NTamd64]\n%CompositeAdbInterface% = USB_Install, USB\\VID_18D1&PID_4EE2&MI_01\n" +
+                "[Dev_AddReg]\nHKR,,DeviceInterfaceGUIDs,0x10000,\"{F72FE0D4-CBCB-407d-8814-9ED673D0DD6B}\"\n");
+            string zip = Path.Combine(PhoneFixture.Data, "driver.zip");
+            new ICSharpCode.SharpZipLib.Zip.FastZip().CreateZip(zip, Path.GetDirectoryName(inf), true, null);
+            PhoneFixture.Server("dl.driver-downloads.example/qudong/google_usb_x64.zip", File.ReadAllBytes(zip));
+            PhoneFixture.Server("dl.driver-downloads.example/qudong/google_usb_x86.zip", File.ReadAllBytes(zip));
+            news = f.News.Count;
+            f.Provider.ForcedInstall(phone, null);
+            f.Phone = (AndriodMobile)Wait(() => f.News.Count > news ? f.News.Last() : null);
+            f.Provider.StartConnection(f.Phone);
+            Assert.NotNull(Wait(() => f.Phone.ConnectionState == ConnectionStateEnum.YesConnection && f.Phone.AppList != null ? f.Phone : null));
+        }
+
+        [Fact]
         public void InstalledAppsAreListedWithTheirIcons()
         {
             AppPakInfo helper = f.Phone.AppList.Single(a => a.ComPkgName == "com.standin.protectionprocess");

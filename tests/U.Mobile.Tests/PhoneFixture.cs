@@ -76,16 +76,16 @@ namespace U.Mobile.Tests
         }
 
         /// <summary>
-        /// Builds an APK of the package with aapt.
+        /// Builds an APK of the package with aapt, with the helper app's name and icon.
         /// </summary>
         public static string Apk(string package)
         {
             string dir = Path.Combine(Data, package);
             Directory.CreateDirectory(dir);
             File.WriteAllText(Path.Combine(dir, "AndroidManifest.xml"), "<manifest xmlns:android=\"http://schemas.android.com/apk/res/android\" package=\"" + package
-                + "\" android:versionCode=\"1\" android:versionName=\"1.0\"><application android:label=\"" + package + "\" /></manifest>");
+                + "\" android:versionCode=\"1\" android:versionName=\"1.0\"><application android:label=\"@string/app_name\" android:icon=\"@drawable/icon\" /></manifest>");
             string apk = Path.Combine(Data, package + ".apk");
-            System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("aapt", "package -f -M " + dir + "/AndroidManifest.xml -I " + Src + "/stubs/AdbStandIn/obj/android.apk -F " + apk) { UseShellExecute = false }).WaitForExit();
+            System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("aapt", "package -f -M " + dir + "/AndroidManifest.xml -S " + Src + "/stubs/AdbStandIn/apk/res -I " + Src + "/stubs/AdbStandIn/obj/android.apk -F " + apk) { UseShellExecute = false }).WaitForExit();
             return apk;
         }
 
