@@ -93,6 +93,26 @@ namespace U.Mobile.Tests
         }
 
         [Fact]
+        public void BundlesInstallTheirApkAndCopyTheirFilesToTheAppDataOrTheSdCard()
+        {
+            AppInstalTaskTool tool = AppInstalTaskTool.Instance(f.Phone);
+            foreach (string package in new[] { "com.test.nt", "com.test.zp" })
+            {
+                string dir = Path.Combine(PhoneFixture.Data, "bundle-" + package);
+                Directory.CreateDirectory(Path.Combine(dir, "files"));
+                File.Copy(PhoneFixture.Apk(package), Path.Combine(dir, package + ".apk"));
+                File.WriteAllText(Path.Combine(dir, "app.xml"), package);
+                File.WriteAllText(Path.Combine(dir, "files", package + ".txt"), "data");
+                string bundle = dir + (package == "com.test.nt" ? ".ntpk" : ".zip");
+                new ICSharpCode.SharpZipLib.Zip.FastZip().CreateZip(bundle, dir, true, null);
+                tool.CreatLocalTask(new SoftwareInfo { AppName = package, FileName = bundle });
+            }
+            Assert.NotNull(Wait(() => tool.TaskList.Count(t => t.TaskName.StartsWith("com.test.") && t.TaskName.Length == 11 && t.Status == InstallationState.安装成功) == 2 ? "" : null));
+            Assert.True(File.Exists(Phone("data/data/com.test.nt/files/com.test.nt.txt")));
+            Assert.True(File.Exists(Phone("mnt/sdcard/files/com.test.zp.txt")));
+        }
+
+        [Fact]
         public void InstallLocationIsSetOnThePhone()
         {
             f.Phone.SetApkLoc(ApkLoc.Sd);
