@@ -65,6 +65,20 @@ namespace U.Mobile.Tests
         }
 
         [Fact]
+        public void PhoneWithUsbDebuggingOffEndsInUsbDebugging()
+        {
+            PhoneFixture.Server("api.service.example/clientData.php/action=getHardware&HardwareEnId=VID_18D1@PID_D002&", System.Text.Encoding.UTF8.GetBytes("<item><response_content>"
+                + "<HardwareName>Off</HardwareName><HardwareDrive>a.zip|a.inf</HardwareDrive><HardwareDrive64>a.zip|a.inf</HardwareDrive64><HardwareDriveType>1</HardwareDriveType>"
+                + "<AndroidUsbId>VID_18D1@PID_D002</AndroidUsbId></response_content></item>"));
+            int news = f.News.Count;
+            File.AppendAllText(U.UsbHelp.SetupApi.DeviceFile, "USB\\VID_18D1&PID_D002\\D002|USB\\VID_18D1&PID_D002&REV_0100|USB\\Class_06&SubClass_01&Prot_01|7&1a2b3c&0|wpdmtp.inf\n");
+            Mobile phone = Wait(() => f.News.Skip(news).FirstOrDefault(m => m.UsbId.Contains("D002")));
+            f.Provider.StartConnection(phone);
+            Assert.NotNull(Wait(() => phone.ConnectionState == ConnectionStateEnum.UsbDebugging ? phone : null));
+            File.WriteAllText(U.UsbHelp.SetupApi.DeviceFile, PhoneFixture.Usb + PhoneFixture.Driver);
+        }
+
+        [Fact]
         public void InstalledAppsAreListedWithTheirIcons()
         {
             AppPakInfo helper = f.Phone.AppList.Single(a => a.ComPkgName == "com.standin.protectionprocess");
