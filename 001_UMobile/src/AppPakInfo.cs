@@ -47,6 +47,15 @@ namespace U.Mobile
         }
         private string appImages = string.Empty;
         public static object o = new object();
+
+        /// <summary>
+        /// The cached icon's file, named as the icon fetch writes it: a colon in the version
+        /// becomes a dash, and the version "N/A" is left out.
+        /// </summary>
+        private string IconPath
+        {
+            get { return Tool.UTool.GetAppImagesPath() + ComPkgName + (Version != "N/A" ? (Version + ".png").Replace(":", "-") : ".png"); }
+        }
         public string AppImages
         {
             get
@@ -54,7 +63,7 @@ namespace U.Mobile
                     // The path is rebuilt from package name and version on every read. When no
                     // cached icon file exists, the fixed name "001.png" is returned instead of the
                     // path.
-                    appImages = Tool.UTool.GetAppImagesPath() + ComPkgName + Version + ".png";
+                    appImages = IconPath;
 
                     if (System.IO.File.Exists(appImages))
                     {
@@ -81,7 +90,7 @@ namespace U.Mobile
                     // null, which happens after a fresh icon is saved.
                     if (imageObj == null)
                     {
-                        appImages = Tool.UTool.GetAppImagesPath() + ComPkgName + Version + ".png";
+                        appImages = IconPath;
 
                         if (System.IO.File.Exists(appImages))
                         {
@@ -146,11 +155,10 @@ namespace U.Mobile
             {
                 try
                 {
-                    // This works the same way as ImageObj but at 40x40 with its own cache. A new
-                    // icon download resets only imageObj, so a cached 48 image is not refreshed.
+                    // This works the same way as ImageObj but at 40x40 with its own cache.
                     if (imageObj_48 == null)
                     {
-                        appImages = Tool.UTool.GetAppImagesPath() + ComPkgName + Version + ".png";
+                        appImages = IconPath;
 
                         if (System.IO.File.Exists(appImages))
                         {
@@ -374,10 +382,11 @@ namespace U.Mobile
                                {
                                    byte[] buffer = Convert.FromBase64String(icon.Icon);
                                    Tool.UTool.byteArrayToImage(buffer).Save(localip);
-                                   // The cached 36px image is dropped so that the next read loads
+                                   // The cached images are dropped so that the next read loads
                                    // the new file. ImageLoad then tells listeners that the icon is
                                    // ready.
                                    imageObj = null;
+                                   imageObj_48 = null;
                                    if (ImageLoad != null)ImageLoad(this);
                                }
                             }
@@ -444,7 +453,7 @@ namespace U.Mobile
             lock (o)
             {
                 IphoneMobile _mobile = mobile as IphoneMobile;
-                string localip = Tool.UTool.GetAppImagesPath() + ComPkgName + Version + ".png";
+                string localip = IconPath;
                 this.AppImages = localip;
                 if (!IsInImagesFolder(localip))
                 {
@@ -491,6 +500,7 @@ namespace U.Mobile
                                 appimg = Image.FromStream(new System.IO.MemoryStream(imgstr));
                                 appimg.Save(localip);
                                 imageObj = null;
+                                imageObj_48 = null;
                                 if (ImageLoad != null)ImageLoad(this);
                                 break;
                             }

@@ -504,6 +504,7 @@ namespace U.Mobile
             ConnectionState = ConnectionStateEnum.YesConnection;
             ConnectionStateChange(this);
             RefreshAppList();
+            IsData = true;
             return true;
         }
 

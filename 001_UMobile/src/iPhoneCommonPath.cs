@@ -30,7 +30,8 @@ namespace U.Mobile
             }
             if (!this.iphone.JailBreak)
             {
-                path = path.Replace("/private/var/mobile/Media/", "/");
+                // The AFC root is the media folder, written with or without /private.
+                path = "/" + path.Replace("/private/var/mobile/Media", "").Replace("/var/mobile/Media", "").TrimStart('/');
             }
             return path;
         }
