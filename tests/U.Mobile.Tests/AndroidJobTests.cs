@@ -246,5 +246,25 @@ namespace U.Mobile.Tests
             restored.DeleteTask("Dl");
             Assert.False(File.Exists(task.FileName));
         }
+
+        [Fact]
+        public void PausedDownloadStopsAndGoesOnWhenOpenedAgain()
+        {
+            byte[] big = new byte[8 << 20];
+            new Random(1).NextBytes(big);
+            PhoneFixture.Server("dl.apps.example/big.apk", big);
+            PhoneFixture.Server("api.service.example/clientData.php/action=getApp&AppId=8", System.Text.Encoding.UTF8.GetBytes(
+                "<item><response_content><AppName>Big</AppName><AppImg>big.png</AppImg><AppFile>http://dl.apps.example/big.apk</AppFile><AppSize>" + big.Length + "</AppSize></response_content></item>"));
+            AppInstalTaskTool tool = AppInstalTaskTool.Instance(f.Phone);
+            tool.OpenDownload(8, "");
+            tool.SuspendedDownload("Big");
+            AppInstalTaskInfo task = tool.TaskList.Single(t => t.DowSource == 8);
+            System.Threading.Thread.Sleep(1000);
+            Assert.Equal(InstallationState.已暂停, task.Status);
+            Assert.True(new FileInfo(task.FileName).Length < big.Length);
+            tool.OpenDownload(8, "");
+            Assert.NotNull(Wait(() => task.Status == InstallationState.安装失败 ? task : null));
+            Assert.Equal(big, File.ReadAllBytes(task.FileName));
+        }
     }
 }
