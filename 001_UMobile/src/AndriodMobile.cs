@@ -1361,6 +1361,8 @@ namespace U.Mobile
                         }
                         else
                         {
+                            // The helper answered at once.
+                            IsData = true;
                             isStartservice = true;
                             return true;
                         }
