@@ -33,7 +33,7 @@ namespace StandIn
                 Console.WriteLine("Stand-in phone " + adb.phone.Prop("ro.serialno") + " is on, helper app on 127.0.0.1:" + AdbPhone.HelperPort + ", state in " + adb.phone.Folder);
                 System.Threading.Thread.Sleep(System.Threading.Timeout.Infinite);
             }
-            string output = adb.Run(args.ToList());
+            string output = adb.phone.Locked(() => adb.Run(args.ToList()));
             Console.Write(output);
             return output.StartsWith("error") ? 1 : 0;
         }

@@ -80,7 +80,7 @@ namespace StandIn
         {
             Dictionary<string, string> props = Props();
             props[key] = value;
-            File.WriteAllLines(Path.Combine(Folder, "props"), props.Select(p => p.Key + "=" + p.Value));
+            Write(Path.Combine(Folder, "props"), props.Select(p => p.Key + "=" + p.Value));
         }
 
         /// <summary>
@@ -94,7 +94,54 @@ namespace StandIn
 
         public void SaveLines(string name, IEnumerable<string> lines)
         {
-            File.WriteAllLines(Path.Combine(Folder, name), lines);
+            Write(Path.Combine(Folder, name), lines);
+        }
+
+        /// <summary>
+        /// Writes a state file whole through a temporary file, so that another process never reads it half written.
+        /// </summary>
+        private static void Write(string file, IEnumerable<string> lines)
+        {
+            File.WriteAllLines(file + ".tmp", lines);
+            if (File.Exists(file))
+            {
+                File.Replace(file + ".tmp", file, null);
+            }
+            else
+            {
+                File.Move(file + ".tmp", file);
+            }
+        }
+
+        /// <summary>
+        /// Runs one adb call alone: the lock file is made exclusively, and taken over after 5 s.
+        /// </summary>
+        public T Locked<T>(Func<T> call)
+        {
+            string file = Path.Combine(Folder, "lock");
+            FileStream lockFile = null;
+            for (DateTime end = DateTime.Now.AddSeconds(5); lockFile == null && DateTime.Now < end; System.Threading.Thread.Sleep(20))
+            {
+                try
+                {
+                    lockFile = new FileStream(file, FileMode.CreateNew);
+                }
+                catch (IOException)
+                {
+                }
+            }
+            try
+            {
+                return call();
+            }
+            finally
+            {
+                if (lockFile != null)
+                {
+                    lockFile.Dispose();
+                }
+                File.Delete(file);
+            }
         }
 
         /// <summary>
@@ -125,7 +172,7 @@ namespace StandIn
 
         private void SaveInstalled(Dictionary<string, string> packages)
         {
-            File.WriteAllLines(Packages, packages.Select(p => p.Key + " " + p.Value));
+            Write(Packages, packages.Select(p => p.Key + " " + p.Value));
         }
 
         public bool HasCard
