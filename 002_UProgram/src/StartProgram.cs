@@ -1,6 +1,7 @@
 using U.LoggerService;
 using U.Tool;
 using System.Diagnostics;
+using System.IO;
 
 namespace U.Program
 {
@@ -32,16 +33,21 @@ namespace U.Program
         /// </summary>
         public void StartExe()
         {
+            int port = SqlProgram.Instance().PortSelect();
             ///** 启动主程序
             if (!UTool.IsProcess(ProgramName))
             {
                 ProcessStartInfo startInfo = new ProcessStartInfo();
-                startInfo.FileName = UTool.GetLocation() + @"\" + ProgramName + @".exe";
+                startInfo.FileName = Path.Combine(UTool.GetLocation(), ProgramName + @".exe");
 
                 ULogger.Debug(startInfo.FileName);
                 startInfo.WindowStyle = ProcessWindowStyle.Minimized;
                 Process.Start(startInfo);
-
+                // The started program stores a new port as it opens its listener; wait up to 30 s for it.
+                for (int i = 0; i < 300 && SqlProgram.Instance().PortSelect() == port; i++)
+                {
+                    System.Threading.Thread.Sleep(100);
+                }
             }
 
 

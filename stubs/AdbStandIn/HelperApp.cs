@@ -173,7 +173,7 @@ namespace StandIn
             else if (command == "GetApkImages")
             {
                 string apk;
-                byte[] icon = phone.Installed().TryGetValue(argument, out apk) ? Icon(phone.Local(apk)) : null;
+                byte[] icon = phone.Installed().TryGetValue(argument, out apk) ? Icon(phone.Local(apk)) ?? DefaultIcon() : null;
                 content.Value = icon != null ? Convert.ToBase64String(icon) : string.Empty;
             }
             else if (command == "GetContacts")
@@ -246,6 +246,19 @@ namespace StandIn
                 contacts.Add(contact);
             }
             contacts.Save(Path.Combine(phone.Folder, "contacts.xml"));
+        }
+
+        /// <summary>
+        /// Android's default icon, which an installed app whose APK names none shows: a blank PNG.
+        /// </summary>
+        private static byte[] DefaultIcon()
+        {
+            using (System.Drawing.Bitmap icon = new System.Drawing.Bitmap(48, 48))
+            using (MemoryStream png = new MemoryStream())
+            {
+                icon.Save(png, System.Drawing.Imaging.ImageFormat.Png);
+                return png.ToArray();
+            }
         }
 
         /// <summary>
