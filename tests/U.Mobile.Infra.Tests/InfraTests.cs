@@ -24,6 +24,7 @@ namespace U.Mobile.Infra.Tests
 
         public UiDispatcher()
         {
+            LibSynchronizationContext context = LibSynchronizationContext.Current;
             Ui = new Thread(() =>
             {
                 LibSynchronizationContext.Current.Dispatcher = this;
@@ -33,7 +34,7 @@ namespace U.Mobile.Infra.Tests
                 }
             }) { IsBackground = true };
             Ui.Start();
-            while (LibSynchronizationContext.Current.UiThread != Ui)
+            while (context.UiThread != Ui)
             {
                 Thread.Sleep(10);
             }
