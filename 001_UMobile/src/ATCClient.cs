@@ -9,7 +9,6 @@ namespace U.Mobile
     using System.Runtime.InteropServices;
 
     using U.MobileTool;
-    using static U.MobileTool.IphoneApi;
 
     /// <summary>
     /// Drives one sync session over the device's com.apple.atc connection. SyncData serializes
@@ -18,6 +17,45 @@ namespace U.Mobile
     /// </summary>
     public class ATCClient
     {
+        [DllImport("AirTrafficHost.dll", CallingConvention = CallingConvention.Cdecl)]
+        static extern int ATHostConnectionSendHostInfo(IntPtr airConn, IntPtr hostInfoDict);
+
+        [DllImport("AirTrafficHost.dll", CallingConvention = CallingConvention.Cdecl)]
+        static extern int ATHostConnectionRetain(IntPtr airConn);
+
+        [DllImport("AirTrafficHost.dll", CallingConvention = CallingConvention.Cdecl)]
+        static extern int ATHostConnectionSendPowerAssertion(IntPtr airConn, IntPtr cfBoolEnable);
+
+        [DllImport("AirTrafficHost.dll", CallingConvention = CallingConvention.Cdecl)]
+        static extern IntPtr ATHostConnectionCreateWithLibrary(IntPtr libraryID, IntPtr deviceID, IntPtr unknowPtr);
+
+        [DllImport("AirTrafficHost.dll", CallingConvention = CallingConvention.Cdecl)]
+        static extern IntPtr ATHostConnectionReadMessage(IntPtr airConn);
+
+        [DllImport("AirTrafficHost.dll", CallingConvention = CallingConvention.Cdecl)]
+        static extern int ATHostConnectionSendPing(IntPtr airConn);
+
+        [DllImport("AirTrafficHost.dll", CallingConvention = CallingConvention.Cdecl)]
+        static extern int ATHostConnectionSendSyncRequest(IntPtr airConn, IntPtr dataClassArray, IntPtr dataClassAnchors, IntPtr dictHostInfo);
+
+        [DllImport("AirTrafficHost.dll", CallingConvention = CallingConvention.Cdecl)]
+        static extern int ATHostConnectionSendSyncFailed(IntPtr airConn, int errorCode);
+
+        [DllImport("AirTrafficHost.dll", CallingConvention = CallingConvention.Cdecl)]
+        static extern int ATHostConnectionGetGrappaSessionId(IntPtr airConn);
+
+        [DllImport("AirTrafficHost.dll", CallingConvention = CallingConvention.Cdecl)]
+        static extern int ATHostConnectionSendMetadataSyncFinished(IntPtr airConn, IntPtr syncTypes, IntPtr dataClassAnchors);
+
+        [DllImport("AirTrafficHost.dll", CallingConvention = CallingConvention.Cdecl)]
+        static extern int ATHostConnectionSendAssetCompleted(IntPtr airConn, IntPtr cfStringAssetID, IntPtr cfStringdataClass, IntPtr cfAssetPath);
+
+        [DllImport("AirTrafficHost.dll", CallingConvention = CallingConvention.Cdecl)]
+        static extern int ATHostConnectionSendFileError(IntPtr airConn, IntPtr cfStringFileName, IntPtr cfStringdataClass, int errorCode);
+
+        [DllImport("AirTrafficHost.dll", CallingConvention = CallingConvention.Cdecl)]
+        static extern int ATHostConnectionSendFileProgress(IntPtr airConn, IntPtr cfStringAssetID, IntPtr cfStringdataClass, double assetProgress, double overallProgress);
+
         IntPtr atcConn;
         string libraryID;
         /// <summary>
@@ -221,7 +259,7 @@ namespace U.Mobile
             {
                 // First run only: creates the connection bound to this library ID and the device
                 // identifier.
-                this.atcConn = ATHostConnectionCreateWithLibrary(this.device.Tool.CFTypeFromManagedType(this.Prefs),
+                this.atcConn = IphoneApi.ATHostConnectionCreateWithLibrary(this.device.Tool.CFTypeFromManagedType(this.Prefs),
                     this.device.Tool.CFTypeFromManagedType(this.device.Identifier), IntPtr.Zero);
 
                 if (this.atcConn == IntPtr.Zero)
@@ -234,7 +272,7 @@ namespace U.Mobile
                 this.isServiceRunning = SendPowerAssertion();
 
 
-                ATHostConnectionSendPowerAssertion(this.atcConn, IphoneApi.kCFBooleanFalse);
+                IphoneApi.ATHostConnectionSendPowerAssertion(this.atcConn, IphoneApi.kCFBooleanFalse);
                 this.isServiceRunning = SendConnectionRetain();
 
                 this.isServiceRunning = SendHostInfo(DataClass.None);
@@ -258,7 +296,7 @@ namespace U.Mobile
         {
             // The dictionary is released here once sent, so callers never own it.
             IntPtr dict = MakeHostInfo(dataClasses);
-            int result = ATHostConnectionSendHostInfo(this.atcConn, dict);
+            int result = IphoneApi.ATHostConnectionSendHostInfo(this.atcConn, dict);
             IphoneApi.CFRelease(dict);
             return result == 0;
         }
@@ -323,12 +361,12 @@ namespace U.Mobile
 
         private bool SendConnectionRetain()
         {
-            return ATHostConnectionRetain(this.atcConn) == 0;
+            return IphoneApi.ATHostConnectionRetain(this.atcConn) == 0;
         }
 
         private bool SendPowerAssertion()
         {
-            return ATHostConnectionSendPowerAssertion(this.atcConn, IphoneApi.kCFBooleanTrue) == 0;
+            return IphoneApi.ATHostConnectionSendPowerAssertion(this.atcConn, IphoneApi.kCFBooleanTrue) == 0;
         }
 
         /// <summary>
@@ -389,7 +427,7 @@ namespace U.Mobile
 
             // A zero result is reported as a null message, which the loop treats as having no
             // command.
-            IntPtr intPtrMsg = ATHostConnectionReadMessage(this.atcConn);
+            IntPtr intPtrMsg = IphoneApi.ATHostConnectionReadMessage(this.atcConn);
             if (intPtrMsg != IntPtr.Zero)
             {
                 // The converted managed copy is kept and the native message released right after.
@@ -424,7 +462,7 @@ namespace U.Mobile
 
         private bool SendPing()
         {
-            return ATHostConnectionSendPing(this.atcConn) == 0;
+            return IphoneApi.ATHostConnectionSendPing(this.atcConn) == 0;
         }
 
         /// <summary>
@@ -644,7 +682,7 @@ namespace U.Mobile
             // Host info here also lists Data along with the syncer's class.
             IntPtr hostInfo = MakeHostInfo(this.syncer.DataClass | DataClass.Data);
 
-            int result = ATHostConnectionSendSyncRequest(this.atcConn, classArray, anchores, hostInfo);
+            int result = IphoneApi.ATHostConnectionSendSyncRequest(this.atcConn, classArray, anchores, hostInfo);
             IphoneApi.CFRelease(classArray);
             IphoneApi.CFRelease(anchores);
             IphoneApi.CFRelease(hostInfo);
@@ -654,7 +692,7 @@ namespace U.Mobile
 
         private bool SendSyncFailed()
         {
-            return ATHostConnectionSendSyncFailed(this.atcConn, 4) == 0;
+            return IphoneApi.ATHostConnectionSendSyncFailed(this.atcConn, 4) == 0;
         }
 
         /// <summary>
@@ -674,7 +712,7 @@ namespace U.Mobile
 
                 if (this.syncer.DataClass == DataClass.Media)
                 {
-                    result = this.syncer.SendHashData(this.dataClassAnchor, (int)ATHostConnectionGetGrappaSessionId(this.atcConn));
+                    result = this.syncer.SendHashData(this.dataClassAnchor, (int)IphoneApi.ATHostConnectionGetGrappaSessionId(this.atcConn));
                     if (!result)
                     {
                         // Unlike a metadata failure, a hash failure sends no sync-failed notice to
@@ -709,7 +747,7 @@ namespace U.Mobile
 
             IntPtr cfClasses = this.device.Tool.CFTypeFromManagedType(dictClasses);
 
-            int result = ATHostConnectionSendMetadataSyncFinished(this.atcConn, cfClasses, cfAnchors);
+            int result = IphoneApi.ATHostConnectionSendMetadataSyncFinished(this.atcConn, cfClasses, cfAnchors);
 
             IphoneApi.CFRelease(cfClasses);
             IphoneApi.CFRelease(cfAnchors);
@@ -789,7 +827,7 @@ namespace U.Mobile
             IntPtr cfStringDataClass = this.device.Tool.CFTypeFromManagedType(dataClass.ToString());
             IntPtr cfIntPtrassetPath = this.device.Tool.CFTypeFromManagedType(assetPath);
 
-            int result = ATHostConnectionSendAssetCompleted(this.atcConn, cfStringAssetID, cfStringDataClass, cfIntPtrassetPath);
+            int result = IphoneApi.ATHostConnectionSendAssetCompleted(this.atcConn, cfStringAssetID, cfStringDataClass, cfIntPtrassetPath);
             IphoneApi.CFRelease(cfStringAssetID);
             IphoneApi.CFRelease(cfStringDataClass);
             IphoneApi.CFRelease(cfIntPtrassetPath);
@@ -802,14 +840,14 @@ namespace U.Mobile
             IntPtr cfFileName = this.device.Tool.CFTypeFromManagedType(fileName);
             IntPtr cfDataClass = this.device.Tool.CFTypeFromManagedType(dataClass.ToString());
 
-            return ATHostConnectionSendFileError(this.atcConn, cfFileName, cfDataClass, errorNumber) == 0;
+            return IphoneApi.ATHostConnectionSendFileError(this.atcConn, cfFileName, cfDataClass, errorNumber) == 0;
         }
 
         internal bool SendFileProgress(string assetID, DataClass dataClass, double assetProgress, double overallProgress)
         {
             IntPtr cfAssetID = this.device.Tool.CFTypeFromManagedType(assetID);
             IntPtr cfDataClass = this.device.Tool.CFTypeFromManagedType(dataClass.ToString());
-            int result = ATHostConnectionSendFileProgress(this.atcConn, cfAssetID, cfDataClass, assetProgress, overallProgress);
+            int result = IphoneApi.ATHostConnectionSendFileProgress(this.atcConn, cfAssetID, cfDataClass, assetProgress, overallProgress);
             IphoneApi.CFRelease(cfAssetID);
             IphoneApi.CFRelease(cfDataClass);
             return result == 0;
