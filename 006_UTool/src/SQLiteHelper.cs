@@ -57,10 +57,7 @@ namespace U.SQLLite
             int i = 0;
             foreach (Match match in Regex.Matches(sql, @"@\w+"))
             {
-                if (i < values.Length && !command.Parameters.Contains(match.Value))
-                {
-                    command.Parameters.AddWithValue(match.Value, values[i++]);
-                }
+                command.Parameters.AddWithValue(match.Value, values[i++]);
             }
             return command;
         }
