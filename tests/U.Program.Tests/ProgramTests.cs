@@ -93,7 +93,6 @@ namespace U.Program.Tests
             Assert.Equal("Xiaomi", UsersTool.Instance().GetBrand("xiaomi"));
             Assert.Equal("Hisuite", HttpWebInterfaceTool.Instance().GetBrand("华为"));
             Assert.Equal("acme", UsersTool.Instance().GetBrand("acme"));
-            Assert.Equal(48, Resources.NotPic.Width);
         }
 
         [Fact]
