@@ -18,7 +18,6 @@ namespace U.Mobile
         /// </summary>
         public class CoreDiskUsage
         {
-            public long TotalDataCapacity;
             public long TotalDataAvailable;
         }
 
@@ -40,7 +39,6 @@ namespace U.Mobile
         public override IphoneTool Tool
         {
             get { return tool; }
-            set { tool = value; }
         }
 
         /// <summary>
@@ -290,7 +288,6 @@ namespace U.Mobile
             Dictionary<object, object> values = StartSession() ? GetValue("com.apple.disk_usage", null) as Dictionary<object, object> : null;
             if (values != null && values.ContainsKey("TotalDataAvailable"))
             {
-                usage.TotalDataCapacity = (long)values["TotalDataCapacity"];
                 usage.TotalDataAvailable = (long)values["TotalDataAvailable"];
             }
             return usage;

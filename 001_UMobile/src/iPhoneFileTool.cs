@@ -12,16 +12,12 @@ namespace U.Mobile
     public class iPhoneFileTool : MobileFileTool
     {
         protected IntPtr device;
-        protected IphoneTool tool;
-        protected bool jailBreak;
 
         public iPhoneFileTool(IntPtr device, IntPtr afc, IphoneTool tool, bool jailBreak)
             : base(null)
         {
             this.device = device;
             this.afcHandle = afc;
-            this.tool = tool;
-            this.jailBreak = jailBreak;
             this.isConnected = afc != IntPtr.Zero;
         }
 

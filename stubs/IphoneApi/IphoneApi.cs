@@ -272,8 +272,6 @@ namespace U.MobileTool
                 NSObject capacity = values.ObjectForKey("TotalDataCapacity");
                 long total = capacity == null ? 16L << 30 : ((NSNumber)capacity).ToLong();
                 values = new NSDictionary();
-                values.Add("TotalDataCapacity", total);
-                values.Add("TotalDiskCapacity", total);
                 values.Add("TotalDataAvailable", total - FolderSize(Path("Applications")) - FolderSize(Path("Media")));
             }
             else if (domainName != null)
