@@ -77,7 +77,7 @@ namespace StandIn
                 string state = State();
                 return "List of devices attached\n" + (state != null ? phone.Prop("ro.serialno") + "\t" + state + "\n" : "") + "\n";
             }
-            if (command == "kill-server" || command == "start-server")
+            if (command == "kill-server")
             {
                 phone.SaveLines("forward", new string[0]);
                 return string.Empty;
@@ -122,10 +122,6 @@ namespace StandIn
                 return "cannot stat '" + local + "': No such file or directory\n";
             }
             string target = phone.Local(remote);
-            if (remote.EndsWith("/") || Directory.Exists(target))
-            {
-                target = Path.Combine(target, Path.GetFileName(local));
-            }
             Directory.CreateDirectory(Path.GetDirectoryName(target));
             File.Copy(local, target, true);
             return Copied(new FileInfo(local).Length);
@@ -134,32 +130,12 @@ namespace StandIn
         private string Pull(string remote, string local)
         {
             string source = phone.Local(remote);
-            if (Directory.Exists(local))
-            {
-                local = Path.Combine(local, Path.GetFileName(source));
-            }
-            long bytes = 0;
-            if (File.Exists(source))
-            {
-                File.Copy(source, local, true);
-                bytes = new FileInfo(local).Length;
-            }
-            else if (Directory.Exists(source))
-            {
-                foreach (string file in Directory.GetFiles(source, "*", SearchOption.AllDirectories))
-                {
-                    string target = Path.Combine(local, file.Substring(source.Length + 1));
-                    Directory.CreateDirectory(Path.GetDirectoryName(target));
-                    File.Copy(file, target, true);
-                    bytes += new FileInfo(file).Length;
-                }
-                Directory.CreateDirectory(local);
-            }
-            else
+            if (!File.Exists(source))
             {
                 return "remote object '" + remote + "' does not exist\n";
             }
-            return Copied(bytes);
+            File.Copy(source, local, true);
+            return Copied(new FileInfo(local).Length);
         }
 
         private static string Copied(long bytes)
@@ -191,26 +167,21 @@ namespace StandIn
             }
             if (command == "getprop")
             {
-                return args.Count > 0 ? phone.Prop(args[0]) + "\n" : string.Concat(phone.Props().Select(p => "[" + p.Key + "]: [" + p.Value + "]\n"));
+                return phone.Prop(args[0]) + "\n";
             }
             if (command == "pm")
             {
                 return Pm(args, flags);
             }
-            if (command == "am" && args.Count > 1)
+            if (command == "am" && args.Count == 2 && args[0] == "startservice")
             {
-                string package = args.Last().Split('/')[0];
-                if (args[0] == "force-stop")
-                {
-                    phone.SaveLines("running", phone.Lines("running").Where(l => l != package));
-                    return string.Empty;
-                }
+                string package = args[1].Split('/')[0];
                 if (!phone.Installed().ContainsKey(package))
                 {
-                    return args[0] == "startservice" ? "Error: Not found; no service started.\n" : "Error: Activity not started, unable to resolve Intent\n";
+                    return "Error: Not found; no service started.\n";
                 }
                 phone.SaveLines("running", phone.Lines("running").Where(l => l != package).Concat(new[] { package }));
-                return (args[0] == "startservice" ? "Starting service: " : "Starting: ") + "Intent { cmp=" + args.Last() + " }\n";
+                return "Starting service: Intent { cmp=" + args[1] + " }\n";
             }
             if (command == "screencap" && args.Count == 1)
             {
@@ -225,20 +196,16 @@ namespace StandIn
             string missing = args.Take(command == "mv" ? 1 : args.Count).Where(a => !File.Exists(phone.Local(a)) && !Directory.Exists(phone.Local(a))).Select(a => a + ": No such file or directory\n").FirstOrDefault();
             if (missing != null && (command == "ls" || command == "rm" || command == "mv"))
             {
-                return command == "rm" && flags.Any(f => f.Contains("f")) ? string.Empty : missing;
+                return missing;
             }
             if (command == "ls")
             {
-                return Ls(paths.Length > 0 ? paths[0] : phone.Local("/"), flags.Any(f => f.Contains("l")), flags.Any(f => f.Contains("a")));
+                return Ls(paths[0], flags.Contains("-l"));
             }
             if (command == "rm")
             {
                 foreach (string path in paths)
                 {
-                    if (Directory.Exists(path) && !flags.Any(f => f.Contains("r")))
-                    {
-                        return "rm failed for " + args[Array.IndexOf(paths, path)] + ", Is a directory\n";
-                    }
                     if (Directory.Exists(path))
                     {
                         Directory.Delete(path, true);
@@ -266,10 +233,6 @@ namespace StandIn
             {
                 foreach (string path in paths)
                 {
-                    if (Directory.Exists(path) && !flags.Contains("-p"))
-                    {
-                        return "mkdir failed for " + args[0] + ", File exists\n";
-                    }
                     Directory.CreateDirectory(path);
                 }
                 return string.Empty;
@@ -284,43 +247,26 @@ namespace StandIn
             {
                 return phone.Install(args[1], flags.Contains("-r")) + "\n";
             }
-            if (verb == "uninstall" && args.Count == 2)
-            {
-                return phone.Uninstall(args[1]) + "\n";
-            }
-            if (verb == "path" && args.Count == 2)
-            {
-                string path;
-                return phone.Installed().TryGetValue(args[1], out path) ? "package:" + path + "\n" : string.Empty;
-            }
-            if (verb == "list" && args.Count == 2 && args[1] == "packages")
-            {
-                return string.Concat(phone.Installed().Keys.Select(p => "package:" + p + "\n"));
-            }
             if (verb == "set-install-location" && args.Count == 2)
             {
                 phone.SetProp("standin.install_location", args[1]);
                 return string.Empty;
-            }
-            if (verb == "get-install-location")
-            {
-                string location = phone.Prop("standin.install_location");
-                return location + (location == "1" ? "[internal]" : location == "2" ? "[external]" : "[auto]") + "\n";
             }
             return "Error: unknown command\n";
         }
 
         /// <summary>
         /// ls of a folder or file: names, or with -l toolbox's long lines
-        /// ("drwxrwx--x root     root              2014-01-01 10:00 name", files with their size).
+        /// ("drwxrwx--x root     root              2014-01-01 10:00 name", files with their size);
+        /// names starting with "." are left out.
         /// </summary>
-        private string Ls(string path, bool longList, bool all)
+        private string Ls(string path, bool longList)
         {
             IEnumerable<FileSystemInfo> entries = Directory.Exists(path)
                 ? new DirectoryInfo(path).GetFileSystemInfos().OrderBy(e => e.Name, StringComparer.Ordinal)
                 : (IEnumerable<FileSystemInfo>)new[] { new FileInfo(path) };
             StringBuilder sb = new StringBuilder();
-            foreach (FileSystemInfo entry in entries.Where(e => all || !e.Name.StartsWith(".")))
+            foreach (FileSystemInfo entry in entries.Where(e => !e.Name.StartsWith(".")))
             {
                 if (!longList)
                 {
