@@ -11,7 +11,7 @@ namespace U.UsbHelp
         Err=3,//安装失败
         iTunes  =4,
         Yes = 5,//驱动已安装
-        NotInstalled = 6,//未安装驱动
+        NotInstalled = NotInstallation,//未安装驱动
         Installing = 7,//正在安装
         Unknown = 8//设备不在
     }
