@@ -1,6 +1,8 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Net;
+using ICSharpCode.SharpZipLib.Zip;
 using U.UsbHelp;
 using Xunit;
 
@@ -21,6 +23,7 @@ namespace U.UsbHelp.Tests
         static UsbServiceTests()
         {
             Environment.SetEnvironmentVariable("MONO_REGISTRY_PATH", Path.Combine(Data, "registry"));
+            WebRequest.DefaultWebProxy = new WebProxy("http://127.0.0.1:" + StandIn.HttpStandIn.Start(Data, 0));
             UsbService.Instance().start();
         }
 
@@ -80,6 +83,37 @@ namespace U.UsbHelp.Tests
             Assert.Equal("a1b2c3d4e5f6", iphone.Serialnumber);
             Assert.Empty(Wait(news, "VID_18D1", 0));
             UsbService.Instance().NotList.Clear();
+        }
+
+        [Fact]
+        public void DriverPackageIsDownloadedAndInstalledOnTheAdbInterface()
+        {
+            Directory.CreateDirectory(Path.Combine(Data, "package"));
+            File.WriteAllText(Path.Combine(Data, "package", "android_winusb.inf"),
+                "[Google.NTamd64]\n%CompositeAdbInterface% = USB_Install, USB\\VID_18D1&PID_4EE2&MI_01\n" +
+                "[Dev_AddReg]\nHKR,,DeviceInterfaceGUIDs,0x10000,\"{F72FE0D4-CBCB-407d-8814-9ED673D0DD6B}\"\n");
+            Directory.CreateDirectory(Path.Combine(Data, "dl.driver-downloads.example", "qudong"));
+            new FastZip().CreateZip(Path.Combine(Data, "dl.driver-downloads.example", "qudong", "64.zip"), Path.Combine(Data, "package"), true, null);
+            Plug(Phone);
+
+            string adb = DeviceFunction.GetNewsInstanceIdNews("6&2c3d4e5f&0");
+            Assert.Equal("USB\\VID_18D1&PID_4EE2&MI_01\\6&2C3D4E5F&0&0001", adb);
+            MainUsbDevice phone = DeviceFunction.GetUsbList(new MainUsbDevice { Hid = "USB\\VID_18D1&PID_4EE2\\6&2c3d4e5f&0", PerId = "6&2c3d4e5f&0" });
+            UsbDevice device = phone.SubList.Find(u => u.Instance_id == adb);
+            DeviceInstallation installation = new DeviceInstallation { device = device };
+            Assert.Equal(DeviceStateEnum.NotInstalled, installation.CheckDevice());
+            UsbPath.Instance().QueryAllAdbPath();
+            Assert.Equal("", UsbPath.Instance().GetPathName("USB\\VID_18D1&PID_4EE2"));
+
+            List<DeviceStateEnum?> states = new List<DeviceStateEnum?>();
+            installation.ActionInstallation = u => states.Add(u.State);
+            device.DeviceFile = "http://dl.driver-downloads.example/qudong/64.zip";
+            installation.Installation(false, "android_winusb.inf");
+            Assert.Equal(new DeviceStateEnum?[] { DeviceStateEnum.Installing, DeviceStateEnum.Yes }, states);
+            Assert.Equal(DeviceStateEnum.Yes, installation.CheckDevice());
+            UsbPath.Instance().QueryAllAdbPath();
+            Assert.Equal("\\\\?\\usb#vid_18d1&pid_4ee2&mi_01#6&2c3d4e5f&0&0001#{f72fe0d4-cbcb-407d-8814-9ed673d0dd6b}",
+                UsbPath.Instance().GetPathName("USB\\VID_18D1&PID_4EE2\\6&2c3d4e5f&0"));
         }
     }
 }
