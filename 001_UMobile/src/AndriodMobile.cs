@@ -973,7 +973,7 @@ namespace U.Mobile
                         }
                         if (!string.IsNullOrEmpty(card.GivenName) && !string.IsNullOrEmpty(card.FamilyName))
                         {
-                            sb.AppendFormat("{{ContactName}}{0}{{/ContactName}}", card.GivenName + "," + card.FamilyName);
+                            sb.AppendFormat("{{ContactName}}{0}{{/ContactName}}", card.FamilyName + "," + card.GivenName);
                         }
                         else if (!string.IsNullOrEmpty(card.GivenName))
                         {

@@ -502,6 +502,10 @@ namespace U.Mobile
             ConnectionStateChange(this);
             RefreshAppList();
             IsData = true;
+            if (YesRendBase != null)
+            {
+                YesRendBase(this);
+            }
             return true;
         }
 

@@ -389,7 +389,7 @@ namespace U.Program
                                     {
                                         Image images = null;
                                         images = iPhonePNG.ImageFromFile(info.AppImages);
-                                        images.Save(info.AppImages);
+                                        images.Save(info.AppImages.Replace('\\', Path.DirectorySeparatorChar));
                                     }
                                 }
                                 info.FileName = filename;
@@ -411,7 +411,7 @@ namespace U.Program
                         {
                             ULogger.Debug("LoadFile文件不存在");
                         }
-                        return info;
+                        return null;
 
                     }
                 }

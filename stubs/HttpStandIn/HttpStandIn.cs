@@ -33,7 +33,11 @@ namespace StandIn
                 while (true)
                 {
                     TcpClient client = listener.AcceptTcpClient();
-                    ThreadPool.QueueUserWorkItem(o => Answer(client, folder));
+                    ThreadPool.QueueUserWorkItem(o =>
+                    {
+                        // A client that hangs up (a paused download) ends only its own answer.
+                        try { Answer(client, folder); } catch (IOException) { }
+                    });
                 }
             }) { IsBackground = true }.Start();
             return ((IPEndPoint)listener.LocalEndpoint).Port;

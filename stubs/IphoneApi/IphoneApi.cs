@@ -68,6 +68,7 @@ namespace U.MobileTool
         private static long nextHandle = 0x1000;
         private static string folder;
         private static Device device;
+        private static NSDictionary lockdown;
         private static readonly List<DeviceNotificationCallback> subscribers = new List<DeviceNotificationCallback>();
 
         public static readonly IntPtr kCFBooleanTrue = Alloc(new NSNumber(true));
@@ -145,7 +146,7 @@ namespace U.MobileTool
 
         /// <summary>
         /// Reports the phone as plugged in while Lockdown.plist exists, with a new device handle
-        /// each time it arrives.
+        /// each time it arrives; a file that cannot be read yet (being written) is no phone yet.
         /// </summary>
         private static void WatchUsb()
         {
@@ -154,7 +155,7 @@ namespace U.MobileTool
             {
                 bool plugged = File.Exists(Path("Lockdown.plist"));
                 int msg = 0;
-                if (plugged && device == null)
+                if (plugged && device == null && (lockdown = ReadLockdown()) != null)
                 {
                     device = new Device();
                     handle = Alloc(device);
@@ -187,9 +188,24 @@ namespace U.MobileTool
             return d != null && !d.Gone ? d : null;
         }
 
+        /// <summary>
+        /// The lockdown values read when the phone arrived.
+        /// </summary>
         private static NSDictionary Lockdown()
         {
-            return (NSDictionary)PropertyListParser.Parse(Path("Lockdown.plist"));
+            return lockdown;
+        }
+
+        private static NSDictionary ReadLockdown()
+        {
+            try
+            {
+                return (NSDictionary)PropertyListParser.Parse(Path("Lockdown.plist"));
+            }
+            catch (Exception)
+            {
+                return null;
+            }
         }
 
         private static string LockdownString(string key)

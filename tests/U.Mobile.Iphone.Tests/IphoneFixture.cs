@@ -18,6 +18,7 @@ namespace U.Mobile.Iphone.Tests
         public readonly MobileProvider Provider = new MobileProvider();
         public readonly List<Mobile> News = new List<Mobile>(), Removed = new List<Mobile>();
         public IphoneMobile Phone;
+        public Mobile Ready;
 
         public IphoneFixture()
         {
@@ -33,13 +34,15 @@ namespace U.Mobile.Iphone.Tests
         }
 
         /// <summary>
-        /// Connects the count-th phone announced.
+        /// Connects the count-th phone announced and waits until it says it is ready.
         /// </summary>
         public void Connect(int count)
         {
             Phone = (IphoneMobile)Wait(() => News.Count >= count ? News[count - 1] : null);
+            Ready = null;
+            Phone.YesRendBase = m => Ready = m;
             Provider.StartConnection(Phone);
-            Wait(() => Phone.ConnectionState == ConnectionStateEnum.YesConnection ? Phone : null);
+            Wait(() => Ready);
         }
 
         public static void Plug(bool jailBroken)

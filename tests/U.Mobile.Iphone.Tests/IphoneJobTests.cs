@@ -36,6 +36,7 @@ namespace U.Mobile.Iphone.Tests
         public void PluggedIphoneConnectsAndUnpluggingRemovesIt()
         {
             Assert.Equal(ConnectionStateEnum.YesConnection, f.Phone.ConnectionState);
+            Assert.Same(f.Phone, f.Ready);
             Assert.Equal("C39K1234ABCD", f.Phone.SerialNumber);
             Assert.Equal(613, f.Phone.VersionNumber);
             Assert.False(f.Phone.JailBreak);

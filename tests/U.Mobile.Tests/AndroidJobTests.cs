@@ -49,14 +49,10 @@ namespace U.Mobile.Tests
             f.Provider.StartConnection(phone);
             Assert.NotNull(Wait(() => phone.ConnectionState == ConnectionStateEnum.NotDrive ? phone : null));
 
-            string inf = Path.Combine(PhoneFixture.Data, "driver", "android_winusb.inf");
-            Directory.CreateDirectory(Path.GetDirectoryName(inf));
-            File.WriteAllText(inf, "[Google.NTamd64]\n%CompositeAdbInterface% = USB_Install, USB\\VID_18D1&PID_4EE2&MI_01\n" +
-                "[Dev_AddReg]\nHKR,,DeviceInterfaceGUIDs,0x10000,\"{F72FE0D4-CBCB-407d-8814-9ED673D0DD6B}\"\n");
-            string zip = Path.Combine(PhoneFixture.Data, "driver.zip");
-            new ICSharpCode.SharpZipLib.Zip.FastZip().CreateZip(zip, Path.GetDirectoryName(inf), true, null);
-            PhoneFixture.Server("dl.driver-downloads.example/qudong/google_usb_x64.zip", File.ReadAllBytes(zip));
-            PhoneFixture.Server("dl.driver-downloads.example/qudong/google_usb_x86.zip", File.ReadAllBytes(zip));
+            foreach (string zip in new[] { "google_usb_x64.zip", "google_usb_x86.zip" })
+            {
+                PhoneFixture.Server("dl.driver-downloads.example/qudong/" + zip, File.ReadAllBytes(Path.Combine(PhoneFixture.Src, "stubs", "data", "dl.driver-downloads.example", "qudong", zip)));
+            }
             news = f.News.Count;
             f.Provider.ForcedInstall(phone, null);
             f.Phone = (AndriodMobile)Wait(() => f.News.Count > news ? f.News.Last() : null);
@@ -200,7 +196,9 @@ namespace U.Mobile.Tests
 
             string folder = f.Phone.MobileContactSms.DerivedContact(PhoneFixture.Data, list[0].Id + "," + li6.Id);
             Assert.Equal(2, Directory.GetFiles(folder, "*.vcf").Length);
-            Assert.Equal("13900000006", new Thought.vCards.vCard(Directory.GetFiles(folder, "*Li6*")[0]).Phones[0].FullNumber);
+            Thought.vCards.vCard back = new Thought.vCards.vCard(Directory.GetFiles(folder, "*Li6*")[0]);
+            Assert.Equal("13900000006", back.Phones[0].FullNumber);
+            Assert.Equal("Wang Li6", back.FamilyName + " " + back.GivenName);
         }
 
         [Fact]

@@ -150,12 +150,13 @@ namespace U.Program.Tests
                 data = CrushedPng();
                 zip.Write(data, 0, data.Length);
             }
+            File.WriteAllText(Path.Combine(folder, "broken.ipa"), "not a package");
             SoftwareLibrary library = SoftwareLibrary.Instance(SoftwareTypeEnum.Ios);
             library.SoftwareCreate(new SoftwareLibraryInfo { Path = folder, SoftwaredName = "ipas" });
             library.LoadSoftwareList();
             SoftwareInfo ipa = library.SoftwareList.Single().List.Single();
             Assert.Equal(new[] { "Tiny", "com.example.tiny", "2.5" }, new[] { ipa.AppName, ipa.ComPkgName, ipa.Version });
-            using (Bitmap icon = (Bitmap)Image.FromFile(ipa.AppImages))
+            using (Bitmap icon = new Bitmap(new MemoryStream(File.ReadAllBytes(ipa.AppImages))))
             {
                 Assert.Equal(Color.FromArgb(255, 30, 20, 10).ToArgb(), icon.GetPixel(0, 0).ToArgb());
                 Assert.InRange(icon.GetPixel(1, 1).R, 197, 201);
