@@ -44,7 +44,7 @@ namespace U.MobileTool
                     root = Path("Media");
                     break;
                 case "com.apple.afc2":
-                    NSObject jailBroken = Lockdown().ObjectForKey("JailBroken");
+                    NSObject jailBroken = lockdown.ObjectForKey("JailBroken");
                     if (jailBroken == null || !((NSNumber)jailBroken).ToBool())
                     {
                         return -402653150;

@@ -68,6 +68,7 @@ namespace U.MobileTool
         private static long nextHandle = 0x1000;
         private static string folder;
         private static Device device;
+        // The lockdown values read when the phone arrived.
         private static NSDictionary lockdown;
         private static readonly List<DeviceNotificationCallback> subscribers = new List<DeviceNotificationCallback>();
 
@@ -188,14 +189,6 @@ namespace U.MobileTool
             return d != null && !d.Gone ? d : null;
         }
 
-        /// <summary>
-        /// The lockdown values read when the phone arrived.
-        /// </summary>
-        private static NSDictionary Lockdown()
-        {
-            return lockdown;
-        }
-
         private static NSDictionary ReadLockdown()
         {
             try
@@ -210,7 +203,7 @@ namespace U.MobileTool
 
         private static string LockdownString(string key)
         {
-            NSObject value = Lockdown().ObjectForKey(key);
+            NSObject value = lockdown.ObjectForKey(key);
             return value == null ? string.Empty : value.ToString();
         }
 
@@ -281,7 +274,7 @@ namespace U.MobileTool
             {
                 return IntPtr.Zero;
             }
-            NSDictionary values = Lockdown();
+            NSDictionary values = lockdown;
             NSString domainName = Get<NSString>(domain);
             if (domainName != null && domainName.Content == "com.apple.disk_usage")
             {
