@@ -49,6 +49,10 @@ namespace Thought.vCards
             }
             foreach (string line in lines)
             {
+                if (line.Trim().ToUpper() == "END:VCARD")
+                {
+                    break;
+                }
                 int colon = line.IndexOf(':');
                 if (colon < 0)
                 {

@@ -17,7 +17,7 @@ namespace MainProgram.Tests
     {
         private const string Android =
             "USB\\VID_18D1&PID_4EE2\\0123456789ABCDEF|USB\\VID_18D1&PID_4EE2&REV_0232|USB\\DevClass_00&SubClass_00&Prot_00|6&2c3d4e5f&0|usbccgp.inf\n" +
-            "USB\\VID_18D1&PID_4EE2&MI_01\\6&2C3D4E5F&0&0001|USB\\VID_18D1&PID_4EE2&REV_0232&MI_01|USB\\Class_ff&SubClass_42&Prot_01||android_winusb.inf|{F72FE0D4-CBCB-407d-8814-9ED673D0DD6B}\n";
+            "USB\\VID_18D1&PID_4EE2&MI_01\\6&2C3D4E5F&0&0001|USB\\VID_18D1&PID_4EE2&REV_0232&MI_01,USB\\VID_18D1&PID_4EE2&MI_01|USB\\Class_ff&SubClass_42&Prot_01||android_winusb.inf|{F72FE0D4-CBCB-407d-8814-9ED673D0DD6B}\n";
         private static readonly string Data = Path.Combine(Path.GetTempPath(), "umobile-main-" + Guid.NewGuid().ToString("N"));
         private static readonly string Exe = Path.Combine(UTool.GetLocation(), "ylifemainui.vshost.exe");
         private static readonly string Devices = Path.Combine(UTool.GetLocation(), "usbdevices.txt");

@@ -180,7 +180,7 @@ namespace U.Mobile.Tests
             Directory.CreateDirectory(dir);
             for (int i = 1; i <= 6; i++)
             {
-                File.WriteAllText(Path.Combine(dir, "c" + i + ".vcf"), "BEGIN:VCARD\r\nVERSION:2.1\r\nN:Wang;Li" + i + "\r\nROLE:1\r\nTEL;CELL:1390000000" + i + "\r\nEMAIL;HOME:li" + i + "@example.com\r\nEND:VCARD\r\n");
+                File.WriteAllText(Path.Combine(dir, "c" + i + ".vcf"), "BEGIN:VCARD\r\nVERSION:2.1\r\nN:Wang;Li" + i + "\r\nROLE:1\r\nTEL;CELL:1390000000" + i + "\r\nEMAIL;HOME:li" + i + "@example.com\r\nEND:VCARD\r\n" + (i == 6 ? "BEGIN:VCARD\r\nVERSION:2.1\r\nN:Zhao;Na\r\nEND:VCARD\r\n" : ""));
             }
             f.Phone.Contactprogress = (a, b, c, d) => { };
             f.Phone.Import(dir);
