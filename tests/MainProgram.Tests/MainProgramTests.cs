@@ -6,6 +6,7 @@ using System.Text;
 using U.Program;
 using U.Tool;
 using Xunit;
+using static U.Tests.Polling;
 
 namespace MainProgram.Tests
 {
@@ -52,10 +53,7 @@ namespace MainProgram.Tests
         private void Printed(string text)
         {
             Func<string> printed = () => { lock (output) return output.ToString(); };
-            for (int i = 0; i < 600 && !printed().Contains(text); i++)
-            {
-                System.Threading.Thread.Sleep(100);
-            }
+            Wait(() => printed().Contains(text) ? text : null);
             Assert.Contains(text, printed());
         }
 
@@ -84,10 +82,7 @@ namespace MainProgram.Tests
             Printed("Connected StandIn S1");
             new StartProgram(new[] { "fensanex://Appdownload:12/" }).StartExe();
             string packages = Path.Combine(Data, "phone", "storage", "data", "system", "packages.list");
-            for (int i = 0; i < 600 && !File.ReadAllText(packages).Contains("com.example.demo"); i++)
-            {
-                System.Threading.Thread.Sleep(100);
-            }
+            Wait(() => File.ReadAllText(packages).Contains("com.example.demo") ? packages : null);
             Assert.Contains("com.example.demo", File.ReadAllText(packages));
             new StartProgram(new[] { "fensanex://Appdownload:13/" }).StartExe();
             Printed("Appdownload 13: the server has no such app");
@@ -101,10 +96,7 @@ namespace MainProgram.Tests
             new StartProgram(new[] { "fensanex://Appdownload:13/" }).StartExe();
             main = Process.GetProcesses().FirstOrDefault(p => File.Exists("/proc/" + p.Id + "/cmdline") && File.ReadAllText("/proc/" + p.Id + "/cmdline").Contains(Exe));
             Assert.NotNull(main);
-            for (int i = 0; i < 100 && !File.ReadAllText(log).Contains("Appdownload:13/"); i++)
-            {
-                System.Threading.Thread.Sleep(100);
-            }
+            Wait(() => File.ReadAllText(log).Contains("Appdownload:13/") ? log : null);
             Assert.Contains("DEBUG Appdownload:13/", File.ReadAllText(log));
         }
 

@@ -5,6 +5,7 @@ using System.Linq;
 using System.Net;
 using System.Xml;
 using Xunit;
+using static U.Tests.Polling;
 
 namespace U.Mobile.Infra.Tests
 {
@@ -56,23 +57,6 @@ namespace U.Mobile.Infra.Tests
             Provider.Connection(phone);
             return Wait(() => phone.ConnectionState == ConnectionStateEnum.YesConnection ? phone : null);
         }
-
-        /// <summary>
-        /// The first non-null result of get within 30 s, else null.
-        /// </summary>
-        public static T Wait<T>(Func<T> get) where T : class
-        {
-            for (int i = 0; i < 300; i++)
-            {
-                T value = get();
-                if (value != null)
-                {
-                    return value;
-                }
-                System.Threading.Thread.Sleep(100);
-            }
-            return null;
-        }
     }
 
     public class PhoneTests : IClassFixture<Phones>
@@ -119,7 +103,7 @@ namespace U.Mobile.Infra.Tests
             DataDerivedImport transfer = new DataDerivedImport(f.Provider);
             Assert.False(transfer.LoadMobile1(iphone));
             Assert.Equal(DataDerivedImportState.LoadMobile1, transfer.State);
-            Assert.NotNull(Phones.Wait(() => transfer.LoadMobile1(iphone) ? "" : null));
+            Assert.NotNull(Wait(() => transfer.LoadMobile1(iphone) ? "" : null));
             Assert.Equal(ConnectionStateEnum.YesConnection, iphone.ConnectionState);
             Assert.True(transfer.LoadMobile2(iphone));
             Assert.Same(iphone, transfer.mobile2);
@@ -154,8 +138,8 @@ namespace U.Mobile.Infra.Tests
                 + "</string><key>CFBundleDisplayName</key><string>A</string><key>CFBundleShortVersionString</key><string>2:1.0</string></dict></plist>");
             File.WriteAllBytes(Path.Combine(app, "Icon.png"), png);
             IphoneMobile phone = f.Connected("6.1.3", "iPhone5,2", false);
-            AppPakInfo onPhone = Phones.Wait(() => phone.AppList.FirstOrDefault(a => a.ComPkgName == pkg));
-            string icon = Phones.Wait(() => onPhone.AppImages != "001.png" ? onPhone.AppImages : null);
+            AppPakInfo onPhone = Wait(() => phone.AppList.FirstOrDefault(a => a.ComPkgName == pkg));
+            string icon = Wait(() => onPhone.AppImages != "001.png" ? onPhone.AppImages : null);
             Assert.Equal(pkg + "2-1.0.png", Path.GetFileName(icon));
             File.Delete(icon);
             System.Drawing.Image placeholder = onPhone.ImageObj_48;
@@ -169,7 +153,7 @@ namespace U.Mobile.Infra.Tests
         {
             string id = "VID_1234&PID_" + Guid.NewGuid().ToString("N").Substring(0, 4), file = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "SysWebServices.xml");
             MobileWebService.Instance().HardwareCreate(id, "Infra S1");
-            Assert.Equal("Infra S1", Phones.Wait(() =>
+            Assert.Equal("Infra S1", Wait(() =>
             {
                 try
                 {

@@ -4,6 +4,7 @@ using System.Drawing;
 using System.Drawing.Imaging;
 using System.IO;
 using System.IO.Compression;
+using static U.Tests.Polling;
 
 namespace U.Mobile.Iphone.Tests
 {
@@ -116,23 +117,6 @@ namespace U.Mobile.Iphone.Tests
                 }
             }
             return ipa;
-        }
-
-        /// <summary>
-        /// The first non-null result of get within 60 s, else null.
-        /// </summary>
-        public static T Wait<T>(Func<T> get) where T : class
-        {
-            for (int i = 0; i < 600; i++)
-            {
-                T value = get();
-                if (value != null)
-                {
-                    return value;
-                }
-                System.Threading.Thread.Sleep(100);
-            }
-            return null;
         }
     }
 }

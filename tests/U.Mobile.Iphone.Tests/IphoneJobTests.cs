@@ -5,6 +5,7 @@ using System.IO.Compression;
 using System.Linq;
 using U.MobileTool;
 using Xunit;
+using static U.Tests.Polling;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
 
@@ -17,11 +18,6 @@ namespace U.Mobile.Iphone.Tests
         public IphoneJobTests(IphoneFixture fixture)
         {
             f = fixture;
-        }
-
-        private static T Wait<T>(Func<T> get) where T : class
-        {
-            return IphoneFixture.Wait(get);
         }
 
         private InstalInfo Install(string ipa)

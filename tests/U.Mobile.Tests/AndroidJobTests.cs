@@ -5,6 +5,7 @@ using System.Linq;
 using U.MobileTool;
 using U.Program;
 using Xunit;
+using static U.Tests.Polling;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
 
@@ -17,11 +18,6 @@ namespace U.Mobile.Tests
         public AndroidJobTests(PhoneFixture fixture)
         {
             f = fixture;
-        }
-
-        private static T Wait<T>(Func<T> get) where T : class
-        {
-            return PhoneFixture.Wait(get);
         }
 
         private string Phone(string path)

@@ -4,6 +4,7 @@ using System.IO;
 using System.Net;
 
 using U.UsbHelp;
+using static U.Tests.Polling;
 
 namespace U.Mobile.Tests
 {
@@ -56,23 +57,6 @@ namespace U.Mobile.Tests
             string file = Path.Combine(Data, "http", path);
             Directory.CreateDirectory(Path.GetDirectoryName(file));
             File.WriteAllBytes(file, data);
-        }
-
-        /// <summary>
-        /// The first non-null result of get within 60 s, else null.
-        /// </summary>
-        public static T Wait<T>(Func<T> get) where T : class
-        {
-            for (int i = 0; i < 600; i++)
-            {
-                T value = get();
-                if (value != null)
-                {
-                    return value;
-                }
-                System.Threading.Thread.Sleep(100);
-            }
-            return null;
         }
 
         /// <summary>
