@@ -507,14 +507,14 @@ namespace U.Mobile
                             }
                         break;
                     case "AssetManifest":
-                        // Set without notifying the callback; the send thread picks it up and
-                        // starts the transfer.
-                        this.status = SyncStatus.RequestingFiles;
                         Dictionary<Object, Object> paras = GetParamsFromMessage(dictMsg);
                         if (paras != null && paras.ContainsKey("AssetManifest"))
                         {
                             this.receivedAssetManifests.Add(paras["AssetManifest"] as Dictionary<Object, Object>);
                         }
+                        // Set without notifying the callback, once the manifest is queued; the send
+                        // thread picks it up and starts the transfer.
+                        this.status = SyncStatus.RequestingFiles;
 
                         break;
                     case "SyncFinished":
