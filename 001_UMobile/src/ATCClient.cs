@@ -840,7 +840,10 @@ namespace U.Mobile
             IntPtr cfFileName = this.device.Tool.CFTypeFromManagedType(fileName);
             IntPtr cfDataClass = this.device.Tool.CFTypeFromManagedType(dataClass.ToString());
 
-            return IphoneApi.ATHostConnectionSendFileError(this.atcConn, cfFileName, cfDataClass, errorNumber) == 0;
+            int result = IphoneApi.ATHostConnectionSendFileError(this.atcConn, cfFileName, cfDataClass, errorNumber);
+            IphoneApi.CFRelease(cfFileName);
+            IphoneApi.CFRelease(cfDataClass);
+            return result == 0;
         }
 
         internal bool SendFileProgress(string assetID, DataClass dataClass, double assetProgress, double overallProgress)
