@@ -378,8 +378,8 @@ namespace U.Mobile
                     List<object> arrData = new List<object>();
                     item.Add(syncType.ToString(), "0");
                     arrData.Add(syncType.ToString());
-                    this.GetConnectionSendHostInfo(arrData, this.PrefSstr);
-                    IntPtr cftypeDataClass = this.mobile.Tool.CFTypeFromManagedType(item);
+                    object hostInfo = this.GetConnectionSendHostInfo(arrData, this.PrefSstr);
+                    IntPtr cftypeDataClass = this.mobile.Tool.CFTypeFromManagedType(hostInfo);
                     U.MobileTool.IphoneApi.ATHostConnectionSendHostInfo(this.ATHostPrt, cftypeDataClass);
                     StartReadAtHost();
                     DateTime now = DateAndTime.Now;
