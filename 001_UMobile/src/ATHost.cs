@@ -726,7 +726,7 @@ namespace U.Mobile
                 this.readerThread.Start();
                 Application.DoEvents();
             }
-            else if (this.readerThread.ThreadState == ThreadState.Stopped)
+            else if (!this.readerThread.IsAlive)
             {
                 this.readerThread = new Thread(new ThreadStart(this.ReadAtHost));
                 this.readerThread.IsBackground = true;
