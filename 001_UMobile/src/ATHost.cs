@@ -380,6 +380,8 @@ namespace U.Mobile
                     arrData.Add(syncType.ToString());
                     object hostInfo = this.GetConnectionSendHostInfo(arrData, this.PrefSstr);
                     IntPtr cftypeDataClass = this.mobile.Tool.CFTypeFromManagedType(hostInfo);
+                    // Cleared first, so only the metrics this host info brings end the wait.
+                    this.isassetMetrics = false;
                     U.MobileTool.IphoneApi.ATHostConnectionSendHostInfo(this.ATHostPrt, cftypeDataClass);
                     StartReadAtHost();
                     DateTime now = DateAndTime.Now;
