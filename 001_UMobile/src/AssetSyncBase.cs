@@ -44,12 +44,11 @@ namespace U.Mobile
 		}
 
 		/// <summary>
-		/// This overload replaces the static locker with a new object before locking it. Calls
-		/// through it therefore never block each other or the three-argument overload.
+		/// Locks the same shared static locker as the three-argument overload, so syncs through
+		/// either overload are serialized across all instances.
 		/// </summary>
 		protected SyncResult SyncData(DataClass syncDataClass, object metaDataPlist, List<AssetManifest> manifests, bool flg)
 		{
-			locker = new object();
 			lock (locker)
 			{
 				this.DataClass = syncDataClass;
