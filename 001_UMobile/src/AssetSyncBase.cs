@@ -216,8 +216,9 @@ namespace U.Mobile
 				U.Tool.UTool.SevaFile(pcpath, content);
 				sendResult = device.FileTool.SendFile(pcpath, onDeviceFolder);
 			}
-			catch (Exception)
+			catch (Exception ex)
 			{
+				U.LoggerService.ULogger.Error("SendMetaData" + ex.Message);
 			}
 			return sendResult;
 		}
