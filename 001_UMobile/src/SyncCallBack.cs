@@ -18,7 +18,7 @@ namespace U.Mobile
     }
 
     /// <summary>
-    /// Values run 0 to 9 in the order written.
+    /// Values run 0 to 10 in the order written.
     /// </summary>
     public enum SyncStatus
     {
@@ -32,7 +32,7 @@ namespace U.Mobile
         TransferringFiles = 7,
         SyncFailed = 8,
         SyncFinished = 9,
-        FileError = 8,
+        FileError = 10,
     }
     
 }
