@@ -36,7 +36,7 @@ namespace U.Mobile
                 for (int i = length - 1; i >= 0; i--)
                 {
                     char ch = path[i];
-                    if (((ch == System.IO.Path.AltDirectorySeparatorChar) || (ch == System.IO.Path.DirectorySeparatorChar)) || (ch == System.IO.Path.VolumeSeparatorChar))
+                    if (ch == '/')
                     {
                         return path.Substring(i + 1, (length - i) - 1);
                     }
