@@ -28,7 +28,7 @@ namespace U.Mobile
                     path = path.Replace("/mobile/Library", "/root/Library");
                 }
             }
-            if (!this.iphone.JailBreak)
+            if (this.iphone != null && !this.iphone.JailBreak)
             {
                 // The AFC root is the media folder, written with or without /private.
                 path = "/" + path.Replace("/private/var/mobile/Media", "").Replace("/var/mobile/Media", "").TrimStart('/');

@@ -94,6 +94,7 @@ namespace U.Mobile.Infra.Tests
             Assert.Equal("/private/var/mobile/Library/Preferences/com.apple.mobiletimer.plist", pad.Clock_Plist);
             Assert.Equal("/private/var/mobile/Library/Preferences/com.apple.springboard.plist", pad.Springboard_Plist);
             Assert.Equal("/Library/Wallpaper/iPad", pad.Wallpaper_Folder);
+            Assert.Equal("/private/var/root/Library/AddressBook", new iPhoneCommonPath(null).AddressBook_Folder);
         }
     
         [Fact]
