@@ -328,8 +328,7 @@ namespace U.Mobile
                             Dictionary<object, object> dictionary4 = (Dictionary<object, object>)pair.Value;
                             AppPakInfo appInfo = GetPakInfo(dictionary4["CFBundleIdentifier"].ToString());
                             // Sizes are written only onto apps already in applist. If ResponseData
-                            // has not run, applist is null and the loop throws into the empty
-                            // catch.
+                            // has not run, applist is null and no app gets one.
                             if (appInfo != null && dictionary4.ContainsKey("DynamicDiskUsage"))
                             {
                                 appInfo.AppDocomentDiskUsage = (long)dictionary4["DynamicDiskUsage"];
@@ -677,9 +676,12 @@ namespace U.Mobile
                 {                
                     foreach (KeyValuePair<string, string> dict in Applist)
                     {                        
-                        // Keys are bundle identifiers. GetPakInfo returns null for an unknown key,
-                        // which then throws on ComPkgName.
+                        // Keys are bundle identifiers. A key GetPakInfo does not know is skipped.
                         AppPakInfo info = GetPakInfo(dict.Key);
+                        if (info == null)
+                        {
+                            continue;
+                        }
                         if (Mobile.Rrank.UnistallApp(info.ComPkgName))
                         {        
                             // On success this raises no OnDeleteApkevent and does not remove the
@@ -715,9 +717,9 @@ namespace U.Mobile
         /// </summary>
         private AppPakInfo GetPakInfo(string CompkgName)
         {
-            // Linear search by bundle identifier that returns the first match or null. applist
-            // must already be filled.
-            for (int i = 0; i < applist.Count; i++)
+            // Linear search by bundle identifier that returns the first match, or null, also
+            // before applist is filled.
+            for (int i = 0; applist != null && i < applist.Count; i++)
             {
                 if (applist[i].ComPkgName == CompkgName)
                 {

@@ -95,7 +95,7 @@ namespace U.Mobile.Iphone.Tests
             f.Phone.AppPak.AllDelete = n => all = "done";
             f.Phone.AppPak.Unload(f.Phone.AppList.Single(a => a.ComPkgName == "com.test.u1"));
             Assert.NotNull(Wait(() => deleted.Count == 1 ? deleted : null));
-            f.Phone.AppPak.UnloadingApk(new Dictionary<string, string> { { "com.test.u2", "u2" }, { "com.test.u3", "u3" } });
+            f.Phone.AppPak.UnloadingApk(new Dictionary<string, string> { { "com.test.none", "none" }, { "com.test.u2", "u2" }, { "com.test.u3", "u3" } });
             Assert.NotNull(Wait(() => all));
             Assert.Equal(new[] { "com.test.u1", "com.test.u2", "com.test.u3" }, deleted);
             Assert.DoesNotContain(f.Phone.AppList, a => a.ComPkgName == "com.test.u1");
