@@ -1135,8 +1135,9 @@ namespace U.Mobile
 
 
                         double percentage = 0;
-                        // Two workers drain the same container queue, and each signals its own
-                        // event. WaitAll returns only after both finish.
+                        // Two workers drain the same container queue, taking entries under its
+                        // lock, and each signals its own event. WaitAll returns only after both
+                        // finish.
                         AutoResetEvent[] restoreAppContentEvents = new AutoResetEvent[2] { new AutoResetEvent(false), new AutoResetEvent(false) };
                         WaitCallback wc = new WaitCallback(delegate(object index)
                         {
@@ -1147,7 +1148,11 @@ namespace U.Mobile
                             {
                                 try
                                 {
-                                    ZipEntry ze = packageInfo.ContainerQueue.Dequeue();
+                                    ZipEntry ze;
+                                    lock (packageInfo.ContainerQueue)
+                                    {
+                                        ze = packageInfo.ContainerQueue.Dequeue();
+                                    }
                                     // The "Container/" prefix is removed. For example,
                                     // "Container/Documents/a" becomes "Documents/a".
                                     containerFileName = ze.Name.Remove(0, "Container".Length + 1);
