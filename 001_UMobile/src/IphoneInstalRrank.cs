@@ -906,9 +906,8 @@ namespace U.Mobile
                     {
                         return bSuccess;
                     }
-                    // For task installs (ChangeObj set) success is returned right after the
-                    // command is sent. The device's progress and errors are not read.
-                    if (info.ChangeObj == null)
+                    // The device's replies are read, for task installs (ChangeObj set) too, until
+                    // it reports Complete or an error.
                     {
 
                         do
@@ -942,10 +941,6 @@ namespace U.Mobile
                             bSuccess = true;
                             return bSuccess;
                         }
-                    }
-                    else
-                    {
-                        return true;
                     }
 
                     this.isServiceRunning = false;
