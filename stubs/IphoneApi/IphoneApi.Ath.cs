@@ -1,6 +1,6 @@
 // Stand-in (see IphoneApi.cs): AirTrafficHost, the media sync (com.apple.atc) of the simulated
-// iPhone. Host info is answered with AssetMetrics and SyncAllowed, a sync request with
-// ReadyForSync (the anchors of the classes asked for), the end of the metadata with an
+// iPhone. Host info (naming its LibraryID) is answered with AssetMetrics and SyncAllowed, a sync
+// request with ReadyForSync (the anchors of the classes asked for), the end of the metadata with an
 // AssetManifest of the assets its plist adds (operations carrying a pid; delete_track removes
 // one), and SyncFinished once every asset asked for has been completed or has failed. A completed
 // asset moves from Airlock/<class>/<id> to its asset path on the media partition. Sync.plist keeps
@@ -109,7 +109,8 @@ namespace U.MobileTool
         public static int ATHostConnectionSendHostInfo(IntPtr conn, IntPtr hostInfo)
         {
             AthConnection c = Ath(conn);
-            if (c == null || Get<NSDictionary>(hostInfo) == null)
+            NSDictionary info = Get<NSDictionary>(hostInfo);
+            if (c == null || info == null || !info.ContainsKey("LibraryID"))
             {
                 return -1;
             }

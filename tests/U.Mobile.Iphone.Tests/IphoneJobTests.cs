@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
+using System.Threading.Tasks;
 using U.MobileTool;
 using Xunit;
 using static U.Tests.Polling;
@@ -163,6 +164,22 @@ namespace U.Mobile.Iphone.Tests
         {
             new ATHost(f.Phone).SyncAsset(AssetType.Music, null, new List<MediaAsset> { new MediaAsset { AssetID = "4001", LocalPath = Asset("video") } });
             Assert.Equal("video", File.ReadAllText(IphoneFixture.OnPhone("Media/iTunes_Control/Media/4001")));
+        }
+
+        [Fact]
+        public void AtHostReadsNewAssetMetricsOnEachCall()
+        {
+            ATHost host = new ATHost(f.Phone);
+            Func<Dictionary<object, object>> metrics = () =>
+            {
+                Task<Dictionary<object, object>> read = Task.Run(() => host.GetAssetMetrics(ATHostSyncType.Ringtone));
+                return Wait(() => read.IsCompleted ? read.Result : null);
+            };
+            Assert.NotNull(metrics());
+            List<AssetManifest> ringtone = new List<AssetManifest> { new AssetManifest { AssetID = "5001", LocalPath = Asset("ring"), AssetPath = "iTunes_Control/Ringtones/R5.m4r" } };
+            Assert.Equal(SyncResult.Successed, f.Phone.AssetSync.SyncRingtone(Adding(5001), ringtone));
+            Dictionary<object, object> ringtones = (Dictionary<object, object>)metrics()["Ringtone"];
+            Assert.Equal(Directory.GetFiles(IphoneFixture.OnPhone("Media/iTunes_Control/Ringtones"), "*.m4r").Length, Convert.ToInt32(ringtones["_Count"]));
         }
     }
 }
