@@ -5,6 +5,8 @@ using System.IO.Compression;
 using System.Linq;
 using System.Threading.Tasks;
 using U.MobileTool;
+using U.Program;
+using U.Tool.SysWebServices;
 using Xunit;
 using static U.Tests.Polling;
 
@@ -21,11 +23,11 @@ namespace U.Mobile.Iphone.Tests
             f = fixture;
         }
 
-        private InstalInfo Install(string ipa)
+        private InstalInfo Install(string ipa, object task = null)
         {
             InstalInfo end = null;
             f.Phone.Rrank.InstallationEnd = i => end = i;
-            f.Phone.InstallationApk(ipa, null);
+            f.Phone.InstallationApk(ipa, task);
             return Wait(() => end);
         }
 
@@ -80,6 +82,8 @@ namespace U.Mobile.Iphone.Tests
             Assert.Equal(InstallationState.Failure, info.State);
             Assert.Equal("当前设备的版本与应用不匹配", info.FailureText);
             Assert.False(Directory.Exists(IphoneFixture.OnPhone("Applications/com.test.new")));
+            UsersTool.Instance().User = new manager { real_name = "demo" };
+            Assert.Equal(InstallationState.Failure, Install(IphoneFixture.Ipa("", "5.0", 1000), new AppInstalTaskInfo()).State);
         }
 
         [Fact]
