@@ -966,18 +966,24 @@ namespace U.Mobile
                     // Serial numbers compare case-insensitively; entries without a serial are
                     // kept.
                     asyncDeleteDevice.Enter();
-                    MobileService.m_Moblie.RemoveAll((FormingMobile com) =>
+                    try
                     {
-                        if (com.Serialnumber != null)
+                        MobileService.m_Moblie.RemoveAll((FormingMobile com) =>
                         {
-                            if (com.Serialnumber.ToLower() == phone.SerialNumber.ToLower())
+                            if (com.Serialnumber != null)
                             {
-                                return true;
+                                if (com.Serialnumber.ToLower() == phone.SerialNumber.ToLower())
+                                {
+                                    return true;
+                                }
                             }
-                        }
-                        return false;
-                    });
-                    asyncDeleteDevice.Leave();
+                            return false;
+                        });
+                    }
+                    finally
+                    {
+                        asyncDeleteDevice.Leave();
+                    }
 
                     if (IphoneService.Instance().m_list != null)
                     {

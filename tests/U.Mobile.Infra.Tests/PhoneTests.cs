@@ -97,6 +97,30 @@ namespace U.Mobile.Infra.Tests
         }
     
         [Fact]
+        public void IphoneWithoutSerialNumberIsUnpluggedAndLaterPhonesStillCome()
+        {
+            // adb lists an Android phone while an iPhone that gives no serial number is unplugged.
+            U.MobileTool.FormingMobile android = new U.MobileTool.FormingMobile { Serialnumber = "0123456789abcdef" };
+            U.MobileTool.MobileService.m_Moblie.Add(android);
+            string lockdown = Path.Combine(Phones.Data, "iphone", "Lockdown.plist");
+            try
+            {
+                f.Plug("6.1.3", "iPhone5,2", false);
+                int removed = f.Removed.Count, news = f.News.Count;
+                File.Delete(lockdown);
+                Wait(() => f.Removed.Count > removed ? "" : null);
+                File.WriteAllText(lockdown, "<plist version=\"1.0\"><dict><key>UniqueDeviceID</key><string>0123456789abcdef0123456789abcdef01234567</string></dict></plist>");
+                Wait(() => f.News.Count > news ? "" : null);
+                f.Plug("6.1.3", "iPhone5,2", false);
+                Assert.NotNull(f.Plug("6.1.3", "iPhone5,2", false));
+            }
+            finally
+            {
+                U.MobileTool.MobileService.m_Moblie.Remove(android);
+            }
+        }
+
+        [Fact]
         public void TransferConnectsAPhoneThroughTheProviderUntilItsDataIsLoaded()
         {
             IphoneMobile iphone = f.Plug("6.1.3", "iPhone5,2", false);
