@@ -64,7 +64,8 @@ namespace U.Mobile
         public bool Look = false;
 
         /// <summary>
-        /// Never reset in this class, so after the first Set later WaitOne calls return at once.
+        /// Reset when StartConnection takes the slot, so a later call waits for the slot to be
+        /// freed again.
         /// </summary>
         public ManualResetEvent metricWaitHandle = new ManualResetEvent(false);
 
@@ -424,6 +425,7 @@ namespace U.Mobile
                     {
                         metricWaitHandle.WaitOne();
                     }
+                    metricWaitHandle.Reset();
 
 
                     Look = true;

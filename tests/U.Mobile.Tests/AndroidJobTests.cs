@@ -65,9 +65,40 @@ namespace U.Mobile.Tests
             int news = f.News.Count;
             File.AppendAllText(U.UsbHelp.SetupApi.DeviceFile, "USB\\VID_18D1&PID_D002\\D002|USB\\VID_18D1&PID_D002&REV_0100|USB\\Class_06&SubClass_01&Prot_01|7&1a2b3c&0|wpdmtp.inf\n");
             Mobile phone = Wait(() => f.News.Skip(news).FirstOrDefault(m => m.UsbId.Contains("D002")));
-            f.Provider.StartConnection(phone);
+            f.Provider.MmandatoryConnection(phone);
             Assert.NotNull(Wait(() => phone.ConnectionState == ConnectionStateEnum.UsbDebugging ? phone : null));
             File.WriteAllText(U.UsbHelp.SetupApi.DeviceFile, PhoneFixture.Usb + PhoneFixture.Driver);
+        }
+
+        [Fact]
+        public void PhonePluggedWhileAnotherIsConnectedWaitsForItsRemoval()
+        {
+            PhoneFixture.Server("api.service.example/clientData.php/action=getHardware&HardwareEnId=VID_18D1@PID_D002&", System.Text.Encoding.UTF8.GetBytes("<item><response_content>"
+                + "<HardwareName>Off</HardwareName><HardwareDrive>a.zip|a.inf</HardwareDrive><HardwareDrive64>a.zip|a.inf</HardwareDrive64><HardwareDriveType>1</HardwareDriveType>"
+                + "<AndroidUsbId>VID_18D1@PID_D002</AndroidUsbId></response_content></item>"));
+            string second = "USB\\VID_18D1&PID_D002\\D002|USB\\VID_18D1&PID_D002&REV_0100|USB\\Class_06&SubClass_01&Prot_01|7&1a2b3c&0|wpdmtp.inf\n";
+            // The connected phone is plugged in again with a second one: its removal frees the
+            // connection slot once, and its connection takes it again.
+            int removed = f.Removed.Count, news = f.News.Count;
+            File.WriteAllText(U.UsbHelp.SetupApi.DeviceFile, "");
+            Assert.NotNull(Wait(() => f.Removed.Count > removed ? "" : null));
+            File.WriteAllText(U.UsbHelp.SetupApi.DeviceFile, PhoneFixture.Usb + PhoneFixture.Driver + second);
+            f.Phone = (AndriodMobile)Wait(() => f.News.Skip(news).FirstOrDefault(m => m.UsbId.Contains("4EE2")));
+            Mobile phone = Wait(() => f.News.Skip(news).FirstOrDefault(m => m.UsbId.Contains("D002")));
+            f.Provider.StartConnection(f.Phone);
+            Assert.NotNull(Wait(() => f.Phone.ConnectionState == ConnectionStateEnum.YesConnection && f.Phone.AppList != null ? f.Phone : null));
+
+            System.Threading.Thread connecting = new System.Threading.Thread(() => f.Provider.StartConnection(phone));
+            connecting.Start();
+            Assert.False(connecting.Join(3000));
+            File.WriteAllText(U.UsbHelp.SetupApi.DeviceFile, second);
+            Assert.True(connecting.Join(60000));
+
+            news = f.News.Count;
+            File.WriteAllText(U.UsbHelp.SetupApi.DeviceFile, PhoneFixture.Usb + PhoneFixture.Driver);
+            f.Phone = (AndriodMobile)Wait(() => f.News.Skip(news).FirstOrDefault(m => m.UsbId.Contains("4EE2")));
+            f.Provider.StartConnection(f.Phone);
+            Assert.NotNull(Wait(() => f.Phone.ConnectionState == ConnectionStateEnum.YesConnection && f.Phone.AppList != null ? f.Phone : null));
         }
 
         [Fact]
