@@ -276,31 +276,31 @@ namespace U.Mobile
             var yesq = TaskList.Where(com => com.Status == InstallationState.正在下载).ToArray();
             var cha = 3 - yesq.Length;
             var yesdow = TaskList.Where(com => com.Status == InstallationState.等待下载).ToArray();
+            bool open = false;
             if (yesdow.Length > 0)
             {
                 for (int i = 0; i < cha; i++)
                 {
                     if (yesdow.Length > i)
                     {
-                        // Whatever cha is, at most one queued task is started per call, always the
-                        // first one, and the method returns at once. A queued task with no
-                        // matching download returns false and stays queued, which blocks the tasks
-                        // behind it.
-                        var q = DownloadTool.List.FirstOrDefault(com => com.DowSource == yesdow[0].DowSource);
+                        // Up to cha queued tasks are started, in queue order. A queued task with
+                        // no matching download stays queued and takes no slot, so the tasks behind
+                        // it still start.
+                        var q = DownloadTool.List.FirstOrDefault(com => com.DowSource == yesdow[i].DowSource);
                         if (q != null)
                         {
                             q.OpenDownload();
-                            yesdow[0].Status = InstallationState.正在下载;
-                            return true;
+                            yesdow[i].Status = InstallationState.正在下载;
+                            open = true;
                         }
                         else
                         {
-                            return false;
+                            cha++;
                         }
                     }
                 }
             }
-            return false;
+            return open;
         }
         /// <summary>
         /// 暂停下载

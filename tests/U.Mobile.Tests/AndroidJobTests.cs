@@ -130,6 +130,19 @@ namespace U.Mobile.Tests
         }
 
         [Fact]
+        public void QueuedDownloadStartsBehindAQueuedTaskWithoutItsDownload()
+        {
+            byte[] apk = File.ReadAllBytes(PhoneFixture.Apk("com.test.q"));
+            PhoneFixture.Server("dl.apps.example/q.apk", apk);
+            PhoneFixture.Server("api.service.example/clientData.php/action=getApp&AppId=9", System.Text.Encoding.UTF8.GetBytes(
+                "<item><response_content><AppName>Q</AppName><AppImg>q.png</AppImg><AppFile>http://dl.apps.example/q.apk</AppFile><AppSize>" + apk.Length + "</AppSize></response_content></item>"));
+            AppInstalTaskTool tool = new AppInstalTaskTool(null);
+            tool.TaskList.Add(new AppInstalTaskInfo { TaskName = "Gone", DowSource = 99, Status = InstallationState.等待下载 });
+            tool.OpenDownload(9, "");
+            Assert.NotNull(Wait(() => tool.TaskList.FirstOrDefault(t => t.DowSource == 9 && t.Status == InstallationState.等待安装)));
+        }
+
+        [Fact]
         public void BundlesInstallTheirApkAndCopyTheirFilesToTheAppDataOrTheSdCard()
         {
             AppInstalTaskTool tool = AppInstalTaskTool.Instance(f.Phone);
