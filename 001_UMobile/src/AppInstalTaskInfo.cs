@@ -64,7 +64,7 @@ namespace U.Mobile
         public string FailureText
         {
             get { return failuretext; }
-            set { failuretext = value; OnPropertyChanged("failuretext"); }
+            set { failuretext = value; OnPropertyChanged("FailureText"); }
         }
         public int SetupValue
         {

@@ -109,10 +109,13 @@ namespace U.Mobile
             if (ChangeObj != null)
             {
                 // An enum ChangeObj is a boxed value with no properties, so it is replaced by the
-                // new value instead, and no change notice is raised.
+                // new state instead, and no change notice is raised. Other values leave it an enum.
                 if (ChangeObj is Enum)
                 {
-                    ChangeObj = Value;
+                    if (Value is Enum)
+                    {
+                        ChangeObj = Value;
+                    }
                     return;
                 }
 

@@ -160,6 +160,21 @@ namespace U.Mobile.Infra.Tests
         }
 
         [Fact]
+        public void TaskAndInstallInfoPassOnTheirChangesByName()
+        {
+            AppInstalTaskInfo task = new AppInstalTaskInfo();
+            List<string> changed = new List<string>();
+            task.PropertyChanged += (s, e) => changed.Add(e.PropertyName);
+            task.FailureText = "unplugged";
+            Assert.Equal(new[] { "FailureText" }, changed);
+            InstalInfo state = new InstalInfo { ChangeObj = U.MobileTool.InstallationState.等待安装 };
+            state.FailureText = "failed";
+            state.SetupValue = 100;
+            state.State = U.MobileTool.InstallationState.安装成功;
+            Assert.Equal(U.MobileTool.InstallationState.安装成功, state.ChangeObj);
+        }
+
+        [Fact]
         public void HandlerListCallsEveryHandlerPastAFailingOne()
         {
             EventHandlerListEx<EventHandler> list = new EventHandlerListEx<EventHandler>();
