@@ -163,6 +163,7 @@ namespace U.Mobile
                     catch (Exception ex)
                     {
                         ex = LibException.GetOriginalInnerException(ex);   
+                        throw ex;
                     }
                 }
                 else

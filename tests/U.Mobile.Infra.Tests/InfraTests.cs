@@ -95,7 +95,7 @@ namespace U.Mobile.Infra.Tests
             Assert.Equal(onUi + 1, context.Invoke(where, 1));
             Assert.Equal(onUi + 2, context.Invoke("Application", where, 2));
             Assert.Equal(onUi + 3, ui.Invoke(new Func<object>(() => context.Invoke(where, 3))));
-            Assert.Null(context.Invoke(new Action(() => { throw new InvalidOperationException(); })));
+            Assert.Equal("bad", Assert.Throws<LibException>(() => context.Invoke(new Action(() => { throw new InvalidOperationException("bad"); }))).Message);
             int runs = 0;
             LibSysUtils.ProgramIsExiting = true;
             try
