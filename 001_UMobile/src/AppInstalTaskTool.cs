@@ -187,10 +187,12 @@ namespace U.Mobile
                 // The file is opened with FileMode.Open, so a missing or locked file throws here
                 // and the method returns an empty string. An empty string never equals a real
                 // hash, so that case counts as a mismatch.
-                FileStream file = new FileStream(fileName, System.IO.FileMode.Open);
-                MD5 md5 = new MD5CryptoServiceProvider();
-                byte[] retVal = md5.ComputeHash(file);
-                file.Close();
+                byte[] retVal;
+                using (FileStream file = new FileStream(fileName, System.IO.FileMode.Open))
+                {
+                    MD5 md5 = new MD5CryptoServiceProvider();
+                    retVal = md5.ComputeHash(file);
+                }
 
                 StringBuilder sb = new StringBuilder();
                 for (int i = 0; i < retVal.Length; i++)

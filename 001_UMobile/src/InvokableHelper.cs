@@ -25,7 +25,7 @@ namespace U.Mobile
             Type type = instance.GetType();
             CacheEvent(type);
             EventInfo eventInfo = GetEventFromCache(type, eventName);
-            if (GetAttribute<InvokableAttribute>(eventInfo) != null)
+            if (eventInfo != null && GetAttribute<InvokableAttribute>(eventInfo) != null)
             {
                 eventInfo.AddEventHandler(instance, handler);
             }
@@ -36,7 +36,7 @@ namespace U.Mobile
             Type type = instance.GetType();
             CacheEvent(type);
             EventInfo eventInfo = GetEventFromCache(type, eventName);
-            if (GetAttribute<InvokableAttribute>(eventInfo) != null)
+            if (eventInfo != null && GetAttribute<InvokableAttribute>(eventInfo) != null)
             {
                 eventInfo.RemoveEventHandler(instance, handler);
             }
@@ -47,11 +47,11 @@ namespace U.Mobile
             Type type = instance.GetType();
             CacheProperties(type);
             PropertyInfo propertyInfo = GetPropertyFromCache(type, propertyName);
-            if (propertyInfo != null)
+            if (propertyInfo != null && GetAttribute<InvokableAttribute>(propertyInfo) != null)
             {
-                GetAttribute<InvokableAttribute>(propertyInfo);
+                return propertyInfo.GetValue(instance, null);
             }
-            return propertyInfo.GetValue(instance, null);
+            return null;
         }
 
         /// <summary>
@@ -63,7 +63,7 @@ namespace U.Mobile
             Type type = instance.GetType();
             CacheProperties(type);
             PropertyInfo propertyInfo = GetPropertyFromCache(type, propertyName);
-            if (GetAttribute<InvokableAttribute>(propertyInfo) != null)
+            if (propertyInfo != null && GetAttribute<InvokableAttribute>(propertyInfo) != null)
             {
                 propertyInfo.SetValue(instance, value, null);
             }

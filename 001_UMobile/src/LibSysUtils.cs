@@ -88,7 +88,7 @@ namespace U.Mobile
             {
                 // Passing -1 for both sizes asks Windows to trim the process working set as far as
                 // it can.
-                SetProcessWorkingSetSize(System.Diagnostics.Process.GetCurrentProcess().Handle, -1, -1);
+                SetProcessWorkingSetSize(System.Diagnostics.Process.GetCurrentProcess().Handle, new IntPtr(-1), new IntPtr(-1));
             }
         }
 
@@ -107,7 +107,7 @@ namespace U.Mobile
         /// The return value is not checked, so a failed trim goes unnoticed.
         /// </summary>
         [DllImport("kernel32", EntryPoint = "SetProcessWorkingSetSize")]
-        private static extern int SetProcessWorkingSetSize(IntPtr hProcess, int dwMinimumWorkingSetSize, int dwMaximumWorkingSetSize);
+        private static extern int SetProcessWorkingSetSize(IntPtr hProcess, IntPtr dwMinimumWorkingSetSize, IntPtr dwMaximumWorkingSetSize);
 
 
         #region Properties (4) 
@@ -280,6 +280,7 @@ namespace U.Mobile
                     && this.oldWriteThreadPriority != ThreadPriority.Normal)
                 {
                     Thread.CurrentThread.Priority = this.oldWriteThreadPriority;
+                    this.oldWriteThreadPriority = ThreadPriority.Normal;
                 }
                 // The cookie must be the one UpgradeToWriterLock returned.
                 lockObj.DowngradeFromWriterLock(ref lockCookie);
@@ -322,6 +323,7 @@ namespace U.Mobile
                     && this.oldWriteThreadPriority != ThreadPriority.Normal)
                 {
                     Thread.CurrentThread.Priority = this.oldWriteThreadPriority;
+                    this.oldWriteThreadPriority = ThreadPriority.Normal;
                 }
                 // Throws ApplicationException if the calling thread does not hold the writer lock.
                 this.lockObj.ReleaseWriterLock();

@@ -310,10 +310,10 @@ namespace U.Mobile
                     {
                         if (xm.InnerText != "0" && xm.InnerText.ToString() != "N/A")
                         {
-                            // Entry 1 is assumed to be the SD card added by total_sd_mem. That
-                            // only holds when phone memory was added first as entry 0.
-                            DeviceSdList[1].FSFreeBytes = Double.Parse(xm.InnerText.ToString());
-                            DeviceSdList[1].DeviceType = MobileDeviceInfoEnum.Sd;
+                            // The SD card is the last entry, the one total_sd_mem added, whether
+                            // or not phone memory was added before it.
+                            DeviceSdList[DeviceSdList.Count - 1].FSFreeBytes = Double.Parse(xm.InnerText.ToString());
+                            DeviceSdList[DeviceSdList.Count - 1].DeviceType = MobileDeviceInfoEnum.Sd;
                         }
                     }
                     else if (xm.Name == "mac")
