@@ -187,10 +187,12 @@ namespace U.Mobile
                 // The file is opened with FileMode.Open, so a missing or locked file throws here
                 // and the method returns an empty string. An empty string never equals a real
                 // hash, so that case counts as a mismatch.
-                FileStream file = new FileStream(fileName, System.IO.FileMode.Open);
-                MD5 md5 = new MD5CryptoServiceProvider();
-                byte[] retVal = md5.ComputeHash(file);
-                file.Close();
+                byte[] retVal;
+                using (FileStream file = new FileStream(fileName, System.IO.FileMode.Open))
+                {
+                    MD5 md5 = new MD5CryptoServiceProvider();
+                    retVal = md5.ComputeHash(file);
+                }
 
                 StringBuilder sb = new StringBuilder();
                 for (int i = 0; i < retVal.Length; i++)
@@ -276,31 +278,31 @@ namespace U.Mobile
             var yesq = TaskList.Where(com => com.Status == InstallationState.正在下载).ToArray();
             var cha = 3 - yesq.Length;
             var yesdow = TaskList.Where(com => com.Status == InstallationState.等待下载).ToArray();
+            bool open = false;
             if (yesdow.Length > 0)
             {
                 for (int i = 0; i < cha; i++)
                 {
                     if (yesdow.Length > i)
                     {
-                        // Whatever cha is, at most one queued task is started per call, always the
-                        // first one, and the method returns at once. A queued task with no
-                        // matching download returns false and stays queued, which blocks the tasks
-                        // behind it.
-                        var q = DownloadTool.List.FirstOrDefault(com => com.DowSource == yesdow[0].DowSource);
+                        // Up to cha queued tasks are started, in queue order. A queued task with
+                        // no matching download stays queued and takes no slot, so the tasks behind
+                        // it still start.
+                        var q = DownloadTool.List.FirstOrDefault(com => com.DowSource == yesdow[i].DowSource);
                         if (q != null)
                         {
                             q.OpenDownload();
-                            yesdow[0].Status = InstallationState.正在下载;
-                            return true;
+                            yesdow[i].Status = InstallationState.正在下载;
+                            open = true;
                         }
                         else
                         {
-                            return false;
+                            cha++;
                         }
                     }
                 }
             }
-            return false;
+            return open;
         }
         /// <summary>
         /// 暂停下载

@@ -64,7 +64,8 @@ namespace U.Mobile
         public bool Look = false;
 
         /// <summary>
-        /// Never reset in this class, so after the first Set later WaitOne calls return at once.
+        /// Reset when StartConnection takes the slot, so a later call waits for the slot to be
+        /// freed again.
         /// </summary>
         public ManualResetEvent metricWaitHandle = new ManualResetEvent(false);
 
@@ -424,6 +425,7 @@ namespace U.Mobile
                     {
                         metricWaitHandle.WaitOne();
                     }
+                    metricWaitHandle.Reset();
 
 
                     Look = true;
@@ -966,18 +968,24 @@ namespace U.Mobile
                     // Serial numbers compare case-insensitively; entries without a serial are
                     // kept.
                     asyncDeleteDevice.Enter();
-                    MobileService.m_Moblie.RemoveAll((FormingMobile com) =>
+                    try
                     {
-                        if (com.Serialnumber != null)
+                        MobileService.m_Moblie.RemoveAll((FormingMobile com) =>
                         {
-                            if (com.Serialnumber.ToLower() == phone.SerialNumber.ToLower())
+                            if (com.Serialnumber != null)
                             {
-                                return true;
+                                if (com.Serialnumber.ToLower() == phone.SerialNumber.ToLower())
+                                {
+                                    return true;
+                                }
                             }
-                        }
-                        return false;
-                    });
-                    asyncDeleteDevice.Leave();
+                            return false;
+                        });
+                    }
+                    finally
+                    {
+                        asyncDeleteDevice.Leave();
+                    }
 
                     if (IphoneService.Instance().m_list != null)
                     {

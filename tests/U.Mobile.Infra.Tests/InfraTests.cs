@@ -95,7 +95,7 @@ namespace U.Mobile.Infra.Tests
             Assert.Equal(onUi + 1, context.Invoke(where, 1));
             Assert.Equal(onUi + 2, context.Invoke("Application", where, 2));
             Assert.Equal(onUi + 3, ui.Invoke(new Func<object>(() => context.Invoke(where, 3))));
-            Assert.Null(context.Invoke(new Action(() => { throw new InvalidOperationException(); })));
+            Assert.Equal("bad", Assert.Throws<LibException>(() => context.Invoke(new Action(() => { throw new InvalidOperationException("bad"); }))).Message);
             int runs = 0;
             LibSysUtils.ProgramIsExiting = true;
             try
@@ -157,6 +157,21 @@ namespace U.Mobile.Infra.Tests
             Assert.Equal(ChangeState.UnChanged, c.State);
             Assert.Equal(new[] { "Name Ann>no", "Name Ann>Bob", "state ModifyTrue", "changed Name", "state UnChangedTrue",
                 "Note >x", "state ModifyTrue", "changed Note", "Name Bob>Cy", "changed Name", "state UnChangedTrue", "rejected True" }, seen);
+        }
+
+        [Fact]
+        public void TaskAndInstallInfoPassOnTheirChangesByName()
+        {
+            AppInstalTaskInfo task = new AppInstalTaskInfo();
+            List<string> changed = new List<string>();
+            task.PropertyChanged += (s, e) => changed.Add(e.PropertyName);
+            task.FailureText = "unplugged";
+            Assert.Equal(new[] { "FailureText" }, changed);
+            InstalInfo state = new InstalInfo { ChangeObj = U.MobileTool.InstallationState.等待安装 };
+            state.FailureText = "failed";
+            state.SetupValue = 100;
+            state.State = U.MobileTool.InstallationState.安装成功;
+            Assert.Equal(U.MobileTool.InstallationState.安装成功, state.ChangeObj);
         }
 
         [Fact]
