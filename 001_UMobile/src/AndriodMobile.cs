@@ -359,8 +359,9 @@ namespace U.Mobile
 
 
             IsDemon = 0;
-            // A new unsignalled handle makes the next session's disk and app loads wait for the
-            // next handshake.
+            // Callers still waiting on this session's handle are released; a new unsignalled
+            // handle makes the next session's disk and app loads wait for the next handshake.
+            metricWaitHandle.Set();
             metricWaitHandle = new ManualResetEvent(false);
             IsDisk = false;
             DiskString = string.Empty;
@@ -718,6 +719,16 @@ namespace U.Mobile
                     {
                         ULogger.Error(se.Message + "DaemonApp方法错误");
                         return;
+                    }
+                    finally
+                    {
+                        // The handshake of this connection has ended, whatever its outcome, so the
+                        // waiters are released; a replaced thread leaves the next handshake's gate.
+                        if (System.Threading.Thread.CurrentThread.Equals(DaemonThread))
+                        {
+                            IsDemon = 1;
+                            metricWaitHandle.Set();
+                        }
                     }
 #endregion
                 });

@@ -71,6 +71,19 @@ namespace U.Mobile.Tests
         }
 
         [Fact]
+        public void HandshakeEndedByAnUnpluggedPhoneReleasesTheAppListAndDiskUsage()
+        {
+            AndriodMobile gone = new AndriodMobile { Formingmobile = new FormingMobile { Serialnumber = "gone" }, CheckTheequipment = m => false };
+            gone.ConnectionState = ConnectionStateEnum.YesConnection;
+            gone.DaemonApp();
+            Assert.True(System.Threading.Tasks.Task.Run(() => gone.RefreshAppList()).Wait(20000));
+            string usage = null;
+            gone.DiskUsageComplete = s => usage = s;
+            gone.DiskUsage();
+            Assert.NotNull(Wait(() => usage));
+        }
+
+        [Fact]
         public void InstalledAppsAreListedWithTheirIcons()
         {
             AppPakInfo helper = f.Phone.AppList.Single(a => a.ComPkgName == "com.standin.protectionprocess");
