@@ -1292,8 +1292,8 @@ namespace U.Mobile
 
         /// <summary>
         /// Starts the helper app and opens the forwarded connection, retrying once a second while
-        /// the connection check fails. Only DaemonThread may loop here. The 40 s timeout compares
-        /// two times read back to back, so it never trips.
+        /// the connection check fails. Only DaemonThread may loop here, and it gives up after 40 s,
+        /// marking the phone Offline.
         /// </summary>
         public Boolean Startservice()
         {
@@ -1342,6 +1342,14 @@ namespace U.Mobile
                                 {
                                     if (!System.Threading.Thread.CurrentThread.Equals(DaemonThread))
                                         return false;
+                                    ts = new TimeSpan(DateTime.Now.Ticks - dt.Ticks);
+                                    if (ts.TotalSeconds > 40)
+                                    {
+                                        this.Select = false;
+                                        this.ConnectionState = ConnectionStateEnum.Offline;
+                                        this.ConnectionStateChange(this);
+                                        return false;
+                                    }
                                     try
                                     {
                                         isStartservice = AndriodTool.Instance().Startservice(Formingmobile);
