@@ -31,8 +31,8 @@ namespace U.Mobile
                     // returned unchanged, which is null before the first load.
                     if (mobile.ChecktheUSB() && list == null)
                     {
-                        // The list is assigned before parsing starts, so a later get during or
-                        // after this load never triggers a second device query.
+                        // The list is assigned before parsing starts, so a later get during this
+                        // load, or after it has succeeded, never triggers a second device query.
                         list = new List<ContactInfo>();
                         var infos = mobile.ConnectionMobile.SendData(CommandCodeEnum.GetContacts);
                         var doc = new XmlDocument();
@@ -234,11 +234,10 @@ namespace U.Mobile
                 }
                 catch
                 {
-                    // On any parse or transport failure, the getter re-enters itself. list is
-                    // already non-null at that point, so the partial list built so far is
-                    // returned. If list is still null, it retries, and that recursion only ends
-                    // once the USB check fails or a load succeeds.
-                    return this.List;
+                    // On any parse or transport failure the partial list is not kept, so the next
+                    // get asks the phone again, and the error goes to the caller.
+                    list = null;
+                    throw;
                 }
             }
             set

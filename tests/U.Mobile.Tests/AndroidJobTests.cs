@@ -208,6 +208,12 @@ namespace U.Mobile.Tests
             Thought.vCards.vCard back = new Thought.vCards.vCard(Directory.GetFiles(folder, "*Li6*")[0]);
             Assert.Equal("13900000006", back.Phones[0].FullNumber);
             Assert.Equal("Wang Li6", back.FamilyName + " " + back.GivenName);
+
+            string contacts = Path.Combine(PhoneFixture.Data, "phone", "contacts.xml"), saved = File.ReadAllText(contacts);
+            File.WriteAllText(contacts, saved.Replace("</contacts>", "<Contact><ContactId>99</ContactId><Citys><cdity>Main St|Town</cdity></Citys></Contact></contacts>"));
+            Assert.ThrowsAny<Exception>(() => f.Phone.MobileContactSms.refresh());
+            File.WriteAllText(contacts, saved);
+            Assert.Equal(6, f.Phone.MobileContactSms.List.Count);
         }
 
         [Fact]
