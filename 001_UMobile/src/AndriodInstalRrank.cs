@@ -384,12 +384,11 @@ namespace U.Mobile
                             info.FailureText = "发现手机内存不足";
                         }
                         else
-                            if (instal.IndexOf("INSTALL_PARSE_FAILED_INCONSISTENT_CERTIFICATES") != -1)
+                            if (instal.IndexOf("INSTALL_PARSE_FAILED_INCONSISTENT_CERTIFICATES") != -1 && AndriodTool.Instance().uninstallApk(this.Mobile.Formingmobile, AndriodTool.Instance().GetApkName(info.FileName)).IndexOf("Success") != -1)
                             {
                                 // A certificate mismatch on the retry still uninstalls and
-                                // installs again, with Iswhink already true.
-                                string name = AndriodTool.Instance().GetApkName(info.FileName);
-                                AndriodTool.Instance().uninstallApk(this.Mobile.Formingmobile, name);
+                                // installs again, with Iswhink already true, when the uninstall
+                                // removed a package; one it cannot clear takes its message below.
                                 info.Iswhink = true;
                                 Instal(info);
                                 return;
