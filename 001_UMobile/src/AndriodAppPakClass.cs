@@ -155,7 +155,10 @@ namespace U.Mobile
                                 return;
                             }
                             else
+                            {
                                 Directory.Delete(Apppath, true);
+                                return;
+                            }
                         }
                     }
                     // Package-only backup: the APK is moved to com.Path under the app name,

@@ -170,6 +170,7 @@ namespace U.Mobile.Tests
             string apkPath = File.ReadAllLines(Phone("data/system/packages.list")).Single(l => l.StartsWith("com.test.b ")).Split(' ')[1];
             List<int> results = new List<int>();
             f.Phone.AppPak.BackupAction = n => { lock (results) results.Add(n); };
+            f.Phone.AppPak.BackupApp(new BackupAppCom { ComPkgName = "com.test.b", Apkpath = apkPath, AppName = "B", Path = dir, IsDoc = true, Cancel = true }, null);
             f.Phone.AppPak.BackupApp(new BackupAppCom { ComPkgName = "com.test.b", Apkpath = apkPath, AppName = "B", Path = dir }, null);
             Assert.NotNull(Wait(() => results.Count == 1 ? results : null));
             f.Phone.AppPak.BackupApp(new BackupAppCom { ComPkgName = "com.test.b", Apkpath = apkPath, AppName = "B", Path = dir, IsDoc = true }, null);
