@@ -206,9 +206,10 @@ namespace U.Mobile
                 }
                 catch (SystemException ex)
                 {
-                    // Only SystemException is caught and logged; BackupAction is not raised in
-                    // that case, so the caller gets no result.
+                    // Only SystemException is caught; it is logged and reported as a failure.
                     ULogger.Error("BackupApp" + ex.Message);
+                    if (BackupAction != null)
+                        BackupAction(0);
                 }
 
             },Mobile,Mobile.UsbId);

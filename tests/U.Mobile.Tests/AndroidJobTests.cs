@@ -175,6 +175,8 @@ namespace U.Mobile.Tests
             Assert.NotNull(Wait(() => results.Count == 1 ? results : null));
             f.Phone.AppPak.BackupApp(new BackupAppCom { ComPkgName = "com.test.b", Apkpath = apkPath, AppName = "B", Path = dir, IsDoc = true }, null);
             Assert.Equal(new[] { 1, 1 }, Wait(() => results.Count == 2 ? results : null));
+            f.Phone.AppPak.BackupApp(new BackupAppCom { ComPkgName = "com.test.b", Apkpath = apkPath, AppName = "B", Path = Path.Combine(dir, "gone") }, null);
+            Assert.Equal(new[] { 1, 1, 0 }, Wait(() => results.Count == 3 ? results : null));
             Assert.True(File.Exists(Path.Combine(dir, "B.apk")));
             using (var zip = new ICSharpCode.SharpZipLib.Zip.ZipFile(Path.Combine(dir, "B.zip")))
             {
