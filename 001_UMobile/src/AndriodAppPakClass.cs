@@ -280,20 +280,26 @@ namespace U.Mobile
 
         public override void RefreshAppList(string str)
         {
-            // IsLoad blocks re-entry while a refresh runs; it stays true if the phone is
-            // disconnected or str is empty, which blocks later refreshes.
+            // IsLoad blocks re-entry while a refresh runs; it is cleared however the refresh
+            // ends, so a disconnected phone, an empty str or bad XML does not block later ones.
             if (!IsLoad)
             {
                 IsLoad = true;
-                if (Mobile.IsConnection)
+                try
                 {
-                    if (!string.IsNullOrEmpty(str))
+                    if (Mobile.IsConnection)
                     {
-                        doc = new XmlDocument();
-                        doc.LoadXml(str);
-                        ResponseData();
-                        IsLoad = false;
+                        if (!string.IsNullOrEmpty(str))
+                        {
+                            doc = new XmlDocument();
+                            doc.LoadXml(str);
+                            ResponseData();
+                        }
                     }
+                }
+                finally
+                {
+                    IsLoad = false;
                 }
 
             }

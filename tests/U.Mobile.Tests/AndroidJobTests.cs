@@ -89,6 +89,11 @@ namespace U.Mobile.Tests
             AppPakInfo helper = f.Phone.AppList.Single(a => a.ComPkgName == "com.standin.protectionprocess");
             Assert.Contains(f.Phone.AppPak.GetNewsList(), a => a.ComPkgName == helper.ComPkgName);
             Assert.NotNull(Wait(() => helper.AppImages != "001.png" ? helper.AppImages : null));
+
+            AndriodAppPakClass pak = new AndriodAppPakClass(f.Phone, "");
+            pak.RefreshAppList("");
+            pak.RefreshAppList(f.Phone.ConnectionMobile.SendData(CommandCodeEnum.Get_App_List));
+            Assert.Contains(pak.GetApkList(), a => a.ComPkgName == helper.ComPkgName);
         }
 
         [Fact]
