@@ -90,6 +90,8 @@ namespace U.Mobile
                System.IO.Directory.CreateDirectory(filepach);
            }
 
+           // The file names written by this export.
+           HashSet<string> written = new HashSet<string>();
            // List is read on every pass; a getter that reloads would re-query the phone each time.
            for (int num = 0; num < List.Count; num++)
            {
@@ -279,9 +281,15 @@ namespace U.Mobile
                        w.Options = Thought.vCards.vCardStandardWriterOptions.UseQuotedPrintable;
 
 
-                       // The file is named given name plus family name, so two contacts with the
-                       // same name overwrite each other, and an empty name gives ".vcf".
-                       System.IO.StreamWriter sw = new System.IO.StreamWriter(filepach + @"//" + ToFileName(card.GivenName + card.FamilyName) + ".vcf", false,Encoding.Default);
+                       // The file is named given name plus family name, with the contact's id added
+                       // when that name is already written, so two contacts with the same name keep
+                       // a file each; an empty name gives ".vcf".
+                       string file = ToFileName(card.GivenName + card.FamilyName);
+                       if (!written.Add(file))
+                       {
+                           file += "_" + info.Id;
+                       }
+                       System.IO.StreamWriter sw = new System.IO.StreamWriter(filepach + @"//" + file + ".vcf", false,Encoding.Default);
 
                        w.Write(card, sw);
 

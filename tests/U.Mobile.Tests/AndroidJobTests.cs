@@ -197,7 +197,7 @@ namespace U.Mobile.Tests
             Directory.CreateDirectory(dir);
             for (int i = 1; i <= 6; i++)
             {
-                File.WriteAllText(Path.Combine(dir, "c" + i + ".vcf"), "BEGIN:VCARD\r\nVERSION:2.1\r\nN:Wang;Li" + i + "\r\nROLE:1\r\nTEL;CELL:1390000000" + i + "\r\nEMAIL;HOME:li" + i + "@example.com\r\nEND:VCARD\r\n" + (i == 6 ? "BEGIN:VCARD\r\nVERSION:2.1\r\nN:Zhao;Na\r\nEND:VCARD\r\n" : ""));
+                File.WriteAllText(Path.Combine(dir, "c" + i + ".vcf"), "BEGIN:VCARD\r\nVERSION:2.1\r\nN:Wang;Li" + (i == 5 ? 4 : i) + "\r\nROLE:1\r\nTEL;CELL:1390000000" + i + "\r\nEMAIL;HOME:li" + i + "@example.com\r\nEND:VCARD\r\n" + (i == 6 ? "BEGIN:VCARD\r\nVERSION:2.1\r\nN:Zhao;Na\r\nEND:VCARD\r\n" : ""));
             }
             f.Phone.Contactprogress = (a, b, c, d) => { };
             f.Phone.Import(dir);
@@ -211,8 +211,8 @@ namespace U.Mobile.Tests
             Assert.Equal("13900000006", li6.Telephone[0].Telephone);
             Assert.Equal(3, li6.MailBox[0].MailType);
 
-            string folder = f.Phone.MobileContactSms.DerivedContact(PhoneFixture.Data, list[0].Id + "," + li6.Id);
-            Assert.Equal(2, Directory.GetFiles(folder, "*.vcf").Length);
+            string folder = f.Phone.MobileContactSms.DerivedContact(PhoneFixture.Data, string.Join(",", list.Where(c => c.Name.Contains("Li4") || c == li6).Select(c => c.Id)));
+            Assert.Equal(3, Directory.GetFiles(folder, "*.vcf").Length);
             Thought.vCards.vCard back = new Thought.vCards.vCard(Directory.GetFiles(folder, "*Li6*")[0]);
             Assert.Equal("13900000006", back.Phones[0].FullNumber);
             Assert.Equal("Wang Li6", back.FamilyName + " " + back.GivenName);
