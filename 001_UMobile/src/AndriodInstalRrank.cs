@@ -207,8 +207,8 @@ namespace U.Mobile
             else if (Path.GetFileName(info.FileName).IndexOf(".zip") != -1)
             {
 
-                // Unlike the .ntpk branch, the GUID subfolder itself is created here, and it is
-                // never deleted after use.
+                // Unlike the .ntpk branch, the GUID subfolder itself is created here; as there,
+                // it is removed after use.
                 string str = Path.Combine(Path.GetPathRoot(info.FileName), "Nt");
                 Guid guid1 = System.Guid.NewGuid(); ;
                 string guid = guid1.ToString("N").Substring(0, 4);
@@ -252,6 +252,7 @@ namespace U.Mobile
                     info.IsFor = false;
                     AppInstalTaskTool.Instance(this.Mobile);
                 }
+                Directory.Delete(str, true);
 
 
             }

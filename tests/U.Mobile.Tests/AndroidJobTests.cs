@@ -120,6 +120,9 @@ namespace U.Mobile.Tests
         public void BundlesInstallTheirApkAndCopyTheirFilesToTheAppDataOrTheSdCard()
         {
             AppInstalTaskTool tool = AppInstalTaskTool.Instance(f.Phone);
+            string nt = Path.Combine(Path.GetPathRoot(PhoneFixture.Data), "Nt");
+            Directory.CreateDirectory(nt);
+            string[] staged = Directory.GetDirectories(nt);
             foreach (string package in new[] { "com.test.nt", "com.test.zp" })
             {
                 string dir = Path.Combine(PhoneFixture.Data, "bundle-" + package);
@@ -134,6 +137,7 @@ namespace U.Mobile.Tests
             Assert.NotNull(Wait(() => tool.TaskList.Count(t => t.TaskName.StartsWith("com.test.") && t.TaskName.Length == 11 && t.Status == InstallationState.安装成功) == 2 ? "" : null));
             Assert.True(File.Exists(Phone("data/data/com.test.nt/files/com.test.nt.txt")));
             Assert.True(File.Exists(Phone("mnt/sdcard/files/com.test.zp.txt")));
+            Assert.Empty(Directory.GetDirectories(nt).Except(staged));
         }
 
         [Fact]
