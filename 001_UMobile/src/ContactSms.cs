@@ -289,12 +289,10 @@ namespace U.Mobile
                        {
                            file += "_" + info.Id;
                        }
-                       System.IO.StreamWriter sw = new System.IO.StreamWriter(filepach + @"//" + file + ".vcf", false,Encoding.Default);
-
-                       w.Write(card, sw);
-
-                       sw.Dispose();
-                       sw.Close();
+                       using (System.IO.StreamWriter sw = new System.IO.StreamWriter(filepach + @"//" + file + ".vcf", false,Encoding.Default))
+                       {
+                           w.Write(card, sw);
+                       }
 
 
                }
