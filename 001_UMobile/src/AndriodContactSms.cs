@@ -304,11 +304,8 @@ namespace U.Mobile
                     // "未分组" is added once, and the contact keeps its default GroupId.
                     if (arr[0] != "0")
                     {
-                        // The existence check compares GroupName with arr[0], which is the id
-                        // field, while the new entry stores arr[1] as its name. A group whose name
-                        // differs from its id can therefore be added again for every contact that
-                        // references it.
-                        if (GroupList.Where(com => com.GroupName == arr[0]).ToArray().Length <= 0)
+                        // The group is added once, looked up by the name arr[1] it is stored under.
+                        if (GroupList.Where(com => com.GroupName == arr[1]).ToArray().Length <= 0)
                         {
                             var gi = new GroupInfo();
                             gi.GroupName = arr[1];
