@@ -888,12 +888,14 @@ namespace U.Mobile
                             else
                             {
                                 ULogger.Debug("DiskUsage手机已经拔出");
+                                IsDisk = false;
                             }
                         }
                         catch (System.SystemException se)
                         {
-                            // On failure, whatever text was built so far is cached and reported.
-                            // IsDisk is not cleared on this path, so a later run waits on it.
+                            // On failure, whatever text was built so far is cached and reported,
+                            // and IsDisk is cleared so a later run does not wait on it.
+                            IsDisk = false;
                             DiskString = str.ToString();
                             if (DiskUsageComplete != null)
                             {
