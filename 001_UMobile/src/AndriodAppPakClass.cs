@@ -155,7 +155,10 @@ namespace U.Mobile
                                 return;
                             }
                             else
+                            {
                                 Directory.Delete(Apppath, true);
+                                return;
+                            }
                         }
                     }
                     // Package-only backup: the APK is moved to com.Path under the app name,
@@ -203,9 +206,10 @@ namespace U.Mobile
                 }
                 catch (SystemException ex)
                 {
-                    // Only SystemException is caught and logged; BackupAction is not raised in
-                    // that case, so the caller gets no result.
+                    // Only SystemException is caught; it is logged and reported as a failure.
                     ULogger.Error("BackupApp" + ex.Message);
+                    if (BackupAction != null)
+                        BackupAction(0);
                 }
 
             },Mobile,Mobile.UsbId);
@@ -276,20 +280,26 @@ namespace U.Mobile
 
         public override void RefreshAppList(string str)
         {
-            // IsLoad blocks re-entry while a refresh runs; it stays true if the phone is
-            // disconnected or str is empty, which blocks later refreshes.
+            // IsLoad blocks re-entry while a refresh runs; it is cleared however the refresh
+            // ends, so a disconnected phone, an empty str or bad XML does not block later ones.
             if (!IsLoad)
             {
                 IsLoad = true;
-                if (Mobile.IsConnection)
+                try
                 {
-                    if (!string.IsNullOrEmpty(str))
+                    if (Mobile.IsConnection)
                     {
-                        doc = new XmlDocument();
-                        doc.LoadXml(str);
-                        ResponseData();
-                        IsLoad = false;
+                        if (!string.IsNullOrEmpty(str))
+                        {
+                            doc = new XmlDocument();
+                            doc.LoadXml(str);
+                            ResponseData();
+                        }
                     }
+                }
+                finally
+                {
+                    IsLoad = false;
                 }
 
             }

@@ -207,8 +207,8 @@ namespace U.Mobile
             else if (Path.GetFileName(info.FileName).IndexOf(".zip") != -1)
             {
 
-                // Unlike the .ntpk branch, the GUID subfolder itself is created here, and it is
-                // never deleted after use.
+                // Unlike the .ntpk branch, the GUID subfolder itself is created here; as there,
+                // it is removed after use.
                 string str = Path.Combine(Path.GetPathRoot(info.FileName), "Nt");
                 Guid guid1 = System.Guid.NewGuid(); ;
                 string guid = guid1.ToString("N").Substring(0, 4);
@@ -252,6 +252,7 @@ namespace U.Mobile
                     info.IsFor = false;
                     AppInstalTaskTool.Instance(this.Mobile);
                 }
+                Directory.Delete(str, true);
 
 
             }
@@ -384,12 +385,11 @@ namespace U.Mobile
                             info.FailureText = "发现手机内存不足";
                         }
                         else
-                            if (instal.IndexOf("INSTALL_PARSE_FAILED_INCONSISTENT_CERTIFICATES") != -1)
+                            if (instal.IndexOf("INSTALL_PARSE_FAILED_INCONSISTENT_CERTIFICATES") != -1 && AndriodTool.Instance().uninstallApk(this.Mobile.Formingmobile, AndriodTool.Instance().GetApkName(info.FileName)).IndexOf("Success") != -1)
                             {
                                 // A certificate mismatch on the retry still uninstalls and
-                                // installs again, with Iswhink already true.
-                                string name = AndriodTool.Instance().GetApkName(info.FileName);
-                                AndriodTool.Instance().uninstallApk(this.Mobile.Formingmobile, name);
+                                // installs again, with Iswhink already true, when the uninstall
+                                // removed a package; one it cannot clear takes its message below.
                                 info.Iswhink = true;
                                 Instal(info);
                                 return;

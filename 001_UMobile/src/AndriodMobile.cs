@@ -359,8 +359,9 @@ namespace U.Mobile
 
 
             IsDemon = 0;
-            // A new unsignalled handle makes the next session's disk and app loads wait for the
-            // next handshake.
+            // Callers still waiting on this session's handle are released; a new unsignalled
+            // handle makes the next session's disk and app loads wait for the next handshake.
+            metricWaitHandle.Set();
             metricWaitHandle = new ManualResetEvent(false);
             IsDisk = false;
             DiskString = string.Empty;
@@ -719,6 +720,16 @@ namespace U.Mobile
                         ULogger.Error(se.Message + "DaemonApp方法错误");
                         return;
                     }
+                    finally
+                    {
+                        // The handshake of this connection has ended, whatever its outcome, so the
+                        // waiters are released; a replaced thread leaves the next handshake's gate.
+                        if (System.Threading.Thread.CurrentThread.Equals(DaemonThread))
+                        {
+                            IsDemon = 1;
+                            metricWaitHandle.Set();
+                        }
+                    }
 #endregion
                 });
                 DaemonThread.IsBackground = true;
@@ -877,12 +888,14 @@ namespace U.Mobile
                             else
                             {
                                 ULogger.Debug("DiskUsage手机已经拔出");
+                                IsDisk = false;
                             }
                         }
                         catch (System.SystemException se)
                         {
-                            // On failure, whatever text was built so far is cached and reported.
-                            // IsDisk is not cleared on this path, so a later run waits on it.
+                            // On failure, whatever text was built so far is cached and reported,
+                            // and IsDisk is cleared so a later run does not wait on it.
+                            IsDisk = false;
                             DiskString = str.ToString();
                             if (DiskUsageComplete != null)
                             {
@@ -1281,8 +1294,8 @@ namespace U.Mobile
 
         /// <summary>
         /// Starts the helper app and opens the forwarded connection, retrying once a second while
-        /// the connection check fails. Only DaemonThread may loop here. The 40 s timeout compares
-        /// two times read back to back, so it never trips.
+        /// the connection check fails. Only DaemonThread may loop here, and it gives up after 40 s,
+        /// marking the phone Offline.
         /// </summary>
         public Boolean Startservice()
         {
@@ -1331,6 +1344,14 @@ namespace U.Mobile
                                 {
                                     if (!System.Threading.Thread.CurrentThread.Equals(DaemonThread))
                                         return false;
+                                    ts = new TimeSpan(DateTime.Now.Ticks - dt.Ticks);
+                                    if (ts.TotalSeconds > 40)
+                                    {
+                                        this.Select = false;
+                                        this.ConnectionState = ConnectionStateEnum.Offline;
+                                        this.ConnectionStateChange(this);
+                                        return false;
+                                    }
                                     try
                                     {
                                         isStartservice = AndriodTool.Instance().Startservice(Formingmobile);

@@ -102,11 +102,29 @@ namespace U.Mobile.Tests
         }
 
         [Fact]
+        public void HandshakeEndedByAnUnpluggedPhoneReleasesTheAppListAndDiskUsage()
+        {
+            AndriodMobile gone = new AndriodMobile { Formingmobile = new FormingMobile { Serialnumber = "gone" }, CheckTheequipment = m => false };
+            gone.ConnectionState = ConnectionStateEnum.YesConnection;
+            gone.DaemonApp();
+            Assert.True(System.Threading.Tasks.Task.Run(() => gone.RefreshAppList()).Wait(20000));
+            string usage = null;
+            gone.DiskUsageComplete = s => usage = s;
+            gone.DiskUsage();
+            Assert.NotNull(Wait(() => usage));
+        }
+
+        [Fact]
         public void InstalledAppsAreListedWithTheirIcons()
         {
             AppPakInfo helper = f.Phone.AppList.Single(a => a.ComPkgName == "com.standin.protectionprocess");
             Assert.Contains(f.Phone.AppPak.GetNewsList(), a => a.ComPkgName == helper.ComPkgName);
             Assert.NotNull(Wait(() => helper.AppImages != "001.png" ? helper.AppImages : null));
+
+            AndriodAppPakClass pak = new AndriodAppPakClass(f.Phone, "");
+            pak.RefreshAppList("");
+            pak.RefreshAppList(f.Phone.ConnectionMobile.SendData(CommandCodeEnum.Get_App_List));
+            Assert.Contains(pak.GetApkList(), a => a.ComPkgName == helper.ComPkgName);
         }
 
         [Fact]
@@ -146,6 +164,9 @@ namespace U.Mobile.Tests
         public void BundlesInstallTheirApkAndCopyTheirFilesToTheAppDataOrTheSdCard()
         {
             AppInstalTaskTool tool = AppInstalTaskTool.Instance(f.Phone);
+            string nt = Path.Combine(Path.GetPathRoot(PhoneFixture.Data), "Nt");
+            Directory.CreateDirectory(nt);
+            string[] staged = Directory.GetDirectories(nt);
             foreach (string package in new[] { "com.test.nt", "com.test.zp" })
             {
                 string dir = Path.Combine(PhoneFixture.Data, "bundle-" + package);
@@ -160,6 +181,7 @@ namespace U.Mobile.Tests
             Assert.NotNull(Wait(() => tool.TaskList.Count(t => t.TaskName.StartsWith("com.test.") && t.TaskName.Length == 11 && t.Status == InstallationState.安装成功) == 2 ? "" : null));
             Assert.True(File.Exists(Phone("data/data/com.test.nt/files/com.test.nt.txt")));
             Assert.True(File.Exists(Phone("mnt/sdcard/files/com.test.zp.txt")));
+            Assert.Empty(Directory.GetDirectories(nt).Except(staged));
         }
 
         [Fact]
@@ -201,10 +223,13 @@ namespace U.Mobile.Tests
             string apkPath = File.ReadAllLines(Phone("data/system/packages.list")).Single(l => l.StartsWith("com.test.b ")).Split(' ')[1];
             List<int> results = new List<int>();
             f.Phone.AppPak.BackupAction = n => { lock (results) results.Add(n); };
+            f.Phone.AppPak.BackupApp(new BackupAppCom { ComPkgName = "com.test.b", Apkpath = apkPath, AppName = "B", Path = dir, IsDoc = true, Cancel = true }, null);
             f.Phone.AppPak.BackupApp(new BackupAppCom { ComPkgName = "com.test.b", Apkpath = apkPath, AppName = "B", Path = dir }, null);
             Assert.NotNull(Wait(() => results.Count == 1 ? results : null));
             f.Phone.AppPak.BackupApp(new BackupAppCom { ComPkgName = "com.test.b", Apkpath = apkPath, AppName = "B", Path = dir, IsDoc = true }, null);
             Assert.Equal(new[] { 1, 1 }, Wait(() => results.Count == 2 ? results : null));
+            f.Phone.AppPak.BackupApp(new BackupAppCom { ComPkgName = "com.test.b", Apkpath = apkPath, AppName = "B", Path = Path.Combine(dir, "gone") }, null);
+            Assert.Equal(new[] { 1, 1, 0 }, Wait(() => results.Count == 3 ? results : null));
             Assert.True(File.Exists(Path.Combine(dir, "B.apk")));
             using (var zip = new ICSharpCode.SharpZipLib.Zip.ZipFile(Path.Combine(dir, "B.zip")))
             {
@@ -220,7 +245,7 @@ namespace U.Mobile.Tests
             Directory.CreateDirectory(dir);
             for (int i = 1; i <= 6; i++)
             {
-                File.WriteAllText(Path.Combine(dir, "c" + i + ".vcf"), "BEGIN:VCARD\r\nVERSION:2.1\r\nN:Wang;Li" + i + "\r\nROLE:1\r\nTEL;CELL:1390000000" + i + "\r\nEMAIL;HOME:li" + i + "@example.com\r\nEND:VCARD\r\n" + (i == 6 ? "BEGIN:VCARD\r\nVERSION:2.1\r\nN:Zhao;Na\r\nEND:VCARD\r\n" : ""));
+                File.WriteAllText(Path.Combine(dir, "c" + i + ".vcf"), "BEGIN:VCARD\r\nVERSION:2.1\r\nN:Wang;Li" + (i == 5 ? 4 : i) + "\r\nROLE:1\r\nTEL;CELL:1390000000" + i + "\r\nEMAIL;HOME:li" + i + "@example.com\r\nEND:VCARD\r\n" + (i == 6 ? "BEGIN:VCARD\r\nVERSION:2.1\r\nN:Zhao;Na\r\nEND:VCARD\r\n" : ""));
             }
             f.Phone.Contactprogress = (a, b, c, d) => { };
             f.Phone.Import(dir);
@@ -234,11 +259,17 @@ namespace U.Mobile.Tests
             Assert.Equal("13900000006", li6.Telephone[0].Telephone);
             Assert.Equal(3, li6.MailBox[0].MailType);
 
-            string folder = f.Phone.MobileContactSms.DerivedContact(PhoneFixture.Data, list[0].Id + "," + li6.Id);
-            Assert.Equal(2, Directory.GetFiles(folder, "*.vcf").Length);
+            string folder = f.Phone.MobileContactSms.DerivedContact(PhoneFixture.Data, string.Join(",", list.Where(c => c.Name.Contains("Li4") || c == li6).Select(c => c.Id)));
+            Assert.Equal(3, Directory.GetFiles(folder, "*.vcf").Length);
             Thought.vCards.vCard back = new Thought.vCards.vCard(Directory.GetFiles(folder, "*Li6*")[0]);
             Assert.Equal("13900000006", back.Phones[0].FullNumber);
             Assert.Equal("Wang Li6", back.FamilyName + " " + back.GivenName);
+
+            string contacts = Path.Combine(PhoneFixture.Data, "phone", "contacts.xml"), saved = File.ReadAllText(contacts);
+            File.WriteAllText(contacts, saved.Replace("</contacts>", "<Contact><ContactId>99</ContactId><Citys><cdity>Main St|Town</cdity></Citys></Contact></contacts>"));
+            Assert.ThrowsAny<Exception>(() => f.Phone.MobileContactSms.refresh());
+            File.WriteAllText(contacts, saved);
+            Assert.Equal(6, f.Phone.MobileContactSms.List.Count);
         }
 
         [Fact]
