@@ -17,10 +17,10 @@ namespace U.Program
         }
         Socket BinSockets()
         {
+            Socket sockets = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
             try
             {
                 Random random = new Random();
-                Socket sockets = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
                 int localport = random.Next(10000, 40000);
                 IPAddress iap = IPAddress.Parse("127.0.0.1");
                 IPEndPoint localEnd = new IPEndPoint(iap, localport);
@@ -32,6 +32,13 @@ namespace U.Program
             }
             catch
             {
+                // Only a taken local port is tried again; a failed connect (nothing listens on port) is thrown.
+                bool bound = sockets.IsBound;
+                sockets.Close();
+                if (bound)
+                {
+                    throw;
+                }
                 return BinSockets();
             }
         }

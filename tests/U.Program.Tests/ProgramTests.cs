@@ -52,6 +52,10 @@ namespace U.Program.Tests
             Assert.True(received.TryTake(out command, 10000));
             Assert.Equal("Casedownload 7", command);
             Assert.False(received.TryTake(out command, 500));
+
+            // Once the receiver is closed, a sender finds no listener and throws.
+            receiver.Closes();
+            Assert.Throws<System.Net.Sockets.SocketException>(() => new SocketSend(SqlProgram.Instance().PortSelect()));
         }
 
         [Fact]
