@@ -35,7 +35,16 @@ namespace U.Program
         {
             service.BeginAccept(new AsyncCallback((IAsyncResult ar) =>
             {
-                var accsec = service.EndAccept(ar);
+                Socket accsec;
+                try
+                {
+                    accsec = service.EndAccept(ar);
+                }
+                catch (ObjectDisposedException)
+                {
+                    // Closes ended the listener: no connection, nothing to accept again.
+                    return;
+                }
                 try
                 {
                     byte[] bytes = new byte[4];
@@ -108,6 +117,7 @@ namespace U.Program
             }
             catch
             {
+                service.Close();
                 StartSocket();
             }
         }
