@@ -197,6 +197,7 @@ namespace MelraFen
                                 System.IO.Directory.CreateDirectory(fileName);
                                 continue;
                             }
+                            System.IO.Directory.CreateDirectory(Path.GetDirectoryName(fileName));
                             streamWriter = File.Create(fileName);
                             int size = 2048;
                             byte[] data = new byte[2048];
@@ -218,6 +219,7 @@ namespace MelraFen
                     }
                     catch
                     {
+                        throw;
                     }
                 }
             }

@@ -31,7 +31,7 @@ namespace MelraFen.Tests
 
         /// <summary>
         /// A program folder at the given level, and a server listing the given levels, each package
-        /// holding its Version.xml and a file news/v{level}.txt.
+        /// holding its Version.xml, a file news/v{level}.txt and a file docs/v{level}.txt whose folder has no entry.
         /// </summary>
         static void Setup(int local, params int[] levels)
         {
@@ -41,7 +41,7 @@ namespace MelraFen.Tests
                 list += Version(level);
                 using (ZipOutputStream zip = new ZipOutputStream(File.Create(Path.Combine(Server, "update", "v" + level + ".zip"))))
                 {
-                    foreach (KeyValuePair<string, string> file in new Dictionary<string, string> { { "Version.xml", Version(level) }, { "news/", "" }, { "news/v" + level + ".txt", "v" + level } })
+                    foreach (KeyValuePair<string, string> file in new Dictionary<string, string> { { "Version.xml", Version(level) }, { "news/", "" }, { "news/v" + level + ".txt", "v" + level }, { "docs/v" + level + ".txt", "v" + level } })
                     {
                         zip.PutNextEntry(new ZipEntry(file.Key));
                         byte[] bytes = System.Text.Encoding.UTF8.GetBytes(file.Value);
@@ -76,7 +76,21 @@ namespace MelraFen.Tests
             Assert.Equal("v2", seen[0]);
             Assert.Equal("100%", seen[seen.Count - 1]);
             Assert.Equal("v2", File.ReadAllText("news/v2.txt"));
+            Assert.Equal("v2", File.ReadAllText("docs/v2.txt"));
             Assert.Equal(2, new VersionUp().OldVersion.VersionLeve);
+        }
+
+        [Fact]
+        public void AnEntryThatCannotBeWrittenFailsTheUnzipAndTheUpdateDoesNotEnd()
+        {
+            Setup(1, 2);
+            Directory.CreateDirectory("news/v2.txt");
+            bool ended = false;
+            VersionUp up = new VersionUp();
+            up.UpdataEndAllAction = () => ended = true;
+            Assert.True(up.checkUpdate());
+            Assert.ThrowsAny<Exception>(() => up.DownLoadedTask(new MelraFen.Updated.DownloadEventArgs { DowFileName = Path.Combine(Server, "update", "v2.zip") }));
+            Assert.False(ended);
         }
 
         [Fact]
