@@ -20,8 +20,8 @@ namespace U.Thread
         {
             S_Task = new List<ThreadFact<T>>();
             S_Thread = new List<ThreadControl<T>>();
-            // The timer fires every 1000 ms on a thread-pool thread, so the cleanup pass can run
-            // at the same time as Instance adds to S_Task.
+            // The timer fires every 1000 ms on a thread-pool thread; the cleanup pass and Instance
+            // change S_Task under its lock.
             T_CheckingThread = new System.Timers.Timer(1000);
             if (!T_CheckingThread.Enabled)
             {
@@ -32,7 +32,10 @@ namespace U.Thread
         public static ThreadFact<T> Instance(Action<T> _start, T _obj, string GroupName)
         {
             ThreadFact<T> sk = new ThreadFact<T>(_start, _obj, GroupName);
-            S_Task.Add(sk);
+            lock (S_Task)
+            {
+                S_Task.Add(sk);
+            }
             return sk;
         }
 
@@ -57,7 +60,10 @@ namespace U.Thread
             {
                 // Only tasks in a final state are removed. Any exception is swallowed, so a failed
                 // pass is simply tried again on the next tick.
-                S_Task.RemoveAll(item => item.Status == TaskStatus.Canceled || item.Status == TaskStatus.Faulted || item.Status == TaskStatus.RanToCompletion);
+                lock (S_Task)
+                {
+                    S_Task.RemoveAll(item => item.Status == TaskStatus.Canceled || item.Status == TaskStatus.Faulted || item.Status == TaskStatus.RanToCompletion);
+                }
             }
             catch
             {

@@ -10,6 +10,7 @@ namespace U.Thread.Tests
         private class TaskJob { }
         private class ControlJob { }
         private class JoinJob { }
+        private class StressJob { }
 
         [Fact]
         public void InstanceRunsTheWorkItemAndTheTimerDropsItOnceEnded()
@@ -24,6 +25,37 @@ namespace U.Thread.Tests
                 System.Threading.Thread.Sleep(100);
             }
             Assert.DoesNotContain(fact, ThreadService<TaskJob>.S_Task);
+        }
+
+        [Fact]
+        public void TasksAddedFromSeveralThreadsWhileTheTimerCleansUpAreAllDroppedOnceEnded()
+        {
+            Exception error = null;
+            DateTime stop = DateTime.Now.AddSeconds(2.5);
+            var adders = new System.Threading.Thread[4];
+            for (int i = 0; i < adders.Length; i++)
+            {
+                adders[i] = new System.Threading.Thread(() =>
+                {
+                    try
+                    {
+                        while (DateTime.Now < stop) ThreadService<StressJob>.Instance(o => { }, null, "g");
+                    }
+                    catch (Exception e)
+                    {
+                        error = e;
+                    }
+                });
+                adders[i].Start();
+            }
+            foreach (var adder in adders) adder.Join();
+            Assert.Null(error);
+            DateTime end = DateTime.Now.AddSeconds(10);
+            while (ThreadService<StressJob>.S_Task.Count > 0 && DateTime.Now < end)
+            {
+                System.Threading.Thread.Sleep(100);
+            }
+            Assert.Empty(ThreadService<StressJob>.S_Task);
         }
 
         [Fact]
