@@ -96,7 +96,11 @@ namespace U.Thread
                   }
                   catch (Exception)
                   {
-                      System.Threading.Thread.ResetAbort();
+                      // Only a thread stopping itself has an abort of its own to cancel.
+                      if ((System.Threading.Thread.CurrentThread.ThreadState & ThreadState.AbortRequested) != 0)
+                      {
+                          System.Threading.Thread.ResetAbort();
+                      }
                   }
              }
         }

@@ -79,6 +79,21 @@ namespace U.Thread.Tests
         }
 
         [Fact]
+        public void StopTaskOfAThreadStopsAnotherThreadAndLetsAThreadStoppingItselfGoOn()
+        {
+            var other = new System.Threading.Thread(() => { while (true) System.Threading.Thread.Sleep(20); });
+            other.Start();
+            ThreadService<ControlJob>.StopTask(other);
+            Assert.False(other.IsAlive);
+
+            bool wentOn = false;
+            var self = new System.Threading.Thread(() => { ThreadService<ControlJob>.StopTask(System.Threading.Thread.CurrentThread); wentOn = true; });
+            self.Start();
+            self.Join();
+            Assert.True(wentOn);
+        }
+
+        [Fact]
         public void CreateJoinThreadReturnsOnlyAfterItsThreadHasFinished()
         {
             bool done = false;
