@@ -121,14 +121,14 @@ namespace U.UsbHelp
 
         private int aysncUpdateDevice_i = 0;
         /// <summary>
-        /// The lock is taken on the old list object, then the field is replaced, so two overlapping
-        /// ticks can lock different objects.
+        /// The lock is taken on the known list, which is never replaced, so overlapping ticks run
+        /// one after the other.
         /// </summary>
         private void UpdateDevice(bool ComType)
         {
             if (m_DeviceList == null)
                 m_DeviceList = new List<MainUsbDevice>();
-            lock (m_DeviceList)
+            lock (n_DeviceList)
             {
                 // GetDevices returns null on a system error; SendMsg then finds no arrivals, and its
                 // removal comparison throws while devices are known, so the tick reports nothing.

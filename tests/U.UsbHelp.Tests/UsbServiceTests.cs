@@ -86,6 +86,21 @@ namespace U.UsbHelp.Tests
         }
 
         [Fact]
+        public void DevicesUnpluggedTogetherAreEachRemovedOnceWhileARemovalHandlerTakesLongerThanATick()
+        {
+            Plug(Phone + Iphone);
+            Wait(news, "VID_05AC", 1);
+            Wait(news, "VID_18D1", 1);
+            UsbService.RemoveDeviceHandler slow = (o, d) => System.Threading.Thread.Sleep(1500);
+            UsbService.Instance().RemoveDeviceEvent += slow;
+            Plug("");
+            System.Threading.Thread.Sleep(4500);
+            UsbService.Instance().RemoveDeviceEvent -= slow;
+            Assert.Single(Wait(removed, "VID_18D1", 1));
+            Assert.Single(Wait(removed, "VID_05AC", 1));
+        }
+
+        [Fact]
         public void DriverPackageIsDownloadedAndInstalledOnTheAdbInterface()
         {
             Directory.CreateDirectory(Path.Combine(Data, "package"));
