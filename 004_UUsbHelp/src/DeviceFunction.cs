@@ -495,9 +495,9 @@ namespace U.UsbHelp
             try
             {
                 string strBuf = Marshal.PtrToStringAnsi(ptrBuf);
-                // On this branch the buffer is returned without being freed.
                 if (!isHidItem(strBuf))
                 {
+                    Marshal.FreeHGlobal(ptrBuf);
                     return string.Empty;
                 }
                 Marshal.FreeHGlobal(ptrBuf);
