@@ -76,6 +76,10 @@ namespace U.Program
                 memStream.Write(buffer2, 0, buffer2.Length);
                 fileStream.Close();
             }
+            // The last boundary closes the body: "--" in place of its line end.
+            memStream.SetLength(memStream.Length - 2);
+            byte[] endbytes = System.Text.Encoding.ASCII.GetBytes("--\r\n");
+            memStream.Write(endbytes, 0, endbytes.Length);
             request.ContentLength = memStream.Length;
             request.Timeout = 100000000;
 
@@ -140,7 +144,7 @@ namespace U.Program
             StringBuilder sb = new StringBuilder();
             for (int i = 0; i < key.Count; i++)
             {
-                sb.Append(string.Format("{0}={1}&", key[i].Key, key[i].Value));
+                sb.Append(string.Format("{0}={1}&", key[i].Key, WebUtility.UrlEncode(key[i].Value)));
             }
             return sb.ToString();
         }

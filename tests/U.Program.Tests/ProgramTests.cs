@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Concurrent;
+using System.Collections.Generic;
 using System.Drawing;
 using System.IO;
 using System.IO.Compression;
@@ -197,6 +198,43 @@ namespace U.Program.Tests
             png.Write(head, 0, 8);
             png.Write(data, 0, data.Length);
             png.Write(tail, 0, 4);
+        }
+
+        [Fact]
+        public void RequestsCarryTheirValuesEncodedAndAnUploadEndsWithTheClosingBoundary()
+        {
+            // A server that answers each request with its query (GET) or its body (POST).
+            System.Net.Sockets.TcpListener free = new System.Net.Sockets.TcpListener(IPAddress.Loopback, 0);
+            free.Start();
+            string url = "http://127.0.0.1:" + ((IPEndPoint)free.LocalEndpoint).Port + "/";
+            free.Stop();
+            HttpListener server = new HttpListener();
+            server.Prefixes.Add(url);
+            server.Start();
+            new System.Threading.Thread(() =>
+            {
+                while (true)
+                {
+                    HttpListenerContext c = server.GetContext();
+                    string text = c.Request.HttpMethod == "GET" ? c.Request.RawUrl : new StreamReader(c.Request.InputStream).ReadToEnd();
+                    byte[] answer = System.Text.Encoding.UTF8.GetBytes(text);
+                    c.Response.OutputStream.Write(answer, 0, answer.Length);
+                    c.Response.Close();
+                }
+            }) { IsBackground = true }.Start();
+            WebRequest.DefaultWebProxy = null;
+
+            string value = "a b+c&d=é";
+            var list = new List<KeyValuePair<string, string>> { new KeyValuePair<string, string>("q", value) };
+            Func<string, string> q = text => WebUtility.UrlDecode(text.Substring(text.IndexOf("q=") + 2).Split('&')[0]);
+            Assert.Equal(value, q(HttpWebInterface.SendRequest(list, url)));
+            Assert.Equal(value, q(HttpWebInterface.SendRequestPost(list, url)));
+
+            string file = Path.Combine(NewFolder(), "log.txt");
+            File.WriteAllText(file, "log");
+            string body = HttpWebInterface.UploadFilesToRemoteUrl(url, new Dictionary<string, string> { { "file", file } }, null, new Dictionary<string, string> { { "q", "x" } });
+            Assert.EndsWith("\r\n" + body.Substring(0, body.IndexOf("\r\n")) + "--\r\n", body);
+            server.Stop();
         }
 
         [Fact]
