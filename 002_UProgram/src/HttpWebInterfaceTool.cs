@@ -23,7 +23,7 @@ namespace U.Program
             LoadBrandList();
             for (int i = 0; i < BrandList.Count; i++)
             {
-                if (BrandList[i].ToLower().IndexOf(str) != -1)
+                if (BrandList[i].ToLower().IndexOf(str.ToLower()) != -1)
                 {
                     return BrandList[i].Split('|')[1];
                 }

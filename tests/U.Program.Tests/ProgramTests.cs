@@ -98,6 +98,8 @@ namespace U.Program.Tests
             Assert.Equal("Xiaomi", UsersTool.Instance().GetBrand("xiaomi"));
             Assert.Equal("Hisuite", HttpWebInterfaceTool.Instance().GetBrand("华为"));
             Assert.Equal("acme", UsersTool.Instance().GetBrand("acme"));
+            Assert.Equal("oppo", UsersTool.Instance().GetBrand("OPPO"));
+            Assert.Equal("tcl", HttpWebInterfaceTool.Instance().GetBrand("TCL"));
         }
 
         [Fact]
