@@ -148,19 +148,6 @@ namespace U.Mobile.Tests
         }
 
         [Fact]
-        public void QueuedDownloadStartsBehindAQueuedTaskWithoutItsDownload()
-        {
-            byte[] apk = File.ReadAllBytes(PhoneFixture.Apk("com.test.q"));
-            PhoneFixture.Server("dl.apps.example/q.apk", apk);
-            PhoneFixture.Server("api.service.example/clientData.php/action=getApp&AppId=9", System.Text.Encoding.UTF8.GetBytes(
-                "<item><response_content><AppName>Q</AppName><AppImg>q.png</AppImg><AppFile>http://dl.apps.example/q.apk</AppFile><AppSize>" + apk.Length + "</AppSize></response_content></item>"));
-            AppInstalTaskTool tool = new AppInstalTaskTool(null);
-            tool.TaskList.Add(new AppInstalTaskInfo { TaskName = "Gone", DowSource = 99, Status = InstallationState.等待下载 });
-            tool.OpenDownload(9, "");
-            Assert.NotNull(Wait(() => tool.TaskList.FirstOrDefault(t => t.DowSource == 9 && t.Status == InstallationState.等待安装)));
-        }
-
-        [Fact]
         public void BundlesInstallTheirApkAndCopyTheirFilesToTheAppDataOrTheSdCard()
         {
             AppInstalTaskTool tool = AppInstalTaskTool.Instance(f.Phone);
@@ -302,8 +289,12 @@ namespace U.Mobile.Tests
             PhoneFixture.Server("api.service.example/clientData.php/action=getApp&AppId=7", System.Text.Encoding.UTF8.GetBytes(
                 "<item><response_content><AppName>Dl</AppName><AppImg>dl.png</AppImg><AppFile>http://dl.apps.example/dl.apk</AppFile><AppSize>" + apk.Length + "</AppSize></response_content></item>"));
             AppInstalTaskTool tool = AppInstalTaskTool.Instance(f.Phone);
+            // A queued task whose download is gone does not hold up the one behind it.
+            AppInstalTaskInfo gone = new AppInstalTaskInfo { TaskName = "Gone", DowSource = 99, Status = InstallationState.等待下载 };
+            tool.TaskList.Add(gone);
             tool.OpenDownload(7, "");
             Assert.NotNull(Wait(() => tool.TaskList.FirstOrDefault(t => t.DowSource == 7 && t.Status == InstallationState.安装成功)));
+            tool.TaskList.Remove(gone);
             Assert.Contains("com.test.dl", File.ReadAllText(Phone("data/system/packages.list")));
             tool.SaveTask();
 
