@@ -266,7 +266,7 @@ namespace U.Mobile
                 return;
             }
 
-            // Matched by substring, because installationApk returns the raw installer output.
+            // installationApk returns "Success" or the bare INSTALL_ code of the failure.
             if (instal.IndexOf("Success") != -1)
             {
                 info.State = InstallationState.OK;
