@@ -10,7 +10,7 @@ namespace U.Thread
     /// </summary>
     public class ThreadFact<T>
     {
-        public Task thread;
+        public Task task;
 
         private CancellationTokenSource tokenSource = new CancellationTokenSource();
 
@@ -54,11 +54,11 @@ namespace U.Thread
 
             // The token only stops the task if it is cancelled before the task begins running.
             // After that, the work item must check Token itself for StopTask to have any effect.
-            thread = new Task(() => { Start(_obj); }, this.Token);
-            thread.Start();
+            task = new Task(() => { Start(_obj); }, this.Token);
+            task.Start();
             // This continuation runs only when the task faults. Reading t.Exception marks the
             // fault as observed.
-            thread.ContinueWith(t =>
+            task.ContinueWith(t =>
             {
                 ae = t.Exception;
             }, TaskContinuationOptions.OnlyOnFaulted);
@@ -78,7 +78,7 @@ namespace U.Thread
         {
             get
             {
-                return thread.Status;
+                return task.Status;
             }
         }
         
