@@ -47,7 +47,6 @@ namespace U.Thread
 
         public ThreadFact(Action<T> _start, T _obj, string GroupName)
         {
-            AggregateException ae = null;
             this.Start = _start;
             this.Obj = _obj;
             this.GroupName = GroupName;
@@ -60,7 +59,7 @@ namespace U.Thread
             // fault as observed.
             task.ContinueWith(t =>
             {
-                ae = t.Exception;
+                _ = t.Exception;
             }, TaskContinuationOptions.OnlyOnFaulted);
         }
 
