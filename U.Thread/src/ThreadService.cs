@@ -31,28 +31,28 @@ namespace U.Thread
         }
         public static ThreadFact<T> Instance(Action<T> _start, T _obj, string GroupName)
         {
-            ThreadFact<T> sk = new ThreadFact<T>(_start, _obj, GroupName);
+            ThreadFact<T> fact = new ThreadFact<T>(_start, _obj, GroupName);
             lock (S_Task)
             {
-                S_Task.Add(sk);
+                S_Task.Add(fact);
             }
-            return sk;
+            return fact;
         }
 
         public static ThreadControl<T> InstanceControl(Action<T> _start, T _obj, string GroupName)
         {
-            ThreadControl<T> sk = new ThreadControl<T>(_start, _obj, GroupName);
-            S_Thread.Add(sk);
-            return sk;
+            ThreadControl<T> control = new ThreadControl<T>(_start, _obj, GroupName);
+            S_Thread.Add(control);
+            return control;
         }
         /// <summary>
         /// This overload always creates the thread at AboveNormal priority.
         /// </summary>
-        public static ThreadControl<T> InstanceControl(Action<T> _start, T _obj, string GroupName,bool flg)
+        public static ThreadControl<T> InstanceControl(Action<T> _start, T _obj, string GroupName,bool priority)
         {
-            ThreadControl<T> sk = new ThreadControl<T>(_start, _obj, GroupName,true);
-            S_Thread.Add(sk);
-            return sk;
+            ThreadControl<T> control = new ThreadControl<T>(_start, _obj, GroupName,true);
+            S_Thread.Add(control);
+            return control;
         }
         static void T_CheckingThread_Elapsed(object sender, System.Timers.ElapsedEventArgs e)
         {
@@ -73,9 +73,9 @@ namespace U.Thread
         {
             // Stopping works on a snapshot of the list, so the list can be changed while the loop
             // runs.
-            foreach (ThreadControl<T> sk in S_Thread.Where(com => com.GroupName == Key).ToArray())
+            foreach (ThreadControl<T> control in S_Thread.Where(item => item.GroupName == Key).ToArray())
             {
-                sk.StopTask();
+                control.StopTask();
             }
             // After stopping, every entry in the group is dropped. TaskDeleteEnd stops the same
             // threads but keeps their entries.
@@ -110,17 +110,17 @@ namespace U.Thread
         /// </summary>
         public static void CreateJoinThread(Action<T> _start, T _obj, string GroupName)
         {
-            ThreadControl<T> sk = InstanceControl(_start, _obj, GroupName);
-            sk.thread.Join();
+            ThreadControl<T> control = InstanceControl(_start, _obj, GroupName);
+            control.thread.Join();
         }
 
         public static void TaskDeleteEnd(string key)
         {
-            foreach (ThreadControl<T> sk in ThreadService<T>.S_Thread.ToArray())
+            foreach (ThreadControl<T> control in ThreadService<T>.S_Thread.ToArray())
             {
-                if (sk.GroupName == key)
+                if (control.GroupName == key)
                 {
-                    sk.StopTask();
+                    control.StopTask();
                 }
             }
         }
