@@ -32,7 +32,7 @@ namespace U.Thread
             this.GroupName = GroupName;
             // The lambda reads the obj field when the thread runs. The field is assigned before
             // Start, so the thread sees _obj.
-            thread = new System.Threading.Thread(ar => _start(obj));
+            thread = new System.Threading.Thread(state => _start(obj));
             // As a background thread it does not keep the process alive at exit.
             thread.IsBackground = true;
             thread.Priority = ThreadPriority.Normal;
@@ -43,7 +43,7 @@ namespace U.Thread
             this.Start = _start;
             this.Obj = _obj;
             this.GroupName = GroupName;
-            thread = new System.Threading.Thread(ar => _start(obj));
+            thread = new System.Threading.Thread(state => _start(obj));
             thread.IsBackground = true;
             thread.Priority = ThreadPriority.AboveNormal;
             thread.Start();
