@@ -60,7 +60,7 @@ namespace U.UsbHelp
             IntPtr deviceInfoSet = getDeviceInfoSet("USB", 6);
             SetupApi.SP_DEVINFO_DATA deviceInfoData = new SetupApi.SP_DEVINFO_DATA();
             deviceInfoData.cbSize = Marshal.SizeOf(deviceInfoData);
-            bool isTrue = false;
+            bool found = false;
             for (uint i = 0; SetupApi.SetupDiEnumDeviceInfo(deviceInfoSet, i, ref deviceInfoData) !=
                            IntPtr.Zero; i++)
             {
@@ -74,7 +74,7 @@ namespace U.UsbHelp
                         String[] hid = usb.Hid.ToLower().Split('\\');
                         if (instance_id.ToLower().IndexOf(hid[1]) != -1 && instance_id.ToLower().IndexOf(usb.PerId.ToLower()) != -1)
                         {
-                            isTrue = true;
+                            found = true;
                             if (!string.IsNullOrEmpty(instance_id))
                             {
                                 // IsUsb is true when no existing child has this hardware ID, so
@@ -99,7 +99,7 @@ namespace U.UsbHelp
                 }
             }
             SetupApi.SetupDiDestroyDeviceInfoList(deviceInfoSet);
-            if (!isTrue)
+            if (!found)
             {
                 return null;
             }
@@ -425,11 +425,11 @@ namespace U.UsbHelp
         [System.Runtime.InteropServices.DllImport("user32.dll")]
         public static extern int ReleaseDC(IntPtr handle, IntPtr hdc);  
 
-        public static string get_compatible_id(IntPtr deviceInfoSet, SetupApi.SP_DEVINFO_DATA da)//获取兼容id
+        public static string get_compatible_id(IntPtr deviceInfoSet, SetupApi.SP_DEVINFO_DATA deviceInfoData)//获取兼容id
         {
             try
             {
-                IntPtr buffer = getProperty(deviceInfoSet, da, SetupApi.RegistryProperty.SPDRP_COMPATIBLEIDS);
+                IntPtr buffer = getProperty(deviceInfoSet, deviceInfoData, SetupApi.RegistryProperty.SPDRP_COMPATIBLEIDS);
                 if (buffer != IntPtr.Zero)
                 {
                    // Only the first string of the property is read, so a list of compatible IDs
@@ -468,13 +468,13 @@ namespace U.UsbHelp
             return string.Empty;
         }
 
-        private static string get_instance_id(IntPtr deviceInfoSet, SetupApi.SP_DEVINFO_DATA da)
+        private static string get_instance_id(IntPtr deviceInfoSet, SetupApi.SP_DEVINFO_DATA deviceInfoData)
         {
             StringBuilder str = new StringBuilder(513);
             int size;
             // The buffer holds 513 characters; a longer instance ID fails the call and yields
             // null.
-            if (SetupApi.SetupDiGetDeviceInstanceId(deviceInfoSet, ref da, str, 513, out size))
+            if (SetupApi.SetupDiGetDeviceInstanceId(deviceInfoSet, ref deviceInfoData, str, 513, out size))
             {
                 return str.ToString();
             }
