@@ -158,9 +158,9 @@ namespace U.UsbHelp
             return true;
         }
         public void DeleteDevice(string usbid) {
-            n_DeviceList.RemoveAll(delegate(MainUsbDevice com)
+            n_DeviceList.RemoveAll(delegate(MainUsbDevice device)
             {
-                return com.Hid == usbid;
+                return device.Hid == usbid;
             });
         }
 
@@ -212,19 +212,19 @@ namespace U.UsbHelp
             {
                 for (int i = 0; i < newHardware.Count; i++)
                 {
-                    bool aa = true;
+                    bool notFound = true;
                     for (int j = 0; j < deviceList.Count; j++)
                     {
                         if (newHardware[i].Serialnumber != null)
                         {
                             if (deviceList[j].Serialnumber == newHardware[i].Serialnumber)
                             {
-                                aa = false;
+                                notFound = false;
                                 break;
                             }
                         }
                     }
-                    if (aa)
+                    if (notFound)
                     {
                         tempList.Add(newHardware[i]);
                     }
