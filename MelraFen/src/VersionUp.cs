@@ -59,14 +59,14 @@ namespace MelraFen
 
                 var path = ConfigurationManager.AppSettings["VersionUri"];
 
-                XmlDocument yXmlDocument = new XmlDocument();
-                yXmlDocument.Load(path);
-                XmlNode StreeNode = yXmlDocument.SelectSingleNode("Version");
+                XmlDocument versionDocument = new XmlDocument();
+                versionDocument.Load(path);
+                XmlNode versionNode = versionDocument.SelectSingleNode("Version");
 
-                oldVersion.VersionId = Convert.ToInt32(StreeNode.ChildNodes[0].InnerText);
-                oldVersion.VersionName = StreeNode.ChildNodes[1].InnerText;
-                oldVersion.VersionLeve = Convert.ToInt32(StreeNode.ChildNodes[2].InnerText);
-                oldVersion.VersionFile = StreeNode.ChildNodes[3].InnerText;
+                oldVersion.VersionId = Convert.ToInt32(versionNode.ChildNodes[0].InnerText);
+                oldVersion.VersionName = versionNode.ChildNodes[1].InnerText;
+                oldVersion.VersionLeve = Convert.ToInt32(versionNode.ChildNodes[2].InnerText);
+                oldVersion.VersionFile = versionNode.ChildNodes[3].InnerText;
             }
             catch
             {
