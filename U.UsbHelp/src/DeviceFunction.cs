@@ -21,10 +21,9 @@ namespace U.UsbHelp
         {
             try
             {
-                ManagementObjectCollection coll = null;
                 IntPtr deviceInfoSet = getDeviceInfoSet(enumerator, flag);
 
-                List<MainUsbDevice> deviceIds = enumDevicesFromInfoSet(deviceInfoSet, ComType, coll);
+                List<MainUsbDevice> deviceIds = enumDevicesFromInfoSet(deviceInfoSet, ComType, null);
 
                 SetupApi.SetupDiDestroyDeviceInfoList(deviceInfoSet);
                 return deviceIds;
