@@ -16,7 +16,7 @@ namespace U.Program
         /// <summary>
         /// 文件路径
         /// </summary>
-        string sql = "Data Source=" + UTool.GetLocation() + "\\db\\UPhone_Pc.db";
+        string connectionString = "Data Source=" + UTool.GetLocation() + "\\db\\UPhone_Pc.db";
 
         private static SqlProgram _Instance;
 
@@ -33,10 +33,10 @@ namespace U.Program
             };
             if (PortSelect() == 0)
             {
-                SQLiteHelper.ExecuteNonQuery(sql, "INSERT INTO U_Port Values(@Port)", objs);
+                SQLiteHelper.ExecuteNonQuery(connectionString, "INSERT INTO U_Port Values(@Port)", objs);
                 return;
             }
-            SQLiteHelper.ExecuteNonQuery(sql, "Update U_Port set  Port=@Port ", objs);
+            SQLiteHelper.ExecuteNonQuery(connectionString, "Update U_Port set  Port=@Port ", objs);
         }
 
         /// <summary>
@@ -45,7 +45,7 @@ namespace U.Program
         /// <returns></returns>
         public int PortSelect()
         {
-            object obj = SQLiteHelper.ExecuteScalar(sql, "Select * from U_Port");
+            object obj = SQLiteHelper.ExecuteScalar(connectionString, "Select * from U_Port");
             if (obj == null)
             {
                 return 0;
@@ -85,7 +85,7 @@ namespace U.Program
                 info.StoresName
             };
 
-            SQLiteHelper.ExecuteNonQuery(sql, "INSERT INTO U_NewUserInfo Values(@UserName,@AutoLogin,@FinallyLogin,@Photos,@BaseName,@UserPwd,@StoresName)", objs);
+            SQLiteHelper.ExecuteNonQuery(connectionString, "INSERT INTO U_NewUserInfo Values(@UserName,@AutoLogin,@FinallyLogin,@Photos,@BaseName,@UserPwd,@StoresName)", objs);
         }
 
       
@@ -100,7 +100,7 @@ namespace U.Program
                 UserName
             };
 
-            using (IDataReader dr = SQLiteHelper.ExecuteReader(sql, "Select * from U_NewUserInfo where UserName=@UserName", objs))
+            using (IDataReader dr = SQLiteHelper.ExecuteReader(connectionString, "Select * from U_NewUserInfo where UserName=@UserName", objs))
             {
                 if (dr.Read())
                 {
@@ -115,7 +115,7 @@ namespace U.Program
         /// <returns></returns>
         public UserInfo UserSelect()
         {
-            using (IDataReader dr = SQLiteHelper.ExecuteReader(sql, "Select  * from U_NewUserInfo where AutoLogin=1 order by FinallyLogin desc"))
+            using (IDataReader dr = SQLiteHelper.ExecuteReader(connectionString, "Select  * from U_NewUserInfo where AutoLogin=1 order by FinallyLogin desc"))
             {
                 if (dr.Read())
                 {
@@ -148,7 +148,7 @@ namespace U.Program
             object[] objs = new object[]{
                long.Parse( DateTime.Now.ToString("yyyyMMddHHmmss")),UserName
             };
-            SQLiteHelper.ExecuteNonQuery(sql, "Update U_NewUserInfo set FinallyLogin=@FinallyLogin where UserName=@UserName", objs);
+            SQLiteHelper.ExecuteNonQuery(connectionString, "Update U_NewUserInfo set FinallyLogin=@FinallyLogin where UserName=@UserName", objs);
         }
 
         /// <summary>
@@ -160,7 +160,7 @@ namespace U.Program
             object[] objs = new object[]{
                poto,pwd,StoresName,autologin,UserName
             };
-            SQLiteHelper.ExecuteNonQuery(sql, "Update U_NewUserInfo set Photos=@Photos,UserPwd=@pwd ,StoresName=@StoresName, Autologin=@autologin  where UserName=@UserName", objs);
+            SQLiteHelper.ExecuteNonQuery(connectionString, "Update U_NewUserInfo set Photos=@Photos,UserPwd=@pwd ,StoresName=@StoresName, Autologin=@autologin  where UserName=@UserName", objs);
         }
 
         /// <summary>
@@ -172,7 +172,7 @@ namespace U.Program
             object[] objs = new object[] {
                 UserName
             };
-            SQLiteHelper.ExecuteNonQuery(sql, "Delete from U_NewUserInfo where UserName=@UserName", objs);
+            SQLiteHelper.ExecuteNonQuery(connectionString, "Delete from U_NewUserInfo where UserName=@UserName", objs);
         }
 
         /// <summary>
@@ -181,7 +181,7 @@ namespace U.Program
         /// <returns></returns>
         public List<UserInfo> UserSelectList()
         {
-            using (IDataReader dr = SQLiteHelper.ExecuteReader(sql, "Select * from U_NewUserInfo  order by FinallyLogin desc"))
+            using (IDataReader dr = SQLiteHelper.ExecuteReader(connectionString, "Select * from U_NewUserInfo  order by FinallyLogin desc"))
             {
                 List<UserInfo> list = new List<UserInfo>();
                 while (dr.Read())
@@ -202,7 +202,7 @@ namespace U.Program
         /// <returns></returns>
         public List<SoftwareLibraryInfo> SoftwareSelect()
         {
-            using (IDataReader dr = SQLiteHelper.ExecuteReader(sql, "Select * from U_Software   "))
+            using (IDataReader dr = SQLiteHelper.ExecuteReader(connectionString, "Select * from U_Software   "))
             {
                 List<SoftwareLibraryInfo> list = new List<SoftwareLibraryInfo>();
                 while (dr.Read())
@@ -225,7 +225,7 @@ namespace U.Program
                  info.Path,
                 info.SoftwaredName
             };
-            SQLiteHelper.ExecuteNonQuery(sql, "Insert into U_Software VALUES(@SoftwaredPath,@SoftwaredName)", objs);
+            SQLiteHelper.ExecuteNonQuery(connectionString, "Insert into U_Software VALUES(@SoftwaredPath,@SoftwaredName)", objs);
         }
 
         /// <summary>
@@ -238,7 +238,7 @@ namespace U.Program
                  info.Path,
                 info.SoftwaredName
             };
-            SQLiteHelper.ExecuteNonQuery(sql, "Update  U_Software set SoftwaredPath= @SoftwaredPath Where SoftwaredName=@SoftwaredName", objs);
+            SQLiteHelper.ExecuteNonQuery(connectionString, "Update  U_Software set SoftwaredPath= @SoftwaredPath Where SoftwaredName=@SoftwaredName", objs);
 
         }
 
@@ -251,7 +251,7 @@ namespace U.Program
             object[] objs = new object[]{
                SoftwaredName
             };
-            SQLiteHelper.ExecuteNonQuery(sql, "Delete from U_Software Where SoftwaredName=@SoftwaredName", objs);
+            SQLiteHelper.ExecuteNonQuery(connectionString, "Delete from U_Software Where SoftwaredName=@SoftwaredName", objs);
 
         }
         #endregion
