@@ -165,8 +165,8 @@ namespace U.Program
                 if (File.Exists(fname))
                 {
                     IphoneTool Plist = new IphoneTool();
-                    var t = (Dictionary<object, object>)Plist.ManagedPropertyListFromXMLData(fname);
-                    info.RawInfoDict = t;
+                    var infoPlist = (Dictionary<object, object>)Plist.ManagedPropertyListFromXMLData(fname);
+                    info.RawInfoDict = infoPlist;
                 }
 
                 try
@@ -294,69 +294,69 @@ namespace U.Program
                         {
                             string iosImg = string.Empty;
                             IphoneTool Plist = new IphoneTool();
-                            var t = (Dictionary<object, object>)Plist.ManagedPropertyListFromXMLData(fname);
-                            info.RawInfoDict = t;
+                            var infoPlist = (Dictionary<object, object>)Plist.ManagedPropertyListFromXMLData(fname);
+                            info.RawInfoDict = infoPlist;
 
-                            if (t != null)
+                            if (infoPlist != null)
                             {
-                                if (string.IsNullOrEmpty(info.AppName) && t.ContainsKey("CFBundleDisplayName"))
+                                if (string.IsNullOrEmpty(info.AppName) && infoPlist.ContainsKey("CFBundleDisplayName"))
                                 {
-                                    info.AppName = t["CFBundleDisplayName"].ToString();
+                                    info.AppName = infoPlist["CFBundleDisplayName"].ToString();
                                 }
                                 if (string.IsNullOrEmpty(info.AppName))
                                 {
-                                    if (t.ContainsKey("UIRoleDisplayName"))
+                                    if (infoPlist.ContainsKey("UIRoleDisplayName"))
                                     {
-                                        info.AppName = t["UIRoleDisplayName"].ToString();
+                                        info.AppName = infoPlist["UIRoleDisplayName"].ToString();
                                     }
-                                    else if (t.ContainsKey("CFBundleName"))
+                                    else if (infoPlist.ContainsKey("CFBundleName"))
                                     {
-                                        info.AppName = t["CFBundleName"].ToString();
+                                        info.AppName = infoPlist["CFBundleName"].ToString();
                                     }
-                                    else if (t.ContainsKey("RDPxlPackageName"))
+                                    else if (infoPlist.ContainsKey("RDPxlPackageName"))
                                     {
-                                        info.AppName = t["RDPxlPackageName"].ToString();
+                                        info.AppName = infoPlist["RDPxlPackageName"].ToString();
                                     }
                                 }
 
-                                if (t.ContainsKey("CFBundleIdentifier"))
+                                if (infoPlist.ContainsKey("CFBundleIdentifier"))
                                 {
-                                    info.ComPkgName = t["CFBundleIdentifier"].ToString();
+                                    info.ComPkgName = infoPlist["CFBundleIdentifier"].ToString();
                                 }
 
-                                if (string.IsNullOrEmpty(info.Version) && t.ContainsKey("CFBundleShortVersionString"))
+                                if (string.IsNullOrEmpty(info.Version) && infoPlist.ContainsKey("CFBundleShortVersionString"))
                                 {
-                                    var tmp = t["CFBundleShortVersionString"];
-                                    if (tmp is string)
+                                    var shortVersion = infoPlist["CFBundleShortVersionString"];
+                                    if (shortVersion is string)
                                     {
-                                        info.Version = tmp.ToString();
+                                        info.Version = shortVersion.ToString();
                                     }
                                 }
-                                else if (t.ContainsKey("CFBundleVersion"))
+                                else if (infoPlist.ContainsKey("CFBundleVersion"))
                                 {
-                                    info.Version = t["CFBundleVersion"].ToString();
+                                    info.Version = infoPlist["CFBundleVersion"].ToString();
                                 }
 
 
-                                if (t.ContainsKey("CFBundleIconFile"))
+                                if (infoPlist.ContainsKey("CFBundleIconFile"))
                                 { //取图片信息
-                                    iosImg = GetIosImage(t, "CFBundleIconFile");
+                                    iosImg = GetIosImage(infoPlist, "CFBundleIconFile");
                                 }
-                                else if (t.ContainsKey("CFBundleIconFiles"))
+                                else if (infoPlist.ContainsKey("CFBundleIconFiles"))
                                 { //取图片信息
-                                    iosImg = GetIosImage(t, "CFBundleIconFiles");
+                                    iosImg = GetIosImage(infoPlist, "CFBundleIconFiles");
                                 }
-                                else if (t.ContainsKey("CFBundleIcons"))
+                                else if (infoPlist.ContainsKey("CFBundleIcons"))
                                 { //取图片信息
                                     try
                                     {
-                                        var tmp = (Dictionary<object, object>)t["CFBundleIcons"];
-                                        if (tmp.ContainsKey("CFBundlePrimaryIcon"))
+                                        var icons = (Dictionary<object, object>)infoPlist["CFBundleIcons"];
+                                        if (icons.ContainsKey("CFBundlePrimaryIcon"))
                                         {
-                                            var tmp2 = (Dictionary<object, object>)tmp["CFBundlePrimaryIcon"];
-                                            if (tmp2.ContainsKey("CFBundleIconFiles"))
+                                            var primaryIcon = (Dictionary<object, object>)icons["CFBundlePrimaryIcon"];
+                                            if (primaryIcon.ContainsKey("CFBundleIconFiles"))
                                             {
-                                                iosImg = GetIosImage(tmp2, "CFBundleIconFiles");
+                                                iosImg = GetIosImage(primaryIcon, "CFBundleIconFiles");
                                             }
                                         }
                                     }
