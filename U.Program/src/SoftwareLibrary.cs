@@ -185,7 +185,7 @@ namespace U.Program
             }
         }
 
-        private string GetApkFileName(string filename)
+        private string GetNtpkApkInfo(string filename)
         {
             string path = Path.Combine(Path.GetPathRoot(filename), "Nt");
             string guid = Guid.NewGuid().ToString("N").Substring(0, 4);
@@ -204,13 +204,13 @@ namespace U.Program
 
                 if (UTool.UnZipFile(filename, path, apkname, apkname))
                 {
-                    string laterinfo = UTool.GetApkInfo(path + "\\" + apkname);
+                    string apkInfo = UTool.GetApkInfo(path + "\\" + apkname);
                     try
                     {
                         Directory.Delete(path, true);
                     }
                     catch { }
-                    return laterinfo;
+                    return apkInfo;
                 }
 
             }
@@ -248,7 +248,7 @@ namespace U.Program
                         string ApkInfo = string.Empty;
                         if (Path.GetExtension(filename).ToLower() == ".ntpk")
                         {
-                            ApkInfo = GetApkFileName(filename);
+                            ApkInfo = GetNtpkApkInfo(filename);
 
                         }
                         else
