@@ -72,7 +72,6 @@ namespace U.Program
             soinfo.List.Clear();
             try
             {
-                string msg = string.Empty;
                 DirectoryInfo dir = new DirectoryInfo(path);
                 FileSystemInfo[] fileinfo = dir.GetFileSystemInfos();  //返回目录中所有文件和子目录
                 fileinfo.AsParallel();
@@ -153,8 +152,6 @@ namespace U.Program
 
                 SoftwareInfo info = new SoftwareInfo();
 
-                string packagePath = UTool.GetPackagePath();
-
                 info.SoftwarDate = file.CreationTime;
                 info.FileName = filename;
 
@@ -195,8 +192,6 @@ namespace U.Program
                 Directory.CreateDirectory(path);
                 File.SetAttributes(path, FileAttributes.Hidden);
             }
-
-            string xmlfile = Path.GetFileName(filename);
 
             if (UTool.UnZipFile(filename, path, "app.xml", "app.xml"))
             {
