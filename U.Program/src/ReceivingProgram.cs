@@ -35,10 +35,10 @@ namespace U.Program
         {
             service.BeginAccept(new AsyncCallback((IAsyncResult ar) =>
             {
-                Socket accsec;
+                Socket client;
                 try
                 {
-                    accsec = service.EndAccept(ar);
+                    client = service.EndAccept(ar);
                 }
                 catch (ObjectDisposedException)
                 {
@@ -48,13 +48,13 @@ namespace U.Program
                 try
                 {
                     byte[] bytes = new byte[4];
-                    accsec.Receive(bytes);
+                    client.Receive(bytes);
                     string length = System.Text.Encoding.Default.GetString(bytes);
-                    int num;
-                    if (int.TryParse(length, System.Globalization.NumberStyles.HexNumber, System.Globalization.CultureInfo.InvariantCulture, out num) && num >= 0)
+                    int size;
+                    if (int.TryParse(length, System.Globalization.NumberStyles.HexNumber, System.Globalization.CultureInfo.InvariantCulture, out size) && size >= 0)
                     {
-                        byte[] msg = new byte[num];
-                        accsec.Receive(msg);
+                        byte[] msg = new byte[size];
+                        client.Receive(msg);
                         ManageCommand(msg);
                     }
                 }
@@ -63,8 +63,8 @@ namespace U.Program
                 }
                 finally
                 {
-                    accsec.Close();
-                    accsec.Dispose();
+                    client.Close();
+                    client.Dispose();
                 }
                 Accept();
 
