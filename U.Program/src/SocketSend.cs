@@ -22,8 +22,8 @@ namespace U.Program
             {
                 Random random = new Random();
                 int localport = random.Next(10000, 40000);
-                IPAddress iap = IPAddress.Parse("127.0.0.1");
-                IPEndPoint localEnd = new IPEndPoint(iap, localport);
+                IPAddress address = IPAddress.Parse("127.0.0.1");
+                IPEndPoint localEnd = new IPEndPoint(address, localport);
                 sockets.Bind(localEnd);
                 sockets.Connect(IPAddress.Parse("127.0.0.1"), this.port);
                 sockets.SendTimeout = 10000;
@@ -45,14 +45,14 @@ namespace U.Program
 
         public void SendMsg(string msg)
         {
-            byte[] info = System.Text.Encoding.Default.GetBytes(msg);
-            string length = info.Length.ToString("X");
+            byte[] msgBytes = System.Text.Encoding.Default.GetBytes(msg);
+            string length = msgBytes.Length.ToString("X");
             for (int i = length.Length; i < 4; i++)
             {
                 length = "0" + length;
             }
-            byte[] infos = System.Text.Encoding.Default.GetBytes(length + msg);
-            Client.Send(infos);
+            byte[] frame = System.Text.Encoding.Default.GetBytes(length + msg);
+            Client.Send(frame);
         }
 
         public void Closes()
