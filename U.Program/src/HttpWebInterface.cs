@@ -52,8 +52,8 @@ namespace U.Program
                 memStream.Write(formitembytes, 0, formitembytes.Length);
             }
             memStream.Write(boundarybytes, 0, boundarybytes.Length);
-            byte[] buffer2 = System.Text.Encoding.ASCII.GetBytes("\r\n");
-            memStream.Write(buffer2, 0, buffer2.Length);
+            byte[] newline = System.Text.Encoding.ASCII.GetBytes("\r\n");
+            memStream.Write(newline, 0, newline.Length);
 
             string headerTemplate = "Content-Disposition: form-data; name=\"{0}\"; filename=\"{1}\"\r\n" + "Content-Type: application/octet-stream\r\n\r\n";
             foreach (KeyValuePair<string, string> vaule in files)
@@ -69,11 +69,11 @@ namespace U.Program
                 {
                     memStream.Write(buffer, 0, bytesRead);
                 }
-                buffer2 = System.Text.Encoding.ASCII.GetBytes("\r\n");
-                memStream.Write(buffer2, 0, buffer2.Length);
+                newline = System.Text.Encoding.ASCII.GetBytes("\r\n");
+                memStream.Write(newline, 0, newline.Length);
                 memStream.Write(boundarybytes, 0, boundarybytes.Length);
 
-                memStream.Write(buffer2, 0, buffer2.Length);
+                memStream.Write(newline, 0, newline.Length);
                 fileStream.Close();
             }
             // The last boundary closes the body: "--" in place of its line end.
@@ -94,8 +94,8 @@ namespace U.Program
             HttpWebResponse response = (HttpWebResponse)request.GetResponse();
             if (response.StatusCode == HttpStatusCode.OK)
             {
-                StreamReader stream1 = new StreamReader(response.GetResponseStream(), Encoding.UTF8);
-                string backstr = stream1.ReadToEnd();
+                StreamReader reader = new StreamReader(response.GetResponseStream(), Encoding.UTF8);
+                string backstr = reader.ReadToEnd();
                 response.Close();
                 request = null;
                 response = null;
