@@ -118,12 +118,12 @@ namespace U.Program
                 var res = Resources.brand;
                 if (res != string.Empty)
                 {
-                    var ss = res.Split("\r\n".ToCharArray());
-                    for (int i = 0; i < ss.Length; i++)
+                    var lines = res.Split("\r\n".ToCharArray());
+                    for (int i = 0; i < lines.Length; i++)
                     {
-                        if (ss[i] != string.Empty)
+                        if (lines[i] != string.Empty)
                         {
-                            BrandList.Add(ss[i]);
+                            BrandList.Add(lines[i]);
                         }
                     }
                 }
