@@ -55,31 +55,31 @@ namespace U.Program
                 XmlDocument doc = new XmlDocument();
                 doc.XmlResolver = null;
                 doc.LoadXml(data);
-                foreach (XmlNode nodes in doc.SelectSingleNode("item/response_content").ChildNodes)
+                foreach (XmlNode node in doc.SelectSingleNode("item/response_content").ChildNodes)
                 {
-                    if (nodes.Name == "HardwareName")
+                    if (node.Name == "HardwareName")
                     {
-                        info.HardwareName = nodes.InnerText;
+                        info.HardwareName = node.InnerText;
                     }
-                    else if (nodes.Name == "HardwareDrive")
+                    else if (node.Name == "HardwareDrive")
                     {
-                        info.HardwareDrive = nodes.InnerText;
+                        info.HardwareDrive = node.InnerText;
                     }
-                    else if (nodes.Name == "HardwareEnId")
+                    else if (node.Name == "HardwareEnId")
                     {
-                        info.HardwareEnId = nodes.InnerText.Replace("@", "&");
+                        info.HardwareEnId = node.InnerText.Replace("@", "&");
                     }
-                    else if (nodes.Name == "HardwareDrive64")
+                    else if (node.Name == "HardwareDrive64")
                     {
-                        info.HardwareDrive64 = nodes.InnerText;
+                        info.HardwareDrive64 = node.InnerText;
                     }
-                    else if (nodes.Name == "HardwareDriveType")
+                    else if (node.Name == "HardwareDriveType")
                     {
-                        info.HardwareDriveType = int.Parse(nodes.InnerText);
+                        info.HardwareDriveType = int.Parse(node.InnerText);
                     }
-                    else if (nodes.Name == "AndroidUsbId")
+                    else if (node.Name == "AndroidUsbId")
                     {
-                        info.AndroidUsbId = nodes.InnerText.Replace("@", "&");
+                        info.AndroidUsbId = node.InnerText.Replace("@", "&");
                     }
                 }
                 ThreadService<HttpWebInterfaceTool>.Instance((ar) =>
