@@ -32,7 +32,7 @@ namespace U.Program
             }
         }
 
-        public static string UploadFilesToRemoteUrl(string url, Dictionary<string, string> files, string logpath, Dictionary<string, string> nvc)
+        public static string UploadFilesToRemoteUrl(string url, Dictionary<string, string> files, string logpath, Dictionary<string, string> fields)
         {
             string boundary = DateTime.Now.Ticks.ToString("x");
             HttpWebRequest request = (HttpWebRequest)WebRequest.Create(url);
@@ -45,9 +45,9 @@ namespace U.Program
 
             var boundarybytes = System.Text.Encoding.ASCII.GetBytes("--" + boundary);
             string formdataTemplate = "--" + boundary + "\r\n" + "Content-Disposition: form-data; name=\"{0}\"\r\n\r\n{1}\r\n";
-            foreach (string key in nvc.Keys)
+            foreach (string key in fields.Keys)
             {
-                string formitem = string.Format(formdataTemplate, key, nvc[key]);
+                string formitem = string.Format(formdataTemplate, key, fields[key]);
                 byte[] formitembytes = System.Text.Encoding.UTF8.GetBytes(formitem);
                 memStream.Write(formitembytes, 0, formitembytes.Length);
             }
