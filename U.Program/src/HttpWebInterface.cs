@@ -32,7 +32,7 @@ namespace U.Program
             }
         }
 
-        public static string UploadFilesToRemoteUrl(string url, Dictionary<string, string> files, string logpath, Dictionary<string, string> nvc)
+        public static string UploadFilesToRemoteUrl(string url, Dictionary<string, string> files, string logpath, Dictionary<string, string> fields)
         {
             string boundary = DateTime.Now.Ticks.ToString("x");
             HttpWebRequest request = (HttpWebRequest)WebRequest.Create(url);
@@ -45,15 +45,15 @@ namespace U.Program
 
             var boundarybytes = System.Text.Encoding.ASCII.GetBytes("--" + boundary);
             string formdataTemplate = "--" + boundary + "\r\n" + "Content-Disposition: form-data; name=\"{0}\"\r\n\r\n{1}\r\n";
-            foreach (string key in nvc.Keys)
+            foreach (string key in fields.Keys)
             {
-                string formitem = string.Format(formdataTemplate, key, nvc[key]);
+                string formitem = string.Format(formdataTemplate, key, fields[key]);
                 byte[] formitembytes = System.Text.Encoding.UTF8.GetBytes(formitem);
                 memStream.Write(formitembytes, 0, formitembytes.Length);
             }
             memStream.Write(boundarybytes, 0, boundarybytes.Length);
-            byte[] buffer2 = System.Text.Encoding.ASCII.GetBytes("\r\n");
-            memStream.Write(buffer2, 0, buffer2.Length);
+            byte[] newline = System.Text.Encoding.ASCII.GetBytes("\r\n");
+            memStream.Write(newline, 0, newline.Length);
 
             string headerTemplate = "Content-Disposition: form-data; name=\"{0}\"; filename=\"{1}\"\r\n" + "Content-Type: application/octet-stream\r\n\r\n";
             foreach (KeyValuePair<string, string> vaule in files)
@@ -69,11 +69,11 @@ namespace U.Program
                 {
                     memStream.Write(buffer, 0, bytesRead);
                 }
-                buffer2 = System.Text.Encoding.ASCII.GetBytes("\r\n");
-                memStream.Write(buffer2, 0, buffer2.Length);
+                newline = System.Text.Encoding.ASCII.GetBytes("\r\n");
+                memStream.Write(newline, 0, newline.Length);
                 memStream.Write(boundarybytes, 0, boundarybytes.Length);
 
-                memStream.Write(buffer2, 0, buffer2.Length);
+                memStream.Write(newline, 0, newline.Length);
                 fileStream.Close();
             }
             // The last boundary closes the body: "--" in place of its line end.
@@ -94,8 +94,8 @@ namespace U.Program
             HttpWebResponse response = (HttpWebResponse)request.GetResponse();
             if (response.StatusCode == HttpStatusCode.OK)
             {
-                StreamReader stream1 = new StreamReader(response.GetResponseStream(), Encoding.UTF8);
-                string backstr = stream1.ReadToEnd();
+                StreamReader reader = new StreamReader(response.GetResponseStream(), Encoding.UTF8);
+                string backstr = reader.ReadToEnd();
                 response.Close();
                 request = null;
                 response = null;

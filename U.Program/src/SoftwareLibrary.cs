@@ -72,7 +72,6 @@ namespace U.Program
             soinfo.List.Clear();
             try
             {
-                string msg = string.Empty;
                 DirectoryInfo dir = new DirectoryInfo(path);
                 FileSystemInfo[] fileinfo = dir.GetFileSystemInfos();  //返回目录中所有文件和子目录
                 fileinfo.AsParallel();
@@ -153,8 +152,6 @@ namespace U.Program
 
                 SoftwareInfo info = new SoftwareInfo();
 
-                string packagePath = UTool.GetPackagePath();
-
                 info.SoftwarDate = file.CreationTime;
                 info.FileName = filename;
 
@@ -165,8 +162,8 @@ namespace U.Program
                 if (File.Exists(fname))
                 {
                     IphoneTool Plist = new IphoneTool();
-                    var t = (Dictionary<object, object>)Plist.ManagedPropertyListFromXMLData(fname);
-                    info.RawInfoDict = t;
+                    var infoPlist = (Dictionary<object, object>)Plist.ManagedPropertyListFromXMLData(fname);
+                    info.RawInfoDict = infoPlist;
                 }
 
                 try
@@ -185,7 +182,7 @@ namespace U.Program
             }
         }
 
-        private string GetApkFileName(string filename)
+        private string GetNtpkApkInfo(string filename)
         {
             string path = Path.Combine(Path.GetPathRoot(filename), "Nt");
             string guid = Guid.NewGuid().ToString("N").Substring(0, 4);
@@ -196,21 +193,19 @@ namespace U.Program
                 File.SetAttributes(path, FileAttributes.Hidden);
             }
 
-            string xmlfile = Path.GetFileName(filename);
-
             if (UTool.UnZipFile(filename, path, "app.xml", "app.xml"))
             {
                 string apkname = File.ReadAllText(path + "\\app.xml") + ".apk";
 
                 if (UTool.UnZipFile(filename, path, apkname, apkname))
                 {
-                    string laterinfo = UTool.GetApkInfo(path + "\\" + apkname);
+                    string apkInfo = UTool.GetApkInfo(path + "\\" + apkname);
                     try
                     {
                         Directory.Delete(path, true);
                     }
                     catch { }
-                    return laterinfo;
+                    return apkInfo;
                 }
 
             }
@@ -248,7 +243,7 @@ namespace U.Program
                         string ApkInfo = string.Empty;
                         if (Path.GetExtension(filename).ToLower() == ".ntpk")
                         {
-                            ApkInfo = GetApkFileName(filename);
+                            ApkInfo = GetNtpkApkInfo(filename);
 
                         }
                         else
@@ -294,69 +289,69 @@ namespace U.Program
                         {
                             string iosImg = string.Empty;
                             IphoneTool Plist = new IphoneTool();
-                            var t = (Dictionary<object, object>)Plist.ManagedPropertyListFromXMLData(fname);
-                            info.RawInfoDict = t;
+                            var infoPlist = (Dictionary<object, object>)Plist.ManagedPropertyListFromXMLData(fname);
+                            info.RawInfoDict = infoPlist;
 
-                            if (t != null)
+                            if (infoPlist != null)
                             {
-                                if (string.IsNullOrEmpty(info.AppName) && t.ContainsKey("CFBundleDisplayName"))
+                                if (string.IsNullOrEmpty(info.AppName) && infoPlist.ContainsKey("CFBundleDisplayName"))
                                 {
-                                    info.AppName = t["CFBundleDisplayName"].ToString();
+                                    info.AppName = infoPlist["CFBundleDisplayName"].ToString();
                                 }
                                 if (string.IsNullOrEmpty(info.AppName))
                                 {
-                                    if (t.ContainsKey("UIRoleDisplayName"))
+                                    if (infoPlist.ContainsKey("UIRoleDisplayName"))
                                     {
-                                        info.AppName = t["UIRoleDisplayName"].ToString();
+                                        info.AppName = infoPlist["UIRoleDisplayName"].ToString();
                                     }
-                                    else if (t.ContainsKey("CFBundleName"))
+                                    else if (infoPlist.ContainsKey("CFBundleName"))
                                     {
-                                        info.AppName = t["CFBundleName"].ToString();
+                                        info.AppName = infoPlist["CFBundleName"].ToString();
                                     }
-                                    else if (t.ContainsKey("RDPxlPackageName"))
+                                    else if (infoPlist.ContainsKey("RDPxlPackageName"))
                                     {
-                                        info.AppName = t["RDPxlPackageName"].ToString();
+                                        info.AppName = infoPlist["RDPxlPackageName"].ToString();
                                     }
                                 }
 
-                                if (t.ContainsKey("CFBundleIdentifier"))
+                                if (infoPlist.ContainsKey("CFBundleIdentifier"))
                                 {
-                                    info.ComPkgName = t["CFBundleIdentifier"].ToString();
+                                    info.ComPkgName = infoPlist["CFBundleIdentifier"].ToString();
                                 }
 
-                                if (string.IsNullOrEmpty(info.Version) && t.ContainsKey("CFBundleShortVersionString"))
+                                if (string.IsNullOrEmpty(info.Version) && infoPlist.ContainsKey("CFBundleShortVersionString"))
                                 {
-                                    var tmp = t["CFBundleShortVersionString"];
-                                    if (tmp is string)
+                                    var shortVersion = infoPlist["CFBundleShortVersionString"];
+                                    if (shortVersion is string)
                                     {
-                                        info.Version = tmp.ToString();
+                                        info.Version = shortVersion.ToString();
                                     }
                                 }
-                                else if (t.ContainsKey("CFBundleVersion"))
+                                else if (infoPlist.ContainsKey("CFBundleVersion"))
                                 {
-                                    info.Version = t["CFBundleVersion"].ToString();
+                                    info.Version = infoPlist["CFBundleVersion"].ToString();
                                 }
 
 
-                                if (t.ContainsKey("CFBundleIconFile"))
+                                if (infoPlist.ContainsKey("CFBundleIconFile"))
                                 { //取图片信息
-                                    iosImg = GetIosImage(t, "CFBundleIconFile");
+                                    iosImg = GetIosImage(infoPlist, "CFBundleIconFile");
                                 }
-                                else if (t.ContainsKey("CFBundleIconFiles"))
+                                else if (infoPlist.ContainsKey("CFBundleIconFiles"))
                                 { //取图片信息
-                                    iosImg = GetIosImage(t, "CFBundleIconFiles");
+                                    iosImg = GetIosImage(infoPlist, "CFBundleIconFiles");
                                 }
-                                else if (t.ContainsKey("CFBundleIcons"))
+                                else if (infoPlist.ContainsKey("CFBundleIcons"))
                                 { //取图片信息
                                     try
                                     {
-                                        var tmp = (Dictionary<object, object>)t["CFBundleIcons"];
-                                        if (tmp.ContainsKey("CFBundlePrimaryIcon"))
+                                        var icons = (Dictionary<object, object>)infoPlist["CFBundleIcons"];
+                                        if (icons.ContainsKey("CFBundlePrimaryIcon"))
                                         {
-                                            var tmp2 = (Dictionary<object, object>)tmp["CFBundlePrimaryIcon"];
-                                            if (tmp2.ContainsKey("CFBundleIconFiles"))
+                                            var primaryIcon = (Dictionary<object, object>)icons["CFBundlePrimaryIcon"];
+                                            if (primaryIcon.ContainsKey("CFBundleIconFiles"))
                                             {
-                                                iosImg = GetIosImage(tmp2, "CFBundleIconFiles");
+                                                iosImg = GetIosImage(primaryIcon, "CFBundleIconFiles");
                                             }
                                         }
                                     }
