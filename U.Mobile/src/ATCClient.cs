@@ -6,7 +6,6 @@ namespace U.Mobile
     using System.Threading;
     using System.IO;
     using System.Management;
-    using System.Runtime.InteropServices;
 
     using U.MobileTool;
 
@@ -17,45 +16,6 @@ namespace U.Mobile
     /// </summary>
     public class ATCClient
     {
-        [DllImport("AirTrafficHost.dll", CallingConvention = CallingConvention.Cdecl)]
-        static extern int ATHostConnectionSendHostInfo(IntPtr airConn, IntPtr hostInfoDict);
-
-        [DllImport("AirTrafficHost.dll", CallingConvention = CallingConvention.Cdecl)]
-        static extern int ATHostConnectionRetain(IntPtr airConn);
-
-        [DllImport("AirTrafficHost.dll", CallingConvention = CallingConvention.Cdecl)]
-        static extern int ATHostConnectionSendPowerAssertion(IntPtr airConn, IntPtr cfBoolEnable);
-
-        [DllImport("AirTrafficHost.dll", CallingConvention = CallingConvention.Cdecl)]
-        static extern IntPtr ATHostConnectionCreateWithLibrary(IntPtr libraryID, IntPtr deviceID, IntPtr unknowPtr);
-
-        [DllImport("AirTrafficHost.dll", CallingConvention = CallingConvention.Cdecl)]
-        static extern IntPtr ATHostConnectionReadMessage(IntPtr airConn);
-
-        [DllImport("AirTrafficHost.dll", CallingConvention = CallingConvention.Cdecl)]
-        static extern int ATHostConnectionSendPing(IntPtr airConn);
-
-        [DllImport("AirTrafficHost.dll", CallingConvention = CallingConvention.Cdecl)]
-        static extern int ATHostConnectionSendSyncRequest(IntPtr airConn, IntPtr dataClassArray, IntPtr dataClassAnchors, IntPtr dictHostInfo);
-
-        [DllImport("AirTrafficHost.dll", CallingConvention = CallingConvention.Cdecl)]
-        static extern int ATHostConnectionSendSyncFailed(IntPtr airConn, int errorCode);
-
-        [DllImport("AirTrafficHost.dll", CallingConvention = CallingConvention.Cdecl)]
-        static extern int ATHostConnectionGetGrappaSessionId(IntPtr airConn);
-
-        [DllImport("AirTrafficHost.dll", CallingConvention = CallingConvention.Cdecl)]
-        static extern int ATHostConnectionSendMetadataSyncFinished(IntPtr airConn, IntPtr syncTypes, IntPtr dataClassAnchors);
-
-        [DllImport("AirTrafficHost.dll", CallingConvention = CallingConvention.Cdecl)]
-        static extern int ATHostConnectionSendAssetCompleted(IntPtr airConn, IntPtr cfStringAssetID, IntPtr cfStringdataClass, IntPtr cfAssetPath);
-
-        [DllImport("AirTrafficHost.dll", CallingConvention = CallingConvention.Cdecl)]
-        static extern int ATHostConnectionSendFileError(IntPtr airConn, IntPtr cfStringFileName, IntPtr cfStringdataClass, int errorCode);
-
-        [DllImport("AirTrafficHost.dll", CallingConvention = CallingConvention.Cdecl)]
-        static extern int ATHostConnectionSendFileProgress(IntPtr airConn, IntPtr cfStringAssetID, IntPtr cfStringdataClass, double assetProgress, double overallProgress);
-
         IntPtr atcConn;
         string libraryID;
         /// <summary>
