@@ -559,7 +559,7 @@ namespace U.Mobile
                                 IEnumerator enumerator = null;
                                 // Each disabled asset type sets its own bit, from Audiobook = 1 up
                                 // to iTunesUVideo = 0x100. Types not listed here are ignored.
-                                int num = 0;
+                                AssetType disabledTypes = 0;
                                 try
                                 {
                                     enumerator = ((IEnumerable)params3["DisabledAssetTypes"]).GetEnumerator();
@@ -568,39 +568,39 @@ namespace U.Mobile
                                         string assetType = Conversions.ToString(enumerator.Current);
                                         if (assetType == "Audiobook")
                                         {
-                                            num |= 1;
+                                            disabledTypes |= AssetType.Audiobook;
                                         }
                                         else if (assetType == "Movie")
                                         {
-                                            num |= 2;
+                                            disabledTypes |= AssetType.Movie;
                                         }
                                         else if (assetType == "Music")
                                         {
-                                            num |= 4;
+                                            disabledTypes |= AssetType.Music;
                                         }
                                         else if (assetType == "MusicVideo")
                                         {
-                                            num |= 8;
+                                            disabledTypes |= AssetType.MusicVideo;
                                         }
                                         else if (assetType == "TVEpisode")
                                         {
-                                            num |= 0x10;
+                                            disabledTypes |= AssetType.TVEpisode;
                                         }
                                         else if (assetType == "Podcast")
                                         {
-                                            num |= 0x20;
+                                            disabledTypes |= AssetType.Podcast;
                                         }
                                         else if (assetType == "VideoPodcast")
                                         {
-                                            num |= 0x40;
+                                            disabledTypes |= AssetType.VideoPodcast;
                                         }
                                         else if (assetType == "iTunesU")
                                         {
-                                            num |= 0x80;
+                                            disabledTypes |= AssetType.iTunesU;
                                         }
                                         else if (assetType == "iTunesUVideo")
                                         {
-                                            num |= 0x100;
+                                            disabledTypes |= AssetType.iTunesUVideo;
                                         }
                                     }
                                 }
