@@ -64,7 +64,7 @@ namespace U.Mobile
                 if (this.ConnectionSendPowerAssertion(this.ATHostPrt, true))
                 {
                     IntPtr value = this.mobile.Tool.CFTypeFromManagedType(this.GetConnectionSendHostInfo(null, PrefSstr));
-                    int num = U.MobileTool.IphoneApi.ATHostConnectionSendHostInfo(this.ATHostPrt, value);
+                    U.MobileTool.IphoneApi.ATHostConnectionSendHostInfo(this.ATHostPrt, value);
                     this.ConnectionSendPowerAssertion(this.ATHostPrt, false);
                     DateTime now = DateAndTime.Now;
                     double totalSeconds = DateAndTime.Now.Subtract(now).TotalSeconds;
@@ -108,32 +108,32 @@ namespace U.Mobile
             this.SyncAllowed = false;
             this.ReadyForSync = false;
 
-            Dictionary<object, object> item = new Dictionary<object, object>();
+            Dictionary<object, object> classes = new Dictionary<object, object>();
             if (isSyncPhoto)
             {
-                item.Add("Photo", 1);
+                classes.Add("Photo", 1);
             }
             else
             {
-                item.Add("Keybag", 1);
-                item.Add("Media", 1);
-                item.Add("Ringtone", 1);
+                classes.Add("Keybag", 1);
+                classes.Add("Media", 1);
+                classes.Add("Ringtone", 1);
                 // For a media sync these four keys are reported as finished. A photo sync reports
                 // only Photo and sends an empty anchor dictionary.
-                item.Add("None", 1);
+                classes.Add("None", 1);
             }
-            Dictionary<object, object> item2 = new Dictionary<object, object>();
+            Dictionary<object, object> anchors = new Dictionary<object, object>();
             if (!isSyncPhoto)
             {
                 // The anchors come from the last ReadyForSync message. They are null if none has
                 // been received yet.
-                item2.Add("Media", this.Media);
-                item2.Add("Ringtone", this.Ringtone);
+                anchors.Add("Media", this.Media);
+                anchors.Add("Ringtone", this.Ringtone);
             }
-            IntPtr value = this.mobile.Tool.CFTypeFromManagedType(item);
-            IntPtr ptr2 = this.mobile.Tool.CFTypeFromManagedType(item2);
+            IntPtr cfClasses = this.mobile.Tool.CFTypeFromManagedType(classes);
+            IntPtr cfAnchors = this.mobile.Tool.CFTypeFromManagedType(anchors);
             U.MobileTool.IphoneApi.ATHostConnectionSendPowerAssertion(this.ATHostPrt, U.MobileTool.IphoneApi.kCFBooleanTrue);
-            U.MobileTool.IphoneApi.ATHostConnectionSendMetadataSyncFinished(this.ATHostPrt, value, ptr2);
+            U.MobileTool.IphoneApi.ATHostConnectionSendMetadataSyncFinished(this.ATHostPrt, cfClasses, cfAnchors);
             this.StartReadAtHost();
             DateTime now = DateAndTime.Now;
             TimeSpan span = new TimeSpan();
@@ -165,8 +165,8 @@ namespace U.Mobile
         public bool ATHostSendSyncRequest(ATHostSyncType syncType)
         {
             bool blnResult = false;
-            object obj2 = new object();
-            lock (obj2)
+            object locker = new object();
+            lock (locker)
             {
                 if (!this.ATHostConnection())
                 {
@@ -183,24 +183,24 @@ namespace U.Mobile
                 IEnumerator enumerator = enumValues.GetEnumerator();
                 while (enumerator.MoveNext())
                 {
-                    ATHostSyncType tmp = (ATHostSyncType)Conversions.ToInteger(enumerator.Current);
+                    ATHostSyncType dataClass = (ATHostSyncType)Conversions.ToInteger(enumerator.Current);
                     // A flag value of zero would always match this test, so it would be included
                     // on every request.
-                    if ((syncType & tmp) == tmp)
+                    if ((syncType & dataClass) == dataClass)
                     {
-                        dicProtoDataClass.Add(tmp.ToString(), "0");
-                        lstDataClass.Add(tmp.ToString());
+                        dicProtoDataClass.Add(dataClass.ToString(), "0");
+                        lstDataClass.Add(dataClass.ToString());
                     }
                 }
                 object sendHostInfo = this.GetConnectionSendHostInfo(lstDataClass, PrefSstr);
-                IntPtr cftypeDataClass = this.mobile.Tool.CFTypeFromManagedType(dicProtoDataClass);
-                IntPtr cFTypeFromManagedType = this.mobile.Tool.CFTypeFromManagedType(lstDataClass);
+                IntPtr cfAnchors = this.mobile.Tool.CFTypeFromManagedType(dicProtoDataClass);
+                IntPtr cfDataClasses = this.mobile.Tool.CFTypeFromManagedType(lstDataClass);
                 IntPtr cfTypeHostInfo = this.mobile.Tool.CFTypeFromManagedType(sendHostInfo);
-                U.MobileTool.IphoneApi.ATHostConnectionSendSyncRequest(this.ATHostPrt, cFTypeFromManagedType, cftypeDataClass, cfTypeHostInfo);
+                U.MobileTool.IphoneApi.ATHostConnectionSendSyncRequest(this.ATHostPrt, cfDataClasses, cfAnchors, cfTypeHostInfo);
                 StartReadAtHost();
                 DateTime now = DateAndTime.Now;
                 TimeSpan span = new TimeSpan();
-                bool cc = false;
+                bool ready = false;
                 do
                 {
                     span = new TimeSpan(DateTime.Now.Ticks - now.Ticks);
@@ -217,9 +217,9 @@ namespace U.Mobile
                         TimeSpan ts = dt2.Subtract(now);
                         if (ts.TotalSeconds >= 10)
                         {
-                            cc = this.ReadyForSync;
-                            blnResult = cc;
-                            if (cc)
+                            ready = this.ReadyForSync;
+                            blnResult = ready;
+                            if (ready)
                             {
                                 GrappaID = U.MobileTool.IphoneApi.ATHostConnectionGetGrappaSessionId(ATHostPrt);
                             }
@@ -231,9 +231,9 @@ namespace U.Mobile
                     }
                     else
                     {
-                        cc = this.ReadyForSync;
-                        blnResult = cc;
-                        if (cc)
+                        ready = this.ReadyForSync;
+                        blnResult = ready;
+                        if (ready)
                         {
                             GrappaID = U.MobileTool.IphoneApi.ATHostConnectionGetGrappaSessionId(ATHostPrt);
                         }
@@ -258,36 +258,36 @@ namespace U.Mobile
         }
 
         /// <summary>
-        /// With b true, the assertion is sent twice, and there is a 100 ms pause after the second
+        /// To enable, the assertion is sent twice, and there is a 100 ms pause after the second
         /// one succeeds. Exceptions are swallowed, and the result reflects the last status code.
         /// </summary>
-        private bool ConnectionSendPowerAssertion(IntPtr ATHostPrt, bool b)
+        private bool ConnectionSendPowerAssertion(IntPtr ATHostPrt, bool enable)
         {
-            int num = 0;
+            int status = 0;
             try
             {
-                if (b)
+                if (enable)
                 {
-                    num = U.MobileTool.IphoneApi.ATHostConnectionSendPowerAssertion(ATHostPrt, U.MobileTool.IphoneApi.kCFBooleanTrue);
-                    if (num != 0)
+                    status = U.MobileTool.IphoneApi.ATHostConnectionSendPowerAssertion(ATHostPrt, U.MobileTool.IphoneApi.kCFBooleanTrue);
+                    if (status != 0)
                     {
                         return false;
                     }
-                    num = U.MobileTool.IphoneApi.ATHostConnectionSendPowerAssertion(this.ATHostPrt, U.MobileTool.IphoneApi.kCFBooleanTrue);
-                    if (num == 0)
+                    status = U.MobileTool.IphoneApi.ATHostConnectionSendPowerAssertion(this.ATHostPrt, U.MobileTool.IphoneApi.kCFBooleanTrue);
+                    if (status == 0)
                     {
                         Thread.Sleep(100);
                     }
                 }
                 else
                 {
-                    num = U.MobileTool.IphoneApi.ATHostConnectionSendPowerAssertion(this.ATHostPrt, U.MobileTool.IphoneApi.kCFBooleanFalse);
+                    status = U.MobileTool.IphoneApi.ATHostConnectionSendPowerAssertion(this.ATHostPrt, U.MobileTool.IphoneApi.kCFBooleanFalse);
                 }
             }
             catch (Exception)
             {
             }
-            return (num == 0);
+            return (status == 0);
         }
 
         private void CreateFolder(string syncFolder)
@@ -359,8 +359,8 @@ namespace U.Mobile
         /// </summary>
         public Dictionary<object, object> GetAssetMetrics(ATHostSyncType syncType)
         {
-            object obj2 = new object();
-            lock (obj2)
+            object locker = new object();
+            lock (locker)
             {
                 for (; ; )
                 {
@@ -374,15 +374,15 @@ namespace U.Mobile
                     {
                         return null;
                     }
-                    Dictionary<object, object> item = new Dictionary<object, object>();
+                    Dictionary<object, object> anchors = new Dictionary<object, object>();
                     List<object> arrData = new List<object>();
-                    item.Add(syncType.ToString(), "0");
+                    anchors.Add(syncType.ToString(), "0");
                     arrData.Add(syncType.ToString());
                     object hostInfo = this.GetConnectionSendHostInfo(arrData, this.PrefSstr);
-                    IntPtr cftypeDataClass = this.mobile.Tool.CFTypeFromManagedType(hostInfo);
+                    IntPtr cfHostInfo = this.mobile.Tool.CFTypeFromManagedType(hostInfo);
                     // Cleared first, so only the metrics this host info brings end the wait.
                     this.isassetMetrics = false;
-                    U.MobileTool.IphoneApi.ATHostConnectionSendHostInfo(this.ATHostPrt, cftypeDataClass);
+                    U.MobileTool.IphoneApi.ATHostConnectionSendHostInfo(this.ATHostPrt, cfHostInfo);
                     StartReadAtHost();
                     DateTime now = DateAndTime.Now;
                     TimeSpan span = new TimeSpan();
@@ -456,17 +456,17 @@ namespace U.Mobile
                         // Two little-endian Int32 values are read at offset 20 and two more at
                         // offset 0x60. Each pair is XORed word by word.
                         reader.BaseStream.Seek(20L, SeekOrigin.Begin);
-                        int num = reader.ReadInt32();
-                        int num2 = reader.ReadInt32();
+                        int word20 = reader.ReadInt32();
+                        int word24 = reader.ReadInt32();
                         reader.BaseStream.Seek(0x60L, SeekOrigin.Begin);
-                        int num3 = reader.ReadInt32();
-                        int num4 = reader.ReadInt32();
-                        int num5 = num ^ num3;
-                        int num6 = num2 ^ num4;
+                        int word96 = reader.ReadInt32();
+                        int word100 = reader.ReadInt32();
+                        int firstXor = word20 ^ word96;
+                        int secondXor = word24 ^ word100;
                         // The result is always 16 hex digits: the second XOR word padded to 8
                         // digits, followed by the first XOR word padded to 8. For example, words
                         // 0x1A and 0xFF give "0000001a000000ff".
-                        str = Convert.ToString(num6, 0x10).PadLeft(8, '0') + Convert.ToString(num5, 0x10).PadLeft(8, '0');
+                        str = Convert.ToString(secondXor, 0x10).PadLeft(8, '0') + Convert.ToString(firstXor, 0x10).PadLeft(8, '0');
                     }
                 }
                 finally
@@ -522,8 +522,8 @@ namespace U.Mobile
                         {
                             break;
                         }
-                        Dictionary<object, object> managedTypeFromCFType = (Dictionary<object, object>)this.mobile.Tool.ManagedTypeFromCFType(ref cFDictRef);
-                        string command = Conversions.ToString(managedTypeFromCFType["Command"]);
+                        Dictionary<object, object> message = (Dictionary<object, object>)this.mobile.Tool.ManagedTypeFromCFType(ref cFDictRef);
+                        string command = Conversions.ToString(message["Command"]);
 
                         // This message is what ends the ReadyForSync wait in
                         // ATHostSendSyncRequest. It stores the Media and Ringtone anchors, which
@@ -531,30 +531,30 @@ namespace U.Mobile
                         if (command == "ReadyForSync")
                         {
                             this.ReadyForSync = true;
-                            Dictionary<object, object> params2 = (Dictionary<object, object>)managedTypeFromCFType["Params"];
-                            Dictionary<object, object> dictionary3 = (Dictionary<object, object>)params2["DeviceInfo"];
-                            if ((dictionary3 != null) && dictionary3.ContainsKey("Grappa"))
+                            Dictionary<object, object> msgParams = (Dictionary<object, object>)message["Params"];
+                            Dictionary<object, object> deviceInfo = (Dictionary<object, object>)msgParams["DeviceInfo"];
+                            if ((deviceInfo != null) && deviceInfo.ContainsKey("Grappa"))
                             {
-                                this.GrappaData = (byte[])dictionary3["Grappa"];
+                                this.GrappaData = (byte[])deviceInfo["Grappa"];
                             }
-                            Dictionary<object, object> dictionary4 = (Dictionary<object, object>)params2["DataclassAnchors"];
-                            if (dictionary4 != null)
+                            Dictionary<object, object> anchors = (Dictionary<object, object>)msgParams["DataclassAnchors"];
+                            if (anchors != null)
                             {
-                                if (dictionary4.ContainsKey("Media"))
+                                if (anchors.ContainsKey("Media"))
                                 {
-                                    this.Media = dictionary4["Media"].ToString();
+                                    this.Media = anchors["Media"].ToString();
                                 }
-                                if (dictionary4.ContainsKey("Ringtone"))
+                                if (anchors.ContainsKey("Ringtone"))
                                 {
-                                    this.Ringtone = dictionary4["Ringtone"].ToString();
+                                    this.Ringtone = anchors["Ringtone"].ToString();
                                 }
                             }
                             U.MobileTool.IphoneApi.CFRelease(cFDictRef);
                         }
                         else if (command == "SyncAllowed")
                         {
-                            Dictionary<object, object> params3 = (Dictionary<object, object>)managedTypeFromCFType["Params"];
-                            if (params3.ContainsKey("DisabledAssetTypes"))
+                            Dictionary<object, object> msgParams = (Dictionary<object, object>)message["Params"];
+                            if (msgParams.ContainsKey("DisabledAssetTypes"))
                             {
                                 IEnumerator enumerator = null;
                                 // Each disabled asset type sets its own bit, from Audiobook = 1 up
@@ -562,7 +562,7 @@ namespace U.Mobile
                                 AssetType disabledTypes = 0;
                                 try
                                 {
-                                    enumerator = ((IEnumerable)params3["DisabledAssetTypes"]).GetEnumerator();
+                                    enumerator = ((IEnumerable)msgParams["DisabledAssetTypes"]).GetEnumerator();
                                     while (enumerator.MoveNext())
                                     {
                                         string assetType = Conversions.ToString(enumerator.Current);
@@ -617,12 +617,12 @@ namespace U.Mobile
                         }
                         else if (command == "AssetMetrics")
                         {
-                            this.assetMetrics = this.GetParamsFromMessage(managedTypeFromCFType);
+                            this.assetMetrics = this.GetParamsFromMessage(message);
                             this.isassetMetrics = true;
                         }
                         else if (command == "AssetManifest")
                         {
-                            this.assetManifest = this.GetParamsFromMessage(managedTypeFromCFType);
+                            this.assetManifest = this.GetParamsFromMessage(message);
                             this.AssetManifest = true;
                         }
                         else
@@ -660,14 +660,14 @@ namespace U.Mobile
                 this.mobile.FileTool.CreateDirectory(syncFolderOnDevice);
             }
             this.mobile.FileTool.SendFile(asset.LocalPath, syncFolderOnDevice + asset.AssetID, null);
-            MediaAsset asset2 = asset as MediaAsset;
-            if ((asset2 != null) && !string.IsNullOrEmpty(asset2.ArtworkLocalPath))
+            MediaAsset mediaAsset = asset as MediaAsset;
+            if ((mediaAsset != null) && !string.IsNullOrEmpty(mediaAsset.ArtworkLocalPath))
             {
                 if (!this.mobile.FileTool.Exists(this.ArtworkFolderOnDevice))
                 {
                     this.mobile.FileTool.CreateDirectory(this.ArtworkFolderOnDevice);
                 }
-                this.mobile.FileTool.SendFile(asset2.ArtworkLocalPath, this.ArtworkFolderOnDevice + asset2.AssetID, null);
+                this.mobile.FileTool.SendFile(mediaAsset.ArtworkLocalPath, this.ArtworkFolderOnDevice + mediaAsset.AssetID, null);
             }
         }
 
@@ -749,7 +749,7 @@ namespace U.Mobile
                 manifests.ForEach(m => ams.Add(m));
             }
             double progress = 0.0;
-            int num = 1;
+            int position = 1;
             this.PrefSstr = this.GetiTunesPrefs();
             this.ATHostPrt = this.mobile.Tool.CreateWithLibrary(this.PrefSstr, mobile.Identifier);
 
@@ -761,22 +761,22 @@ namespace U.Mobile
                     return null;
                 }
                 this.SendConnectionRetain();
-                Dictionary<object, object> item = new Dictionary<object, object>();
+                Dictionary<object, object> anchors = new Dictionary<object, object>();
                 List<object> arrData = new List<object>();
-                item.Add(syncType.ToString(), "0");
+                anchors.Add(syncType.ToString(), "0");
                 arrData.Add(syncType.ToString());
-                object nmsdksmd = this.GetConnectionSendHostInfo(arrData, this.PrefSstr);
-                IntPtr cftypeDataClass = this.mobile.Tool.CFTypeFromManagedType(nmsdksmd);
-                U.MobileTool.IphoneApi.ATHostConnectionSendHostInfo(this.ATHostPrt, cftypeDataClass);
+                object hostInfo = this.GetConnectionSendHostInfo(arrData, this.PrefSstr);
+                IntPtr cfHostInfo = this.mobile.Tool.CFTypeFromManagedType(hostInfo);
+                U.MobileTool.IphoneApi.ATHostConnectionSendHostInfo(this.ATHostPrt, cfHostInfo);
 
                 // A null manifests list throws here, even though the check above allows null.
                 foreach (MediaAsset asset in manifests)
                 {
-                    int num3 = num;
-                    num = num3 + 1;
+                    int current = position;
+                    position = current + 1;
                     // Overall progress is the 1-based position divided by the count. For example,
                     // with 4 assets the values are 0.25, 0.5, 0.75 and 1.0.
-                    progress = ((double)num3) / ((double)manifests.Count);
+                    progress = ((double)current) / ((double)manifests.Count);
                     string syncFolderOnDevice = this.CreateSyncFolder(DataClass.Media);
                     this.SendAsset(asset, syncFolderOnDevice);
                     this.SendFileProgress(asset.AssetID, DataClass.Media, 0.0, progress);
