@@ -39,7 +39,7 @@ namespace U.Mobile
         /// the calling thread, and any other value moves the save to the device thread service. It
         /// is reset to zero after each listing.
         /// </summary>
-        private int num;
+        private int iconSocket;
         private List<AppPakInfo> applist;
         /// <summary>
         /// Handle of the installation_proxy connection. Zero means no connection is open, and a
@@ -80,7 +80,7 @@ namespace U.Mobile
                         AppPakInfo info = new AppPakInfo(Mobile as IphoneMobile);
                         // The icon saver reports its value back through this delegate, which
                         // decides whether later icons are saved inline or queued.
-                        info.UpdateService = new Action<int>(s => num = s);
+                        info.UpdateService = new Action<int>(s => iconSocket = s);
                         String key = item.Key.ToString();
                         var dic = (Dictionary<object, object>)item.Value;
 
@@ -182,20 +182,20 @@ namespace U.Mobile
                         info.ComPkgName = key;
                         // Only the first icon, or the first after a zero report, is saved inline.
                         // The ones after it go through the device's thread service.
-                        if (num == 0)
+                        if (iconSocket == 0)
                         {
-                            num = info.SevaIphoneAppImages(num);
+                            iconSocket = info.SevaIphoneAppImages(iconSocket);
                         }
                         else
                         {
-                            U.Thread.ThreadService<Mobile>.InstanceControl(s => info.SevaIphoneAppImages(num), Mobile, Mobile.UsbId);
+                            U.Thread.ThreadService<Mobile>.InstanceControl(s => info.SevaIphoneAppImages(iconSocket), Mobile, Mobile.UsbId);
                         }
                         list.Add(info);
                     }
 
                     // Closes the icon service and resets the counter before the next listing.
-                    IphoneApi.closesocket(num);
-                    num = 0;
+                    IphoneApi.closesocket(iconSocket);
+                    iconSocket = 0;
                 }
                 else
                 {
@@ -254,7 +254,7 @@ namespace U.Mobile
 
                     dict = new Dictionary<object, object>();
 
-                    Dictionary<object, object> dict2 = new Dictionary<object, object>();
+                    Dictionary<object, object> request = new Dictionary<object, object>();
 
                     Dictionary<object, object> client_opts = new Dictionary<object, object>();
 
@@ -276,9 +276,9 @@ namespace U.Mobile
 
                     client_opts.Add("ReturnAttributes", return_attrs);
 
-                    dict2.Add("ClientOptions", client_opts);
-                    dict2.Add("Command", "Browse");
-                    if (iphoneMobile.send_message_managed(this.numSok, dict2))
+                    request.Add("ClientOptions", client_opts);
+                    request.Add("Command", "Browse");
+                    if (iphoneMobile.send_message_managed(this.numSok, request))
                     {
                         break;
                     }
@@ -290,15 +290,15 @@ namespace U.Mobile
                 // loop.
                 while (true)
                 {
-                    IDictionary<object, object> dict3 = (Dictionary<Object, Object>)iphoneMobile.receive_message(this.numSok);
-                    if (dict3 != null && dict3.Count != 0 && dict3.ContainsKey("Status"))
+                    IDictionary<object, object> reply = (Dictionary<Object, Object>)iphoneMobile.receive_message(this.numSok);
+                    if (reply != null && reply.Count != 0 && reply.ContainsKey("Status"))
                     {
-                        String str = dict3["Status"].ToString();
-                        if (string.Compare(str, "Complete", true) == 0 || (string.Compare(str, "BrowsingApplications", true) != 0 || !dict3.ContainsKey("CurrentList") || (dict3 == null || !(dict3["CurrentList"] is Array))))
+                        String str = reply["Status"].ToString();
+                        if (string.Compare(str, "Complete", true) == 0 || (string.Compare(str, "BrowsingApplications", true) != 0 || !reply.ContainsKey("CurrentList") || (reply == null || !(reply["CurrentList"] is Array))))
                         {
                             break;
                         }
-                        Array array = (Array)dict3["CurrentList"];
+                        Array array = (Array)reply["CurrentList"];
                         if (array != null)
                         {
                             foreach (Dictionary<object, object> retDict in array)
@@ -314,7 +314,7 @@ namespace U.Mobile
                         }
                         // Clears each batch after it is copied, to release the phone's reply data.
                         Array.Clear(array, 0, array.Length);
-                        dict3.Clear();
+                        reply.Clear();
                         continue;
                     }
                     break;
@@ -325,13 +325,13 @@ namespace U.Mobile
                     {
                         foreach (KeyValuePair<object, object> pair in dict)
                         {
-                            Dictionary<object, object> dictionary4 = (Dictionary<object, object>)pair.Value;
-                            AppPakInfo appInfo = GetPakInfo(dictionary4["CFBundleIdentifier"].ToString());
+                            Dictionary<object, object> app = (Dictionary<object, object>)pair.Value;
+                            AppPakInfo appInfo = GetPakInfo(app["CFBundleIdentifier"].ToString());
                             // Sizes are written only onto apps already in applist. If ResponseData
                             // has not run, applist is null and no app gets one.
-                            if (appInfo != null && dictionary4.ContainsKey("DynamicDiskUsage"))
+                            if (appInfo != null && app.ContainsKey("DynamicDiskUsage"))
                             {
-                                appInfo.AppDocomentDiskUsage = (long)dictionary4["DynamicDiskUsage"];
+                                appInfo.AppDocomentDiskUsage = (long)app["DynamicDiskUsage"];
                             }
                         }
                     }
@@ -365,7 +365,7 @@ namespace U.Mobile
                     foreach (KeyValuePair<Object, Object> item in dict)
                     {
                         AppPakInfo info = new AppPakInfo(Mobile as IphoneMobile);                        
-                        info.UpdateService = new Action<int>(s => num = s);
+                        info.UpdateService = new Action<int>(s => iconSocket = s);
                         String key = item.Key.ToString();
                         Dictionary<object, object> dic = (Dictionary<object, object>)item.Value;
 
@@ -452,19 +452,19 @@ namespace U.Mobile
 
                         info.AppLoc = "手机内存";
                         info.ComPkgName = key;
-                        if (num == 0)
+                        if (iconSocket == 0)
                         {
-                            num = info.SevaIphoneAppImages(num);
+                            iconSocket = info.SevaIphoneAppImages(iconSocket);
                         }
                         else
                         {
-                            U.Thread.ThreadService<Mobile>.InstanceControl(s => info.SevaIphoneAppImages(num), Mobile, Mobile.UsbId);
+                            U.Thread.ThreadService<Mobile>.InstanceControl(s => info.SevaIphoneAppImages(iconSocket), Mobile, Mobile.UsbId);
                         }
                         applist.Add(info);
                     }
 
-                     IphoneApi.closesocket(num);
-                     num = 0;
+                     IphoneApi.closesocket(iconSocket);
+                     iconSocket = 0;
                 }
                 else
                 {
@@ -518,9 +518,9 @@ namespace U.Mobile
                 // installation_proxy and stores the new handle in numSok.
                 if (this.numSok != 0 || iphoneMobile.StartService("com.apple.mobile.installation_proxy", ref this.numSok))
                 {
-                    Dictionary<object, object> dictionary = new Dictionary<object, object>();
-                    Dictionary<object, object> dictionary2 = new Dictionary<object, object>();
-                    Dictionary<object, object> dictionary3 = new Dictionary<object, object>();
+                    Dictionary<object, object> apps = new Dictionary<object, object>();
+                    Dictionary<object, object> request = new Dictionary<object, object>();
+                    Dictionary<object, object> clientOptions = new Dictionary<object, object>();
                     ArrayList list = new ArrayList();
                     // StaticDiskUsage is requested only for VersionNumber 400 and above. Older
                     // phones get no size fields.
@@ -541,10 +541,10 @@ namespace U.Mobile
                     list.Add("ApplicationType");
                     list.Add("MinimumOSVersion");
                     list.Add("ApplicationDSID");
-                    dictionary3.Add("ReturnAttributes", list);
-                    dictionary2.Add("ClientOptions", dictionary3);
-                    dictionary2.Add("Command", "Browse");
-                    if (!iphoneMobile.send_message_managed(this.numSok, dictionary2))
+                    clientOptions.Add("ReturnAttributes", list);
+                    request.Add("ClientOptions", clientOptions);
+                    request.Add("Command", "Browse");
+                    if (!iphoneMobile.send_message_managed(this.numSok, request))
                     {
                         // The socket is closed on a failed send, and the next call starts a new one.
                         IphoneApi.closesocket(this.numSok);
@@ -565,7 +565,7 @@ namespace U.Mobile
                             // gathered.
                             if (string.Compare(str, "Complete", true) == 0 || (string.Compare(str, "BrowsingApplications", true) != 0 || !dict.ContainsKey("CurrentList") || (dict == null || !(dict["CurrentList"] is Array))))
                             {
-                                return dictionary;
+                                return apps;
                             }
                             Array array = (Array)dict["CurrentList"];
                             if (array != null)
@@ -575,7 +575,7 @@ namespace U.Mobile
                                     if (retDict.ContainsKey("CFBundleIdentifier"))
                                     {
                                         var key = retDict["CFBundleIdentifier"].ToString();                                        
-                                        dictionary[key] = retDict;
+                                        apps[key] = retDict;
                                     }
                                 }
                             }
@@ -583,7 +583,7 @@ namespace U.Mobile
                             dict.Clear();
                             continue;
                         }
-                        return dictionary;
+                        return apps;
                     }
                 }
                 return null;
