@@ -55,8 +55,7 @@ namespace U.Mobile
                 
                 Iinfo.State = InstallationState.Installing;
 
-                MobileTool.delegateSendAction sendaction = null;
-                sendaction = delegate(double size, double countsize)
+                delegateSendAction SendAction = delegate(double size, double countsize)
                 {
                     if (Iinfo != null)
                     {
@@ -75,7 +74,6 @@ namespace U.Mobile
                         }
                     }
                 };
-                delegateSendAction SendAction = sendaction;
 
                 IphoneMobile iphone = Mobile as IphoneMobile;
 
@@ -658,7 +656,7 @@ namespace U.Mobile
             // against the local file size.
             int bufferSize = 1 * 1024 * 1024;
             byte[] bytes = new byte[bufferSize];
-            int flags = 0;
+            int readBytes = 0;
             double transferSize = 0;
             try
             {
@@ -669,10 +667,10 @@ namespace U.Mobile
                     {
                         while (this.Mobile.FileTool.IsConnected)
                         {
-                            flags = inputStream.Read(bytes, 0, bufferSize);
+                            readBytes = inputStream.Read(bytes, 0, bufferSize);
                             // Reaching end of input is the only path that starts the install. The
                             // state is set to Installed before the device reports back.
-                            if (flags <= 0)
+                            if (readBytes <= 0)
                             {
                                 //end of stream.
                                 outputStream.Close();
@@ -680,8 +678,8 @@ namespace U.Mobile
                                 int result = InstallIPAOnDevice(destFullPath, packageInfo, out errorMsg,info);
                                 return result;
                             }
-                            outputStream.Write(bytes, 0, flags);
-                            transferSize += flags;
+                            outputStream.Write(bytes, 0, readBytes);
+                            transferSize += readBytes;
                             if (SendAction != null)
                             {
                                 SendAction((int)transferSize, ipaSize);
@@ -1055,9 +1053,9 @@ namespace U.Mobile
 
                 // The AFC handle is scoped to the app's file-sharing area by bundle id. Container
                 // paths are written relative to it.
-                IntPtr vendFolder = (this.Mobile as IphoneMobile).GetAfcByFileSharing(bundleId);
+                IntPtr containerAfc = (this.Mobile as IphoneMobile).GetAfcByFileSharing(bundleId);
 
-                var filetool = new iPhoneFileTool(this.Mobile.IphonePrt, vendFolder, this.Mobile.Tool,this.Mobile.JailBreak);
+                var filetool = new iPhoneFileTool(this.Mobile.IphonePrt, containerAfc, this.Mobile.Tool,this.Mobile.JailBreak);
 
 
                 int defaultcode = ZipConstants.DefaultCodePage;
@@ -1176,7 +1174,7 @@ namespace U.Mobile
 
                                             using (Stream inputStream = zf.GetInputStream(ze.ZipFileIndex))
                                             {
-                                                using (Stream outputStream = iPhoneFile.OpenWrite(this.Mobile.IphonePrt, vendFolder, containerFileName))
+                                                using (Stream outputStream = iPhoneFile.OpenWrite(this.Mobile.IphonePrt, containerAfc, containerFileName))
                                                 {
                                                     #region While
                                                     while (true)
@@ -1284,25 +1282,25 @@ namespace U.Mobile
                         if (iphone.ProductType.Contains("iPhone") || iphone.ProductType.Contains("iPod"))
                         {
                             // This family list string is built but not used in the message.
-                            string ipalower = string.Empty;
+                            string ipaFamilies = string.Empty;
                             foreach (int devicefamilyid in deviceFamilyInIpa)
                             {
                                 switch (devicefamilyid)
                                 {
                                     case 1:
-                                        if (!string.IsNullOrEmpty(ipalower))
-                                            ipalower += "/";
-                                        ipalower += "iPhone/iPod";
+                                        if (!string.IsNullOrEmpty(ipaFamilies))
+                                            ipaFamilies += "/";
+                                        ipaFamilies += "iPhone/iPod";
                                         break;
                                     case 2:
-                                        if (!string.IsNullOrEmpty(ipalower))
-                                            ipalower += "/";
-                                        ipalower += "iPad";
+                                        if (!string.IsNullOrEmpty(ipaFamilies))
+                                            ipaFamilies += "/";
+                                        ipaFamilies += "iPad";
                                         break;
                                     case 3:
-                                        if (!string.IsNullOrEmpty(ipalower))
-                                            ipalower += "/";
-                                        ipalower += "AppleTV";
+                                        if (!string.IsNullOrEmpty(ipaFamilies))
+                                            ipaFamilies += "/";
+                                        ipaFamilies += "AppleTV";
                                         break;
 
                                 }
