@@ -72,22 +72,22 @@ namespace U.Mobile
         /// <summary>
         /// 通过文件路径获取链接的目标
         /// </summary>
-        /// <param name="path1"></param>
-        /// <param name="path2">链接中的路径</param>
+        /// <param name="linkPath"></param>
+        /// <param name="linkTarget">链接中的路径</param>
         /// <returns>链接的目标</returns>
-        private string ReadLink(string path1, string path2)
+        private string ReadLink(string linkPath, string linkTarget)
         {
             char[] splitChar = { '/', '\\' };
             string[] szTemp1 = new string[] { };
             string[] szTemp2 = new string[] { };
 
-            if (!string.IsNullOrEmpty(path1))
+            if (!string.IsNullOrEmpty(linkPath))
             {
-                szTemp1 = path1.Split(splitChar);
+                szTemp1 = linkPath.Split(splitChar);
             }
-            if (!string.IsNullOrEmpty(path2))
+            if (!string.IsNullOrEmpty(linkTarget))
             {
-                szTemp2 = path2.Split(splitChar);
+                szTemp2 = linkTarget.Split(splitChar);
             }
             StringBuilder sb = new StringBuilder();
             string[] szTemps = new string[szTemp1.Length + szTemp2.Length];
@@ -158,9 +158,9 @@ namespace U.Mobile
                 {
                     try
                     {
-                        double num = double.Parse(this.m_infos["st_birthtime"]);
+                        double nanoseconds = double.Parse(this.m_infos["st_birthtime"]);
                         DateTime time = new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc);
-                        time = time.AddMilliseconds((double)(num / 100.0) / 100.0 / 100.0);
+                        time = time.AddMilliseconds(nanoseconds / 100.0 / 100.0 / 100.0);
                         return time.ToLocalTime();
                     }
                     catch (Exception exception)
@@ -285,10 +285,10 @@ namespace U.Mobile
                 {
                     try
                     {
-                        double num = double.Parse(this.m_infos["st_mtime"]);
+                        double nanoseconds = double.Parse(this.m_infos["st_mtime"]);
                         DateTime time = new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc);
-                        DateTime time2 = time.AddMilliseconds((double)(num / 1000.0) / 1000.0);
-                        return time2.ToLocalTime();
+                        time = time.AddMilliseconds(nanoseconds / 1000.0 / 1000.0);
+                        return time.ToLocalTime();
                     }
                     catch (Exception exception)
                     {
