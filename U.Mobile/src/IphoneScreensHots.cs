@@ -59,10 +59,9 @@ namespace U.Mobile
             {
                 if (response != null)
                 {
-                    object objectValue = response;
                     // Late-bound lookup: element 1 of the reply, then its "ScreenShotData" item,
                     // read as the image bytes.
-                    byte[] buffer = (byte[]) NewLateBinding.LateGet(NewLateBinding.LateIndexGet(objectValue, new object[] { 1 }, null), null, "Item", new object[] { "ScreenShotData" }, null, null, null);
+                    byte[] buffer = (byte[]) NewLateBinding.LateGet(NewLateBinding.LateIndexGet(response, new object[] { 1 }, null), null, "Item", new object[] { "ScreenShotData" }, null, null, null);
                     // The stream is not disposed here; Image.FromStream needs it to stay open for
                     // the life of the image.
                     MemoryStream stream = new MemoryStream(buffer);
