@@ -21,7 +21,7 @@ namespace U.Mobile
     /// <summary>
     /// Lists, uninstalls and backs up the user apps of a connected iPhone. App data comes from the
     /// phone's installation_proxy service, which is reached through the socket handle held in
-    /// numSok.
+    /// proxySocket.
     /// </summary>
     public class IphoneAppPakClass : AppPakClass
     {
@@ -45,7 +45,7 @@ namespace U.Mobile
         /// Handle of the installation_proxy connection. Zero means no connection is open, and a
         /// service is started the next time one is needed.
         /// </summary>
-        private int numSok;
+        private int proxySocket;
         private object UnloadObj = new object();
 
         /// <summary>
@@ -243,11 +243,11 @@ namespace U.Mobile
                 IphoneMobile iphoneMobile;
                 Dictionary<object, object> dict;
                 // Retries until the Browse request is sent. On a send failure the socket is closed
-                // and numSok is cleared, so the next pass starts a fresh service.
+                // and proxySocket is cleared, so the next pass starts a fresh service.
                 while (true)
                 {
                     iphoneMobile = Mobile as IphoneMobile; 
-                    if (this.numSok == 0 && !iphoneMobile.StartService("com.apple.mobile.installation_proxy", ref this.numSok))
+                    if (this.proxySocket == 0 && !iphoneMobile.StartService("com.apple.mobile.installation_proxy", ref this.proxySocket))
                     {
                         return;
                     }
@@ -278,19 +278,19 @@ namespace U.Mobile
 
                     request.Add("ClientOptions", client_opts);
                     request.Add("Command", "Browse");
-                    if (iphoneMobile.send_message_managed(this.numSok, request))
+                    if (iphoneMobile.send_message_managed(this.proxySocket, request))
                     {
                         break;
                     }
-                    IphoneApi.closesocket(this.numSok);
-                    this.numSok = 0;
+                    IphoneApi.closesocket(this.proxySocket);
+                    this.proxySocket = 0;
                 }
                 // Reads replies until one is not a BrowsingApplications batch carrying a
                 // CurrentList array. Complete, a missing Status or an empty reply all end the
                 // loop.
                 while (true)
                 {
-                    IDictionary<object, object> reply = (Dictionary<Object, Object>)iphoneMobile.receive_message(this.numSok);
+                    IDictionary<object, object> reply = (Dictionary<Object, Object>)iphoneMobile.receive_message(this.proxySocket);
                     if (reply != null && reply.Count != 0 && reply.ContainsKey("Status"))
                     {
                         String str = reply["Status"].ToString();
@@ -514,9 +514,9 @@ namespace U.Mobile
             try
             {
                 IphoneMobile iphoneMobile = Mobile as IphoneMobile;
-                // Reuses an open connection when numSok is not zero. Otherwise it starts
-                // installation_proxy and stores the new handle in numSok.
-                if (this.numSok != 0 || iphoneMobile.StartService("com.apple.mobile.installation_proxy", ref this.numSok))
+                // Reuses an open connection when proxySocket is not zero. Otherwise it starts
+                // installation_proxy and stores the new handle in proxySocket.
+                if (this.proxySocket != 0 || iphoneMobile.StartService("com.apple.mobile.installation_proxy", ref this.proxySocket))
                 {
                     Dictionary<object, object> apps = new Dictionary<object, object>();
                     Dictionary<object, object> request = new Dictionary<object, object>();
@@ -544,11 +544,11 @@ namespace U.Mobile
                     clientOptions.Add("ReturnAttributes", list);
                     request.Add("ClientOptions", clientOptions);
                     request.Add("Command", "Browse");
-                    if (!iphoneMobile.send_message_managed(this.numSok, request))
+                    if (!iphoneMobile.send_message_managed(this.proxySocket, request))
                     {
                         // The socket is closed on a failed send, and the next call starts a new one.
-                        IphoneApi.closesocket(this.numSok);
-                        this.numSok = 0;
+                        IphoneApi.closesocket(this.proxySocket);
+                        this.proxySocket = 0;
                         return null;
                     }
                     // Collects all Browse batches keyed by bundle identifier. A later duplicate
@@ -556,7 +556,7 @@ namespace U.Mobile
                     // arrives.
                     while (true)
                     {
-                        IDictionary<object, object> dict = (Dictionary<Object, Object>)iphoneMobile.receive_message(this.numSok);
+                        IDictionary<object, object> dict = (Dictionary<Object, Object>)iphoneMobile.receive_message(this.proxySocket);
                         if (dict != null && dict.Count != 0 && dict.ContainsKey("Status"))
                         {
                             String str = dict["Status"].ToString();
@@ -765,12 +765,12 @@ namespace U.Mobile
                         // mixed with stale data.
                         if (mobile.FileTool.Exists(path))
                         {
-                            mobile.RemoveArchive(com.ComPkgName, numSok);
+                            mobile.RemoveArchive(com.ComPkgName, proxySocket);
                         }
 
                         // The output file is com.Path\com.AppName.ipa. Progress goes to
                         // SendAction, and the result is reported as 1 or 0.
-                        if (mobile.ArchiveApplication(com.ComPkgName, type, false, com.Path + @"\" + com.AppName + ".ipa",SendAction,com,numSok))
+                        if (mobile.ArchiveApplication(com.ComPkgName, type, false, com.Path + @"\" + com.AppName + ".ipa",SendAction,com,proxySocket))
                         {
                             if (BackupAction != null)
                             {
