@@ -213,8 +213,7 @@ namespace U.Mobile
                     U.Tool.UTool.WaitSeconds(0.05);
                     if (!this.ReadyForSync)
                     {
-                        DateTime dt2 = DateAndTime.Now;
-                        TimeSpan ts = dt2.Subtract(now);
+                        TimeSpan ts = DateAndTime.Now.Subtract(now);
                         if (ts.TotalSeconds >= 10)
                         {
                             ready = this.ReadyForSync;
