@@ -672,7 +672,7 @@ namespace U.Mobile
 
                 if (this.syncer.DataClass == DataClass.Media)
                 {
-                    result = this.syncer.SendHashData(this.dataClassAnchor, (int)IphoneApi.ATHostConnectionGetGrappaSessionId(this.atcConn));
+                    result = this.syncer.SendHashData(this.dataClassAnchor, IphoneApi.ATHostConnectionGetGrappaSessionId(this.atcConn));
                     if (!result)
                     {
                         // Unlike a metadata failure, a hash failure sends no sync-failed notice to

@@ -227,13 +227,13 @@ namespace U.Mobile
 		/// Always writes to the Media hash path, whatever the data class is, and reports whether
 		/// the upload succeeded.
 		/// </summary>
-		internal bool SendHashData(int dataClassAnchor, int sessionID)
+		internal bool SendHashData(int dataClassAnchor, uint sessionID)
 		{
 			var hashSourcePath = U.Tool.UTool.GetAppTempPathFile();
 
 			bool retValue = false;
 			var hashOnDevice = string.Format(MEDIA_ATTACHMENT_HASH_PATH, dataClassAnchor.ToString("D8"));
-			device.Tool.CreateCigPlist((uint)sessionID, pcpath, hashSourcePath);
+			device.Tool.CreateCigPlist(sessionID, pcpath, hashSourcePath);
 			retValue = device.FileTool.SendFile(hashSourcePath, hashOnDevice);
 			return retValue;
 		}
