@@ -70,8 +70,7 @@ namespace U.Mobile
         Unknow = 4,
     }
     /// <summary>
-    /// Explicit values 0 to 7. Restore was placed after Unzip as 7, so the order of the earlier
-    /// steps is unchanged.
+    /// Explicit values 0 to 7, Restore last.
     /// </summary>
     public enum AppOperationStep
     {
@@ -86,7 +85,7 @@ namespace U.Mobile
         Restore = 7
     }
     /// <summary>
-    /// CanUpdate and UpdateFail take 5 and 6 after Ignore, so the earlier values are unchanged.
+    /// Explicit values 0 to 6; CanUpdate and UpdateFail follow Ignore.
     /// </summary>
     public enum AppPakState
     {
