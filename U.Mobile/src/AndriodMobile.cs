@@ -1079,8 +1079,8 @@ namespace U.Mobile
                             // Progress is the percentage of contacts sent, for example
                             // (4+1)*100/20 = 25. It is based on the total file count, not on the
                             // vCard files alone.
-                            int i1 = ((Success + 1) * 100) / inf.Length;
-                            Contactprogress(i1, card.GivenName + card.FamilyName, i, inf.Length);
+                            int percentage = ((Success + 1) * 100) / inf.Length;
+                            Contactprogress(percentage, card.GivenName + card.FamilyName, i, inf.Length);
                             num = 1;
                             sb = new StringBuilder();
                         }

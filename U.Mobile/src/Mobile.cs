@@ -18,7 +18,7 @@ namespace U.Mobile
     {
         public delegate bool CheckTheequipmentDelegate(Mobile mobole);
 
-        public delegate void delegateContactprogress(int a, string b, int c, int d);
+        public delegate void delegateContactprogress(int percentage, string name, int index, int count);
 
         private static string Url = "http://dl.driver-downloads.example/qudong";
 
@@ -85,7 +85,7 @@ namespace U.Mobile
         private bool webMode;
         public Action<Mobile> YesRendBase;
         private string sdpath;
-        private PropertyChangedEventHandler cc;
+        private PropertyChangedEventHandler propertyChanged;
 
         public List<AppPakInfo> comparison(List<AppPakInfo> minuend, List<AppPakInfo> subtrahend)
         {
@@ -136,19 +136,19 @@ namespace U.Mobile
             [MethodImpl(MethodImplOptions.Synchronized)]
             add
             {
-                this.cc = (PropertyChangedEventHandler) System.Delegate.Combine(this.cc, value);
+                this.propertyChanged = (PropertyChangedEventHandler) System.Delegate.Combine(this.propertyChanged, value);
             }
             [MethodImpl(MethodImplOptions.Synchronized)]
             remove
             {
-                this.cc = (PropertyChangedEventHandler) System.Delegate.Remove(this.cc, value);
+                this.propertyChanged = (PropertyChangedEventHandler) System.Delegate.Remove(this.propertyChanged, value);
             }
         }
 
         public void OnPropertyChanged(string propertyName)
         {
-            if (cc != null)
-                cc(this, new PropertyChangedEventArgs(propertyName));
+            if (propertyChanged != null)
+                propertyChanged(this, new PropertyChangedEventArgs(propertyName));
         }
 
         #endregion
@@ -443,9 +443,9 @@ namespace U.Mobile
 
         private void NotifyPropertyChanged(string info)
         {
-            if (cc != null)
+            if (propertyChanged != null)
             {
-                cc(this, new PropertyChangedEventArgs(info));
+                propertyChanged(this, new PropertyChangedEventArgs(info));
             }
         }
 
