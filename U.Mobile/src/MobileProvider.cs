@@ -55,7 +55,7 @@ namespace U.Mobile
         /// Lock for ReadyConnection; StartConnection uses StartConnectionasync instead, so the two
         /// paths do not exclude each other.
         /// </summary>
-        public object o = new object();
+        public object readyConnectionLock = new object();
 
         /// <summary>
         /// True while a connection attempt holds the single connection slot; cleared by
@@ -101,14 +101,14 @@ namespace U.Mobile
         /// <summary>
         /// 移除苹果
         /// </summary>
-        /// <param name="intprt"></param>
-        public void RemoveIphoenEvent(string intprt)
+        /// <param name="usbId"></param>
+        public void RemoveIphoenEvent(string usbId)
         {
             // DeleteDevice removes from MobileList, so the loop index skips the element that
             // slides into slot i.
             for (int i = 0; i < MobileList.Count; i++)
             {
-                if (MobileList[i].UsbId == intprt)
+                if (MobileList[i].UsbId == usbId)
                 {
                     DeleteDevice(MobileList[i]);
                 }
@@ -388,23 +388,23 @@ namespace U.Mobile
 
 
         /// <summary>
-        /// Spins while the list is non-empty and Look is true, holding lock o until another thread
-        /// clears Look.
+        /// Spins while the list is non-empty and Look is true, holding readyConnectionLock
+        /// until another thread clears Look.
         /// </summary>
         private void ReadyConnection()
         {
-            lock (o)
+            lock (readyConnectionLock)
             {
                 while (ReadyConnectionList.Count > 0)
                 {
 
                     if (this.Look == false && ReadyConnectionList.Count > 0)
                     {
-                        Mobile a = ReadyConnectionList[0];
-                        ReadyConnectionList.Remove(a);
+                        Mobile next = ReadyConnectionList[0];
+                        ReadyConnectionList.Remove(next);
                         Look = true;
 
-                        Connection(a);
+                        Connection(next);
                     }
                 }
             }
@@ -885,8 +885,8 @@ namespace U.Mobile
         /// 删除设备
         /// </summary>
         /// <param name="phone"></param>
-        /// <param name="flg">是否回调</param>
-        private void DeleteDevice(Mobile phone, bool flg)
+        /// <param name="notify">是否回调</param>
+        private void DeleteDevice(Mobile phone, bool notify)
         {
 
             try
@@ -907,7 +907,7 @@ namespace U.Mobile
                         phone.ControlerThread.Abort();
                     phone.ControlerThread = null;
                 }
-                if (flg)
+                if (notify)
                 {
                     lock (MobileList)
                     {
@@ -934,7 +934,7 @@ namespace U.Mobile
                 ThreadService<Mobile>.StopTask(phone.UsbId);
 
                 phone.CloseConnection();
-                // Depends on a RemoveDevice subscriber rather than on flg, so unwired use skips
+                // Depends on a RemoveDevice subscriber rather than on notify, so unwired use skips
                 // the cleanup below.
                 if (RemoveDevice != null)
                 {
