@@ -99,7 +99,7 @@ namespace U.Mobile
             // The callback runs when a download finishes. It suspends that download, marks its
             // task as waiting to install, and starts the next queued download before the install
             // begins. With no device attached, the task only gets IsFor set to false.
-            AppDownload s = DownloadTool.CreateAppDownload(_DowSource, (ar) =>
+            AppDownload download = DownloadTool.CreateAppDownload(_DowSource, (ar) =>
             {
                 ar.Suspended();
                 var com = TaskList.FirstOrDefault(com1 => com1.DowSource == ar.DowSource);
@@ -119,9 +119,9 @@ namespace U.Mobile
             });
             // A download with no name counts as not created, so callers get null;
             // ConversionDownType then adds no task for it.
-            if (!string.IsNullOrEmpty(s.DowName))
+            if (!string.IsNullOrEmpty(download.DowName))
             {
-                return s;
+                return download;
             }
             return null;
         }
@@ -228,8 +228,8 @@ namespace U.Mobile
                 // download.
                 if (com.Status == InstallationState.等待安装 || com.Status == InstallationState.安装失败 || com.Status == InstallationState.安装成功)
                 {
-                    string md51 = GetMD5HashFromFile(com.FileName).ToLower();
-                    if (md51 != md5)
+                    string fileMd5 = GetMD5HashFromFile(com.FileName).ToLower();
+                    if (fileMd5 != md5)
                     {
                         try
                         {
@@ -273,31 +273,31 @@ namespace U.Mobile
         /// <returns></returns>
         public bool TryToOpen()
         {
-            // At most three downloads run at once; cha is the number of free slots. For example,
-            // with 1 running, cha is 2.
-            var yesq = TaskList.Where(com => com.Status == InstallationState.正在下载).ToArray();
-            var cha = 3 - yesq.Length;
-            var yesdow = TaskList.Where(com => com.Status == InstallationState.等待下载).ToArray();
+            // At most three downloads run at once; freeSlots is how many more may
+            // start. For example, with 1 running, freeSlots is 2.
+            var downloading = TaskList.Where(com => com.Status == InstallationState.正在下载).ToArray();
+            var freeSlots = 3 - downloading.Length;
+            var queued = TaskList.Where(com => com.Status == InstallationState.等待下载).ToArray();
             bool open = false;
-            if (yesdow.Length > 0)
+            if (queued.Length > 0)
             {
-                for (int i = 0; i < cha; i++)
+                for (int i = 0; i < freeSlots; i++)
                 {
-                    if (yesdow.Length > i)
+                    if (queued.Length > i)
                     {
-                        // Up to cha queued tasks are started, in queue order. A queued task with
-                        // no matching download stays queued and takes no slot, so the tasks behind
-                        // it still start.
-                        var q = DownloadTool.List.FirstOrDefault(com => com.DowSource == yesdow[i].DowSource);
-                        if (q != null)
+                        // Up to freeSlots queued tasks are started, in queue order. A queued task
+                        // with no matching download stays queued and takes no slot, so the tasks
+                        // behind it still start.
+                        var download = DownloadTool.List.FirstOrDefault(com => com.DowSource == queued[i].DowSource);
+                        if (download != null)
                         {
-                            q.OpenDownload();
-                            yesdow[i].Status = InstallationState.正在下载;
+                            download.OpenDownload();
+                            queued[i].Status = InstallationState.正在下载;
                             open = true;
                         }
                         else
                         {
-                            cha++;
+                            freeSlots++;
                         }
                     }
                 }
@@ -326,7 +326,7 @@ namespace U.Mobile
         /// 删除任务
         /// </summary>
         /// <param name="DowName"></param>
-        public void DeleteTask(string DowName, bool flg)
+        public void DeleteTask(string DowName, bool openNext)
         {
             lock (TaskList)
             {
@@ -338,13 +338,13 @@ namespace U.Mobile
                         if (mobile != null)
                         {
                             // The package is removed from the device install queue before the
-                            // download and the task are dropped. Passing flg as false skips
+                            // download and the task are dropped. Passing openNext as false skips
                             // starting the next queued download.
                             mobile.Rrank.DeleteRrank(com.FileName);
                         }
                         DownloadTool.DeleteDownload(DowName);
                         TaskList.Remove(com);
-                        if (flg)
+                        if (openNext)
                         {
                             TryToOpen();
                         }
@@ -417,7 +417,6 @@ namespace U.Mobile
         {
             if (appdow != null)
             {
-                AsyncConrdinator webLoader = new AsyncConrdinator();
                 AppInstalTaskInfo com = new AppInstalTaskInfo();
                 com.DowPerCent = appdow.DowPerCent;
                 com.DowSource = appdow.DowSource;
