@@ -86,12 +86,13 @@ namespace U.Mobile
         public override void Instal(InstalInfo info)
         {
 
-            // The flag passed to installationApk is false only when the phone reports a storage
-            // position other than Both; an Export task or an unknown position keeps it true.
-            bool flag = true;
+            // installationApk replaces an installed package while replace is true. It is false only
+            // when the phone reports a storage position other than Both; an Export task or an
+            // unknown position keeps it true.
+            bool replace = true;
             if (info.State == InstallationState.Export)
             {
-                flag = true;
+                replace = true;
             }
             else
             {
@@ -100,7 +101,7 @@ namespace U.Mobile
 
                     if (Mobile.ApkPosition !=ApkLoc.Both)
                     {
-                        flag = false;
+                        replace = false;
                     }
                 }
             }
@@ -111,22 +112,22 @@ namespace U.Mobile
             // Bytes sent so far across all callbacks of this attempt. It is reset on each call of
             // Instal because every call builds a fresh lambda.
             double loadsendsize = 0;
-            delegateSendAction de = null;
+            delegateSendAction progress = null;
             // Progress callback. size is the chunk just sent and countsize the total. Example: 3
             // MB sent of 12 MB gives 3 / 12 * 100 = 25.
-            de = (size, countsize) =>
+            progress = (size, countsize) =>
             {
                 if (info != null)
                 {
                     loadsendsize += size;
                     // Double division before the cast, so a countsize of zero yields infinity or
                     // NaN rather than an exception; the cast result is then clamped below.
-                    int v = (int)(loadsendsize / countsize * 100);
-                    if (v <= 0)
+                    int percentage = (int)(loadsendsize / countsize * 100);
+                    if (percentage <= 0)
                     {
-                        v = 0;
+                        percentage = 0;
                     }
-                    info.SetupValue = v;
+                    info.SetupValue = percentage;
                     // Reaching 100 only means the file has been transferred; the outcome is still
                     // decided by the text returned from installationApk.
                     if (info.SetupValue >= 100)
@@ -143,37 +144,36 @@ namespace U.Mobile
             // file name with case-sensitive IndexOf.
             if (Path.GetExtension(info.FileName).ToLower().IndexOf(".apk") != -1)
             {
-                instal = AndriodTool.Instance().installationApk(this.Mobile.Formingmobile, info.FileName, fileloc, flag, de);
+                instal = AndriodTool.Instance().installationApk(this.Mobile.Formingmobile, info.FileName, fileloc, replace, progress);
 
             }
             else if (Path.GetFileName(info.FileName).IndexOf(".ntpk") != -1)
             {
                 // Bundles are unpacked into a hidden "Nt" folder at the root of the drive holding
                 // the package, in a subfolder named by the first 4 hex digits of a new GUID.
-                string str = Path.Combine(Path.GetPathRoot(info.FileName), "Nt");
-                if (!Directory.Exists(str))
+                string unpackFolder = Path.Combine(Path.GetPathRoot(info.FileName), "Nt");
+                if (!Directory.Exists(unpackFolder))
                 {
                     // The Hidden attribute is set only when the folder is first created here.
-                    Directory.CreateDirectory(str);
-                    File.SetAttributes(str, FileAttributes.Hidden);
+                    Directory.CreateDirectory(unpackFolder);
+                    File.SetAttributes(unpackFolder, FileAttributes.Hidden);
                 }
-                Guid action = System.Guid.NewGuid();
-                string guid = action.ToString("N").Substring(0, 4);
+                string guid = System.Guid.NewGuid().ToString("N").Substring(0, 4);
 
-                str = Path.Combine(str, guid);
+                unpackFolder = Path.Combine(unpackFolder, guid);
 
-                UTool.UnZip(info.FileName, str, "");
-                SoftwareInfo ss = null;
+                UTool.UnZip(info.FileName, unpackFolder, "");
+                SoftwareInfo software = null;
                 // Only the top level of the unpacked folder is searched, and the first .apk found
                 // is the one installed; any others are ignored.
-                foreach (String filname in Directory.GetFiles(str))
+                foreach (String filname in Directory.GetFiles(unpackFolder))
                 {
                     if (Path.GetFileName(filname).IndexOf(".apk") != -1)
                     {
-                        instal = AndriodTool.Instance().installationApk(this.Mobile.Formingmobile, filname, fileloc, flag, de);
+                        instal = AndriodTool.Instance().installationApk(this.Mobile.Formingmobile, filname, fileloc, replace, progress);
                         // Loaded only to learn the package name, which names the phone data folder
                         // the bundle's extra files go to.
-                        ss = U.Program.SoftwareLibrary.Instance(U.Program.SoftwareTypeEnum.Android).LoadFile(filname);
+                        software = U.Program.SoftwareLibrary.Instance(U.Program.SoftwareTypeEnum.Android).LoadFile(filname);
                         break;
                     }
                 }
@@ -186,15 +186,15 @@ namespace U.Mobile
                     {
                         filetool = new AndriodMobileFileTool(this.Mobile as AndriodMobile);
                     }
-                    if (ss != null)
+                    if (software != null)
                     {
                         // Writing under /data/data needs root. Without it the files are skipped
                         // silently and the install still counts as OK.
                         if (filetool.Su())
                         {
 
-                            filetool.CurrentPath = "/data/data/" + ss.ComPkgName + "/";
-                            SendDocFile(filetool.CurrentPath, str);
+                            filetool.CurrentPath = "/data/data/" + software.ComPkgName + "/";
+                            SendDocFile(filetool.CurrentPath, unpackFolder);
                         }
                     }
                     info.State = InstallationState.OK;
@@ -202,30 +202,29 @@ namespace U.Mobile
                 }
                 // The unpacked copy is removed whether or not the install succeeded, so the next
                 // attempt unpacks again into a new GUID folder.
-                Directory.Delete(str, true);
+                Directory.Delete(unpackFolder, true);
             }
             else if (Path.GetFileName(info.FileName).IndexOf(".zip") != -1)
             {
 
                 // Unlike the .ntpk branch, the GUID subfolder itself is created here; as there,
                 // it is removed after use.
-                string str = Path.Combine(Path.GetPathRoot(info.FileName), "Nt");
-                Guid guid1 = System.Guid.NewGuid(); ;
-                string guid = guid1.ToString("N").Substring(0, 4);
+                string unpackFolder = Path.Combine(Path.GetPathRoot(info.FileName), "Nt");
+                string guid = System.Guid.NewGuid().ToString("N").Substring(0, 4);
 
-                str = Path.Combine(str, guid);
+                unpackFolder = Path.Combine(unpackFolder, guid);
 
-                if (!Directory.Exists(str))
+                if (!Directory.Exists(unpackFolder))
                 {
-                    Directory.CreateDirectory(str);
-                    File.SetAttributes(str, FileAttributes.Hidden);
+                    Directory.CreateDirectory(unpackFolder);
+                    File.SetAttributes(unpackFolder, FileAttributes.Hidden);
                 }
-                UTool.UnZip(info.FileName, str, "");
-                foreach (String filname in Directory.GetFiles(str))
+                UTool.UnZip(info.FileName, unpackFolder, "");
+                foreach (String filname in Directory.GetFiles(unpackFolder))
                 {
                     if (Path.GetFileName(filname).IndexOf(".apk") != -1)
                     {
-                        instal = AndriodTool.Instance().installationApk(this.Mobile.Formingmobile, filname, fileloc, flag, de);
+                        instal = AndriodTool.Instance().installationApk(this.Mobile.Formingmobile, filname, fileloc, replace, progress);
 
                         break;
                     }
@@ -245,14 +244,14 @@ namespace U.Mobile
                     if (mobile.IsCard && !string.IsNullOrEmpty(mobile.Sdpath))
                     {
                         filetool.CurrentPath = mobile.Sdpath;
-                        SendDocFile(filetool.CurrentPath, str);
+                        SendDocFile(filetool.CurrentPath, unpackFolder);
                     }
 
                     info.State = InstallationState.OK;
                     info.IsFor = false;
                     AppInstalTaskTool.Instance(this.Mobile);
                 }
-                Directory.Delete(str, true);
+                Directory.Delete(unpackFolder, true);
 
 
             }

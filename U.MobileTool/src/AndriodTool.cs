@@ -205,16 +205,16 @@ namespace U.MobileTool
 
         /// <summary>
         /// Pushes the APK to the remote path, installs it from there (replacing an installed one when
-        /// flag is true) and deletes the copy. Returns "Success", the installer's INSTALL_* code, or
-        /// "" when the phone could not be reached.
+        /// replace is true) and deletes the copy. Returns "Success", the installer's INSTALL_* code,
+        /// or "" when the phone could not be reached.
         /// </summary>
-        public string installationApk(FormingMobile fm, string local, string remote, bool flag, delegateSendAction progress)
+        public string installationApk(FormingMobile fm, string local, string remote, bool replace, delegateSendAction progress)
         {
             if (!push(fm, local, remote, progress))
             {
                 return string.Empty;
             }
-            string output = shell(fm, "pm install " + (flag ? "-r " : "") + "'" + remote + "'");
+            string output = shell(fm, "pm install " + (replace ? "-r " : "") + "'" + remote + "'");
             shell(fm, "rm '" + remote + "'");
             if (output.IndexOf("Success") != -1)
             {
