@@ -26,7 +26,7 @@ namespace U.Mobile
         {
         }
 
-        object upobj = new object();
+        object unloadLock = new object();
 
         MobileFileTool filetool;
 
@@ -50,12 +50,11 @@ namespace U.Mobile
         {
             ThreadService<Mobile>.InstanceControl((ar) =>
             {
-                delegateSendAction sendAction = (s, r) =>
+                delegateSendAction sendAction = (size, countsize) =>
                 {
-                    // If s and r are integers the division truncates, so s/r is 0 until the
-                    // transfer completes and the reported value only jumps from 0 to 100; a zero r
-                    // divides by zero for integers or yields NaN or infinity for doubles.
-                    int intresult = (int)((s / r) * 100);
+                    // The division is in doubles, so a zero countsize yields NaN or infinity rather
+                    // than an exception; the cast result is then clamped below.
+                    int intresult = (int)((size / countsize) * 100);
                     if (intresult <= 0)
                         intresult = 0;
                     if (SendAction != null)
@@ -138,12 +137,12 @@ namespace U.Mobile
                                 {
                                     // app.xml holds the package name as UTF-8 text; a failure
                                     // writing it is ignored and the zip is made without it.
-                                    FileStream docstm2 = new FileStream(Apppath + "\\" + "app.xml", FileMode.Create, FileAccess.ReadWrite);
-                                    byte[] buffer2 = Encoding.UTF8.GetBytes(com.ComPkgName);
+                                    FileStream docstm = new FileStream(Apppath + "\\" + "app.xml", FileMode.Create, FileAccess.ReadWrite);
+                                    byte[] buffer = Encoding.UTF8.GetBytes(com.ComPkgName);
                                     //将数据写入文件
-                                    docstm2.Write(buffer2, 0, buffer2.Length);
+                                    docstm.Write(buffer, 0, buffer.Length);
                                     //写入完成后关闭文件
-                                    docstm2.Close();
+                                    docstm.Close();
                                 }
                                 catch
                                 {
@@ -335,7 +334,7 @@ namespace U.Mobile
                         ar =>
                         {
                             // The lock makes uninstalls on this instance run one at a time.
-                            lock (upobj)
+                            lock (unloadLock)
                             {
                                 // The USB connection is checked again inside the worker, since the
                                 // phone may have been unplugged after the request was queued.
