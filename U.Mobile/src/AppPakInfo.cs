@@ -46,7 +46,7 @@ namespace U.Mobile
             set { apploc = value; }
         }
         private string appImages = string.Empty;
-        public static object o = new object();
+        public static object iphoneIconLock = new object();
 
         /// <summary>
         /// The cached icon's file, named as the icon fetch writes it: a colon in the version
@@ -352,11 +352,10 @@ namespace U.Mobile
                     // before app_versionname.
                     U.Thread.ThreadService<Mobile>.InstanceControl(delegate(Mobile ar)
                     {
-                        // The static o1 lock means only one Android icon download runs at a time
-                        // across all packages.
-                        lock (o1)
+                        // The static androidIconLock means only one Android icon download runs at a
+                        // time across all packages.
+                        lock (androidIconLock)
                         {
-                            new U.Tool.Base64Decoder();
                             string localip = string.Empty;
 
                             if (Version != "N/A")
@@ -376,8 +375,8 @@ namespace U.Mobile
                             // is also not fetched again when the file already exists.
                             if (IsInImagesFolder(localip) && !System.IO.File.Exists(localip))
                             {
-                                string ascss = _mobile.ConnectionMobile.SendData(MobileTool.CommandCodeEnum.GetApkImages, new object[] { ComPkgName });
-                               ReponseIcon icon = new ReponseIcon(ascss);
+                                string reply = _mobile.ConnectionMobile.SendData(MobileTool.CommandCodeEnum.GetApkImages, new object[] { ComPkgName });
+                               ReponseIcon icon = new ReponseIcon(reply);
                                if (icon.Icon != null)
                                {
                                    byte[] buffer = Convert.FromBase64String(icon.Icon);
@@ -448,9 +447,9 @@ namespace U.Mobile
         /// </summary>
         public int SevaIphoneAppImages(int num)
         {
-            // The static lock o serialises iPhone icon requests over the shared service connection
-            // number.
-            lock (o)
+            // The static iphoneIconLock serialises iPhone icon requests over the shared service
+            // connection number.
+            lock (iphoneIconLock)
             {
                 IphoneMobile _mobile = mobile as IphoneMobile;
                 string localip = IconPath;
@@ -481,23 +480,23 @@ namespace U.Mobile
                 // springboard service is started first.
                 if (num <= 0)
                     _mobile.StartService("com.apple.springboardservices", ref num);
-                Dictionary<object, object> testget = new Dictionary<object, object>();
-                testget.Add("command", "getIconPNGData");
-                testget.Add("bundleId", this.ComPkgName);
+                Dictionary<object, object> request = new Dictionary<object, object>();
+                request.Add("command", "getIconPNGData");
+                request.Add("bundleId", this.ComPkgName);
                 // Failed sends and replies without pngData are retried until count passes 3, so
                 // there are at most three attempts.
                 int count = 1;
                 while (true)
                 {
-                    if (_mobile.send_message_managed(num, testget) == true)
+                    if (_mobile.send_message_managed(num, request) == true)
                     {
                         IDictionary<object, object> result = (Dictionary<object, object>)_mobile.receive_message(num);
                         if (result != null)
                         {
                             if (result.ContainsKey("pngData"))
                             {
-                                byte[] imgstr = (byte[])result["pngData"];
-                                appimg = Image.FromStream(new System.IO.MemoryStream(imgstr));
+                                byte[] pngData = (byte[])result["pngData"];
+                                appimg = Image.FromStream(new System.IO.MemoryStream(pngData));
                                 appimg.Save(localip);
                                 imageObj = null;
                                 imageObj_48 = null;
@@ -592,7 +591,7 @@ namespace U.Mobile
         }
 
         private Image imageObj_48;
-        private static Object o1=new object();
+        private static Object androidIconLock=new object();
 
         private bool unloadIng;
         /// <summary>
