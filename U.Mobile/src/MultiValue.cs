@@ -85,23 +85,23 @@ namespace U.Mobile
             }
             if (this._property == MultiValueProperty.IM)
             {
-                string text = this.GetEntry("username");
-                if (!string.IsNullOrEmpty(text))
+                string username = this.GetEntry("username");
+                if (!string.IsNullOrEmpty(username))
                 {
                     // An IM entry shows as "name (service)", or just the name when no service is
                     // set; with no username it falls through to the raw value.
-                    string text2 = this.GetEntry("service");
-                    if (!string.IsNullOrEmpty(text2))
+                    string service = this.GetEntry("service");
+                    if (!string.IsNullOrEmpty(service))
                     {
                         return string.Concat(new string[]
 						{
-							text,
+							username,
 							" (",
-							text2,
+							service,
 							")"
 						});
                     }
-                    return text;
+                    return username;
                 }
             }
             else
