@@ -106,24 +106,24 @@ namespace U.Mobile
                                         {
                                             info.Telephone = new List<TelephoneInfo>();
                                         }
-                                        var blph = new TelephoneInfo();
-                                        foreach (XmlNode blpdata in data.ChildNodes)
+                                        var phone = new TelephoneInfo();
+                                        foreach (XmlNode phoneData in data.ChildNodes)
                                         {
-                                            if (blpdata.Name == "phone")
+                                            if (phoneData.Name == "phone")
                                             {
-                                                blph.Telephone = blpdata.InnerText;
+                                                phone.Telephone = phoneData.InnerText;
                                             }
-                                            else if (blpdata.Name == "phoneType")
+                                            else if (phoneData.Name == "phoneType")
                                             {
                                                 // phoneType, emailType and cityType go through
                                                 // int.Parse, so a non-numeric value throws and sends
                                                 // the getter into the catch path. imType and
                                                 // CompanyType use SafeInt with defaults of 0 and 1
                                                 // instead.
-                                                blph.TelephoneType = int.Parse(blpdata.InnerText);
+                                                phone.TelephoneType = int.Parse(phoneData.InnerText);
                                             }
                                         }
-                                        info.Telephone.Add(blph);
+                                        info.Telephone.Add(phone);
                                     }
                                     else if (data.Name == "emaillist")
                                     {
@@ -132,15 +132,15 @@ namespace U.Mobile
                                             info.MailBox = new List<MailboxInfo>();
                                         }
                                         var mail = new MailboxInfo();
-                                        foreach (XmlNode blpdata in data.ChildNodes)
+                                        foreach (XmlNode mailData in data.ChildNodes)
                                         {
-                                            if (blpdata.Name == "email")
+                                            if (mailData.Name == "email")
                                             {
-                                                mail.Mail = blpdata.InnerText;
+                                                mail.Mail = mailData.InnerText;
                                             }
-                                            else if (blpdata.Name == "emailType")
+                                            else if (mailData.Name == "emailType")
                                             {
-                                                mail.MailType = int.Parse(blpdata.InnerText);
+                                                mail.MailType = int.Parse(mailData.InnerText);
                                             }
                                         }
                                         info.MailBox.Add(mail);
@@ -172,21 +172,21 @@ namespace U.Mobile
                                             info.Organization = new List<OrganizationInfo>();
                                         }
                                         var oi = new OrganizationInfo();
-                                        foreach (XmlNode imdata in data.ChildNodes)
+                                        foreach (XmlNode companyData in data.ChildNodes)
                                         {
-                                            if (imdata.Name == "Company")
+                                            if (companyData.Name == "Company")
                                             {
-                                                oi.OrganizationName = imdata.InnerText;
+                                                oi.OrganizationName = companyData.InnerText;
                                             }
-                                            else if (imdata.Name == "CompanyAdd")
+                                            else if (companyData.Name == "CompanyAdd")
                                             {
-                                                oi.OrganizationAddress = imdata.InnerText;
+                                                oi.OrganizationAddress = companyData.InnerText;
                                             }
-                                            else if (imdata.Name == "CompanyType")
+                                            else if (companyData.Name == "CompanyType")
                                             {
                                                 // When CompanyType is missing or unparsable, the
                                                 // type defaults to 1, not 0.
-                                                oi.OrganizationType = Tool.UTool.SafeInt(imdata.InnerText, 1);
+                                                oi.OrganizationType = Tool.UTool.SafeInt(companyData.InnerText, 1);
                                             }
                                         }
                                         info.Organization.Add(oi);
@@ -202,25 +202,25 @@ namespace U.Mobile
                                             info.AddressBook = new List<AddressBookInfo>();
                                         }
                                         var adressBookInfo = new AddressBookInfo();
-                                        foreach (XmlNode imdata in data.ChildNodes)
+                                        foreach (XmlNode addressData in data.ChildNodes)
                                         {
                                             // The element name "cdity" is matched exactly as the
                                             // device sends it.
-                                            if (imdata.Name == "cdity")
+                                            if (addressData.Name == "cdity")
                                             {
                                                 // The address is packed as
                                                 // Street|City|Provinces|ZipCode, for example "Main
                                                 // St|Town|Prov|12345". Fewer than four parts throws
                                                 // IndexOutOfRange.
-                                                var arrAddress = imdata.InnerText.Split('|');
+                                                var arrAddress = addressData.InnerText.Split('|');
                                                 adressBookInfo.Street = arrAddress[0];
                                                 adressBookInfo.City = arrAddress[1];
                                                 adressBookInfo.Provinces = arrAddress[2];
                                                 adressBookInfo.ZipCode = arrAddress[3];
                                             }
-                                            else if (imdata.Name == "cityType")
+                                            else if (addressData.Name == "cityType")
                                             {
-                                                adressBookInfo.AddressType = int.Parse(imdata.InnerText);
+                                                adressBookInfo.AddressType = int.Parse(addressData.InnerText);
                                             }
                                         }
                                         info.AddressBook.Add(adressBookInfo);
