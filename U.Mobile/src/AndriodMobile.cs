@@ -26,7 +26,7 @@ namespace U.Mobile
 
         private MobileService mobileservice = MobileService.Instance();
 
-        private object Objref = new object();
+        private object appListLock = new object();
 
 
         UsbPath adbpath = UsbPath.Instance();
@@ -250,7 +250,7 @@ namespace U.Mobile
             get
             {
 
-                int dosnum = 0;
+                int retries = 0;
                 while (true)
                 {
                     UsbDevice device = IsMobile;
@@ -265,10 +265,10 @@ namespace U.Mobile
                         // CheckDevice reads the device's current id.
                         Deviceinstallation.device.Instance_id = DeviceFunction.GetNewsInstanceIdNews(UsbDevice.PerId);
                         state = Deviceinstallation.CheckDevice();
-                        if ((state == DeviceStateEnum.NotInstalled || state == DeviceStateEnum.Installing) && dosnum <= 2 && !IdsDevice)
+                        if ((state == DeviceStateEnum.NotInstalled || state == DeviceStateEnum.Installing) && retries <= 2 && !IdsDevice)
                         {
                             System.Threading.Thread.Sleep(500);
-                            dosnum++;
+                            retries++;
                         }
                         else
                         {
@@ -433,13 +433,13 @@ namespace U.Mobile
                                 DaemonApp();
                                 return true;
                             }
-                            catch (System.SystemException sex)
+                            catch (System.SystemException ex)
                             {
-                                ULogger.Debug("Connection" + sex.Message);
+                                ULogger.Debug("Connection" + ex.Message);
                                 // An exception whose message contains "线程" (thread) is taken to
                                 // come from a thread abort during teardown. In that case the
                                 // connection state is left untouched.
-                                if (sex.Message.IndexOf("线程") == -1)
+                                if (ex.Message.IndexOf("线程") == -1)
                                 {
                                     this.ConnectionState = ConnectionStateEnum.ConnectionFailure;
                                     this.Select = false;
@@ -562,7 +562,7 @@ namespace U.Mobile
                             
                         }
 
-                        string str = "Success";
+                        string installResult = "Success";
 
                         // The helper app could not be started, so it is reinstalled: uninstalled
                         // first, then installed to internal memory. An empty result or a
@@ -576,12 +576,12 @@ namespace U.Mobile
                             {
                                 if (System.Threading.Thread.CurrentThread.Equals(DaemonThread))
                                 {
-                                    str = AndriodTool.Instance().installationApk(Formingmobile, UTool.GetLocation() + @"\ProtectionProcess.apk",
+                                    installResult = AndriodTool.Instance().installationApk(Formingmobile, UTool.GetLocation() + @"\ProtectionProcess.apk",
                                 "/data/local/tmp/ProtectionProcess.apk", false, null);
                                 }
                                 else
                                     return;
-                            } while (str == string.Empty || str.IndexOf("INSTALL_CANCELED_BY_USER") != -1);
+                            } while (installResult == string.Empty || installResult.IndexOf("INSTALL_CANCELED_BY_USER") != -1);
                             Startservice();
                         }
                         if (System.Threading.Thread.CurrentThread.Equals(DaemonThread))
@@ -590,9 +590,9 @@ namespace U.Mobile
                             // DaemonApp, which throws because this thread has already started. Any
                             // other text is reported as ApkInstallationFailure, and waiters are
                             // released with IsDemon set to 1.
-                            if (str.IndexOf("Success") == -1)
+                            if (installResult.IndexOf("Success") == -1)
                             {
-                                if (string.IsNullOrEmpty(str))
+                                if (string.IsNullOrEmpty(installResult))
                                 {
                                     DaemonApp();
                                 }
@@ -958,8 +958,7 @@ namespace U.Mobile
 
         /// <summary>
         /// Takes a directory path. Every non-empty file whose name contains "vcf" is converted into
-        /// the phone's brace-tag contact format and sent in batches. The split on commas is not
-        /// used.
+        /// the phone's brace-tag contact format and sent in batches.
         /// </summary>
         public override void Import(string filelist)
         {
@@ -967,7 +966,6 @@ namespace U.Mobile
             try
             {
                 DirectoryInfo dr = new DirectoryInfo(filelist);
-                string[] getfile = filelist.Split(new char[] { ',' });
                 int num = 1;
                 FileInfo[] inf = dr.GetFiles();
 
@@ -1016,16 +1014,16 @@ namespace U.Mobile
 
 
                         // Mailer holds entries like "id|type" separated by commas. Each entry must
-                        // contain "|", or reading szstr[1] throws and ends the import.
-                        string[] sbb = card.Mailer.Split(new char[] { ',' });
-                        for (int j = 0; j < sbb.Length; j++)
+                        // contain "|", or reading imParts[1] throws and ends the import.
+                        string[] imEntries = card.Mailer.Split(new char[] { ',' });
+                        for (int j = 0; j < imEntries.Length; j++)
                         {
-                            if (!string.IsNullOrEmpty(sbb[j]))
+                            if (!string.IsNullOrEmpty(imEntries[j]))
                             {
-                                string[] szstr = sbb[j].Split(new char[] { '|' });
+                                string[] imParts = imEntries[j].Split(new char[] { '|' });
                                 sb.Append("{imlist}");
-                                sb.AppendFormat("{{im}}{0}{{/im}}", szstr[0]);
-                                sb.AppendFormat("{{imType}}{0}{{/imType}}", szstr[1]);
+                                sb.AppendFormat("{{im}}{0}{{/im}}", imParts[0]);
+                                sb.AppendFormat("{{imType}}{0}{{/imType}}", imParts[1]);
                                 sb.Append("{/imlist}");
                             }
                         }
@@ -1153,15 +1151,15 @@ namespace U.Mobile
 
             try
             {
-                lock (Objref)
+                lock (appListLock)
                 {
                     if (ConnectionState == ConnectionStateEnum.YesConnection)
                     {
                         if (!isappload)
                         {
                             isappload = true;
-                            // This waits while holding Objref, so other callers block until the
-                            // handshake has finished.
+                            // This waits while holding appListLock, so other callers block until
+                            // the handshake has finished.
                             metricWaitHandle.WaitOne();
                             if (IsDemon == 1)
                             {
@@ -1238,8 +1236,8 @@ namespace U.Mobile
             try
             {
                 mobileservice.StartAndroid();
-                FormingMobile re = FormingMobileSelect();
-                if (re == null)
+                FormingMobile forming = FormingMobileSelect();
+                if (forming == null)
                 {
                     if (string.IsNullOrEmpty(AdbPath))
                     {
@@ -1252,13 +1250,13 @@ namespace U.Mobile
                             if (!string.IsNullOrEmpty(SerNum))
                             {
                                 this.SerialNumber = SerNum;
-                                re = FormingMobileSelect();
-                                if (!(re == null))
+                                forming = FormingMobileSelect();
+                                if (!(forming == null))
                                 {
-                                    SerialNumber = re.Serialnumber;
-                                    re.HostMobile = true;
-                                    Formingmobile = re;
-                                    SerialnumberUsbId = re.UsbId;
+                                    SerialNumber = forming.Serialnumber;
+                                    forming.HostMobile = true;
+                                    Formingmobile = forming;
+                                    SerialnumberUsbId = forming.UsbId;
                                     return;
                                 }
                             }
@@ -1274,10 +1272,10 @@ namespace U.Mobile
                 }
                 else
                 {
-                    SerialNumber = re.Serialnumber;
-                    re.HostMobile = true;
-                    Formingmobile = re;
-                    SerialnumberUsbId = re.UsbId;
+                    SerialNumber = forming.Serialnumber;
+                    forming.HostMobile = true;
+                    Formingmobile = forming;
+                    SerialnumberUsbId = forming.UsbId;
 
                 }
             }
@@ -1417,9 +1415,9 @@ namespace U.Mobile
         {
             // The callback records each driver-state change from the installer and raises
             // DriveStateChange. It must be set before Sysinstallation runs.
-            Deviceinstallation.ActionInstallation = delegate(UsbDevice ar )
+            Deviceinstallation.ActionInstallation = delegate(UsbDevice device)
             {
-                state = ar.State;
+                state = device.State;
                 if(DriveStateChange!=null)
                 DriveStateChange(this);
 
