@@ -51,12 +51,12 @@ namespace U.Mobile
 
         public abstract void Instal(InstalInfo info);
 
-        bool test = false;
+        bool started = false;
 
-        public bool Test
+        public bool Started
         {
-            get { return test; }
-            set { test = value; }
+            get { return started; }
+            set { started = value; }
         }
 
 		public InstalRrank(Mobile _mobile)
@@ -116,14 +116,14 @@ namespace U.Mobile
             // The first call starts the head entry, whatever its state. Later calls start waiting
             // entries only while fewer than maxAppCount are installing or reinstalling. With a max
             // of 1 and one installing, niCounts is 0 and nothing starts.
-            if (!Test)
+            if (!Started)
             {
                 if (InstalList.Count > 0)
                 {
                         InstalList[0].State = InstallationState.installing;
                         OpenInstance(InstalList[0]);
                 }
-                Test = true;
+                Started = true;
             }
             else
             {
