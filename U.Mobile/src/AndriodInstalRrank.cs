@@ -80,7 +80,7 @@ namespace U.Mobile
 
         /// <summary>
         /// Installs info.FileName and drives info.State and info.SetupValue, and sets FailureText
-        /// on failure. It calls itself once with Iswhink set to retry after a location switch or an
+        /// on failure. It calls itself once with IsRetry set to retry after a location switch or an
         /// uninstall, and calls InstalEnd on the paths that finish.
         /// </summary>
         public override void Instal(InstalInfo info)
@@ -296,10 +296,10 @@ namespace U.Mobile
                     return;
                 }
 
-                // Iswhink marks the single allowed retry. The first failure may switch location or
+                // IsRetry marks the single allowed retry. The first failure may switch location or
                 // uninstall and call Instal again; a second failure reaches the message table
                 // below.
-                if (!info.Iswhink)
+                if (!info.IsRetry)
                 {
                     if (instal.IndexOf("INSTALL_FAILED_MEDIA_UNAVAILABLE") != -1 || instal.IndexOf("INSTALL_FAILED_INVALID_INSTALL_LOCATION") != -1 || instal.IndexOf("INSTALL_FAILED_INVALID_APK") != -1 || instal.IndexOf("INSTALL_FAILED_INSUFFICIENT_STORAGE") != -1 || instal.IndexOf("INSTALL_FAILED_INVALID_URI") != -1)
                     {
@@ -323,7 +323,7 @@ namespace U.Mobile
                             Mobile.SetApkLoc(U.MobileTool.ApkLoc.Phone);
 
                         }
-                        info.Iswhink = true;
+                        info.IsRetry = true;
                         // The recursive call runs the whole install again and calls InstalEnd
                         // itself, so this call returns without doing so a second time.
                         Instal(info);
@@ -336,7 +336,7 @@ namespace U.Mobile
                         // again once.
                         string name = AndriodTool.Instance().GetApkName(info.FileName);
                         AndriodTool.Instance().uninstallApk(this.Mobile.Formingmobile, name);
-                        info.Iswhink = true;
+                        info.IsRetry = true;
                         Instal(info);
                         return;
                     }
@@ -344,7 +344,7 @@ namespace U.Mobile
                     {
                         string name = AndriodTool.Instance().GetApkName(info.FileName);
                         AndriodTool.Instance().uninstallApk(this.Mobile.Formingmobile, name);
-                        info.Iswhink = true;
+                        info.IsRetry = true;
                         Instal(info);
                         return;
                     }
@@ -353,7 +353,7 @@ namespace U.Mobile
 
                         string name = AndriodTool.Instance().GetApkName(info.FileName);
                         AndriodTool.Instance().uninstallApk(this.Mobile.Formingmobile, name);
-                        info.Iswhink = true;
+                        info.IsRetry = true;
                         Instal(info);
                         return;
                     }
@@ -387,9 +387,9 @@ namespace U.Mobile
                             if (instal.IndexOf("INSTALL_PARSE_FAILED_INCONSISTENT_CERTIFICATES") != -1 && AndriodTool.Instance().uninstallApk(this.Mobile.Formingmobile, AndriodTool.Instance().GetApkName(info.FileName)).IndexOf("Success") != -1)
                             {
                                 // A certificate mismatch on the retry still uninstalls and
-                                // installs again, with Iswhink already true, when the uninstall
+                                // installs again, with IsRetry already true, when the uninstall
                                 // removed a package; one it cannot clear takes its message below.
-                                info.Iswhink = true;
+                                info.IsRetry = true;
                                 Instal(info);
                                 return;
                             }

@@ -58,11 +58,11 @@ namespace U.Mobile
         }
 
 
-        bool iswhink;
-        public bool Iswhink
+        bool isRetry;
+        public bool IsRetry
         {
-            get { return iswhink; }
-            set { iswhink = value; }
+            get { return isRetry; }
+            set { isRetry = value; }
         }
 
 

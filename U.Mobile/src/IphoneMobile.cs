@@ -545,7 +545,7 @@ namespace U.Mobile
         {
             InstalInfo ins = new InstalInfo();
             ins.FileName = FileName;
-            ins.Iswhink = false;
+            ins.IsRetry = false;
             ins.ChangeObj = o;
             ins.State = InstallationState.importance;
             this.Rrank.AddRrank(ins);
