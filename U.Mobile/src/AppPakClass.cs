@@ -45,7 +45,7 @@ namespace U.Mobile
         /// 第二个参数 成功/失败
         /// </summary>
         public delegateEveryDelete EveryDelete;
-        public delegate void delegateEveryDelete(string a, bool c);
+        public delegate void delegateEveryDelete(string comPkgName, bool success);
         /// <summary>
         ///返回成功卸载了多少个包
         /// </summary>
