@@ -75,8 +75,7 @@ namespace U.Mobile
        /// <returns></returns>
        public string DerivedContact(string path, string idlist)
        {
-           string newidlist = idlist;
-           string[] idl = newidlist.Split(',');
+           string[] idl = idlist.Split(',');
           
            string filepach = path + @"\天嗨助手通讯录备份" + DateTime.Today.ToString("yyyy-MM-dd");
            // CreateDirectory does nothing for an existing folder, so both branches have the same
@@ -201,30 +200,30 @@ namespace U.Mobile
                        {
                            for (int i = 0; i < info.AddressBook.Count; i++)
                            {
-                               vCardDeliveryAddress a = new vCardDeliveryAddress();
+                               vCardDeliveryAddress address = new vCardDeliveryAddress();
 
-                               a.City = info.AddressBook[i].City;
-                               a.Region = info.AddressBook[i].Provinces;
-                               a.PostalCode = info.AddressBook[i].ZipCode;
-                               a.Street = info.AddressBook[i].Street;
+                               address.City = info.AddressBook[i].City;
+                               address.Region = info.AddressBook[i].Provinces;
+                               address.PostalCode = info.AddressBook[i].ZipCode;
+                               address.Street = info.AddressBook[i].Street;
                               
                                if (info.AddressBook[i].AddressType != -1)
                                {
 
-                                   a.AddressType = mobile.GetDataType(info.AddressBook[i].AddressType);
+                                   address.AddressType = mobile.GetDataType(info.AddressBook[i].AddressType);
 
                                }
                                else  if(!string.IsNullOrEmpty(info.AddressBook[i].IosType))
                                {
-                                   a.AddressType = info.AddressBook[i].IosType;
+                                   address.AddressType = info.AddressBook[i].IosType;
                                }
                                else
                                {
-                                   a.AddressType ="1" ;
+                                   address.AddressType ="1" ;
 
                                }
 
-                               card.DeliveryAddresses.Add(a);
+                               card.DeliveryAddresses.Add(address);
                            }
                        }
 
