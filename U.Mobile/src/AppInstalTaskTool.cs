@@ -135,31 +135,31 @@ namespace U.Mobile
             {
                 // Tasks are matched by app name, so a second request for the same app adds nothing
                 // and starts no second install.
-                AppInstalTaskInfo com1 = TaskList.FirstOrDefault(com => com.TaskName == s_info.AppName);
-                if (com1 == null)
+                AppInstalTaskInfo task = TaskList.FirstOrDefault(com => com.TaskName == s_info.AppName);
+                if (task == null)
                 {
-                    com1 = new AppInstalTaskInfo();
+                    task = new AppInstalTaskInfo();
                     // A local package is already on disk, so it starts at 100 percent with
                     // DowSource 0. SuspendedAll later drops every task with DowSource 0.
-                    com1.DowPerCent = 100;
-                    com1.DowSource = 0;
-                    com1.FailureText = string.Empty;
-                    com1.FileName = s_info.FileName;
-                    com1.TaskName = s_info.AppName;
-                    com1.TaskSize = s_info.AppSize;
-                    com1.IsFor = true;
-                    com1.Status = InstallationState.等待安装;
-                    com1.TaskImages = s_info.AppImages;
-                    com1.SetupValue = 0;
-                    com1.Speed = 0;
-                    TaskList.Add(com1);
+                    task.DowPerCent = 100;
+                    task.DowSource = 0;
+                    task.FailureText = string.Empty;
+                    task.FileName = s_info.FileName;
+                    task.TaskName = s_info.AppName;
+                    task.TaskSize = s_info.AppSize;
+                    task.IsFor = true;
+                    task.Status = InstallationState.等待安装;
+                    task.TaskImages = s_info.AppImages;
+                    task.SetupValue = 0;
+                    task.Speed = 0;
+                    TaskList.Add(task);
                     if (NewsTask != null)
                     {
-                        NewsTask(com1);
+                        NewsTask(task);
                     }
                     if (mobile != null)
                     {
-                        mobile.InstallationApk(com1.FileName, com1);
+                        mobile.InstallationApk(task.FileName, task);
                     }
                 }
             }
