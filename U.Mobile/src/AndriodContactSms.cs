@@ -295,7 +295,7 @@ namespace U.Mobile
         {
             var contact = new ContactInfo();
             var arr = str.Split('*');
-            var base1 = 0;
+            var offset = 0;
             if (str.Length > 0)
             {
                 if (arr.Length >= 10)
@@ -325,28 +325,28 @@ namespace U.Mobile
                             GroupList.Add(gi);
                         }
                     }
-                    base1 = 2;
+                    offset = 2;
                 }
 
-                contact.Id = int.Parse(arr[base1]);
-                contact.Name = arr[base1 + 1];
+                contact.Id = int.Parse(arr[offset]);
+                contact.Name = arr[offset + 1];
 
                 #region Telephone
 
                 // Each multi-value field is a comma list whose first element is a header and is
                 // skipped, so the loops start at 1. For example "x,138000|2" gives one number
                 // "138000" with type 2.
-                var arr1 = arr[base1 + 2].Split(',');
-                if (arr1.Length > 1)
+                var items = arr[offset + 2].Split(',');
+                if (items.Length > 1)
                 {
                     contact.Telephone = new List<TelephoneInfo>();
 
-                    for (int i = 1; i < arr1.Length; i++)
+                    for (int i = 1; i < items.Length; i++)
                     {
-                        var arr2 = arr1[i].Split('|');
+                        var parts = items[i].Split('|');
                         var telInto = new TelephoneInfo();
-                        telInto.Telephone = arr2[0];
-                        telInto.TelephoneType = int.Parse(arr2[1]);
+                        telInto.Telephone = parts[0];
+                        telInto.TelephoneType = int.Parse(parts[1]);
                         contact.Telephone.Add(telInto);
                     }
                 }
@@ -355,18 +355,18 @@ namespace U.Mobile
 
                 #region Email
 
-                arr1 = arr[base1 + 3].Split(',');
-                if (arr1.Length > 1)
+                items = arr[offset + 3].Split(',');
+                if (items.Length > 1)
                 {
                     contact.MailBox = new List<MailboxInfo>();
-                    for (int i = 1; i < arr1.Length; i++)
+                    for (int i = 1; i < items.Length; i++)
                     {
                         // Email, IM and organization entries are type|value (or name|address), the
                         // reverse of phone entries, which are value|type.
-                        var arr2 = arr1[i].Split('|');
+                        var parts = items[i].Split('|');
                         var mail = new MailboxInfo();
-                        mail.Mail = arr2[1];
-                        mail.MailType = int.Parse(arr2[0]);
+                        mail.Mail = parts[1];
+                        mail.MailType = int.Parse(parts[0]);
                         contact.MailBox.Add(mail);
                     }
                 }
@@ -375,16 +375,16 @@ namespace U.Mobile
 
                 #region Im
 
-                arr1 = arr[base1 + 4].Split(',');
-                if (arr1.Length > 1)
+                items = arr[offset + 4].Split(',');
+                if (items.Length > 1)
                 {
                     contact.Im = new List<IMInfo>();
-                    for (int i = 1; i < arr1.Length; i++)
+                    for (int i = 1; i < items.Length; i++)
                     {
-                        var arr2 = arr1[i].Split('|');
+                        var parts = items[i].Split('|');
                         var im = new IMInfo();
-                        im.ImData = arr2[1];
-                        im.ImType = Tool.UTool.SafeInt(arr2[0], 0);
+                        im.ImData = parts[1];
+                        im.ImType = Tool.UTool.SafeInt(parts[0], 0);
                         contact.Im.Add(im);
                     }
                 }
@@ -393,32 +393,32 @@ namespace U.Mobile
 
                 #region AddressBook
 
-                arr1 = arr[base1 + 5].Split(',');
-                if (arr1.Length > 1)
+                items = arr[offset + 5].Split(',');
+                if (items.Length > 1)
                 {
                     contact.AddressBook = new List<AddressBookInfo>();
-                    for (int i = 1; i < arr1.Length; i++)
+                    for (int i = 1; i < items.Length; i++)
                     {
-                        var arr2 = arr1[i].Split('|');
+                        var parts = items[i].Split('|');
                         var AddressBook = new AddressBookInfo();
-                        AddressBook.Street = arr2[0];
+                        AddressBook.Street = parts[0];
                         // Address parts are optional from City onward. Only Street is always set,
                         // and AddressType is read only when a fifth part exists.
-                        if (arr2.Length >= 2)
+                        if (parts.Length >= 2)
                         {
-                            AddressBook.City = arr2[1];
+                            AddressBook.City = parts[1];
                         }
-                        if (arr2.Length >= 3)
+                        if (parts.Length >= 3)
                         {
-                            AddressBook.Provinces = arr2[2];
+                            AddressBook.Provinces = parts[2];
                         }
-                        if (arr2.Length >= 4)
+                        if (parts.Length >= 4)
                         {
-                            AddressBook.ZipCode = arr2[3];
+                            AddressBook.ZipCode = parts[3];
                         }
-                        if (arr2.Length >= 5)
+                        if (parts.Length >= 5)
                         {
-                            AddressBook.AddressType = int.Parse(arr2[4]);
+                            AddressBook.AddressType = int.Parse(parts[4]);
                         }
                         contact.AddressBook.Add(AddressBook);
                     }
@@ -428,16 +428,16 @@ namespace U.Mobile
 
                 #region Org
 
-                arr1 = arr[base1 + 6].Split(',');
-                if (arr1.Length > 1)
+                items = arr[offset + 6].Split(',');
+                if (items.Length > 1)
                 {
                     contact.Organization = new List<OrganizationInfo>();
-                    for (int i = 1; i < arr1.Length; i++)
+                    for (int i = 1; i < items.Length; i++)
                     {
-                        var arr2 = arr1[i].Split('|');
+                        var parts = items[i].Split('|');
                         var org = new OrganizationInfo();
-                        org.OrganizationAddress = arr2[1];
-                        org.OrganizationName = arr2[0];
+                        org.OrganizationAddress = parts[1];
+                        org.OrganizationName = parts[0];
                         contact.Organization.Add(org);
                     }
                 }
@@ -446,15 +446,15 @@ namespace U.Mobile
 
                 #region Remark
 
-                arr1 = arr[base1 + 7].Split(',');
+                items = arr[offset + 7].Split(',');
 
-                if (arr1.Length > 1)
+                if (items.Length > 1)
                 {
                     // When several remark items are present, each one overwrites the last, so only
                     // the final one is kept.
-                    for (int i = 1; i < arr1.Length; i++)
+                    for (int i = 1; i < items.Length; i++)
                     {
-                        contact.Note = arr1[i];
+                        contact.Note = items[i];
                     }
                 }
 
