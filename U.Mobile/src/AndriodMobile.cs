@@ -966,7 +966,7 @@ namespace U.Mobile
             try
             {
                 DirectoryInfo dr = new DirectoryInfo(filelist);
-                int num = 1;
+                int batchCount = 1;
                 FileInfo[] inf = dr.GetFiles();
 
                 StringBuilder sb = new StringBuilder();
@@ -1068,10 +1068,10 @@ namespace U.Mobile
                         sb.Append("{/Contact}");
 
 
-                        // Sends a batch when num reaches 5 or the file count. num is reset to 1
-                        // and then incremented, so batches after the first hold only 4 contacts. A
-                        // last partial batch is sent after the loop.
-                        if (num >= 5 || num >= inf.Length)
+                        // Sends a batch when batchCount reaches 5 or the file count. batchCount is
+                        // reset to 1 and then incremented, so batches after the first hold only 4
+                        // contacts. A last partial batch is sent after the loop.
+                        if (batchCount >= 5 || batchCount >= inf.Length)
                         {
                             ConnectionMobile.SendData(CommandCodeEnum.Import_Contact, new object[] { "{?xml version=\"1.0\" encoding=\"UTF8\"?}{root}" + sb.ToString() + "{/root}" });
                             // Progress is the percentage of contacts sent, for example
@@ -1079,10 +1079,10 @@ namespace U.Mobile
                             // vCard files alone.
                             int percentage = ((Success + 1) * 100) / inf.Length;
                             Contactprogress(percentage, card.GivenName + card.FamilyName, i, inf.Length);
-                            num = 1;
+                            batchCount = 1;
                             sb = new StringBuilder();
                         }
-                        num++;
+                        batchCount++;
                         Success++;
                     }
                 }
@@ -1101,12 +1101,12 @@ namespace U.Mobile
         /// <summary>
         /// Queues the package as an important install and starts processing the queue at once.
         /// </summary>
-        public override void InstallationApk(string FileName, object o)
+        public override void InstallationApk(string FileName, object changeObj)
         {
             InstalInfo ins = new InstalInfo();
             ins.FileName = FileName;
             ins.IsRetry = false;
-            ins.ChangeObj = o;
+            ins.ChangeObj = changeObj;
             ins.State = InstallationState.importance;
             this.Rrank.AddRrank(ins);
             Rrank.ExtractionInstal();

@@ -412,7 +412,7 @@ namespace U.Mobile
 
         public abstract void Import(string filelist);
 
-        public abstract void InstallationApk(string FileName, object o);
+        public abstract void InstallationApk(string FileName, object changeObj);
 
         public abstract bool Installationdriver(string DeviceFile);
 
