@@ -342,10 +342,10 @@ namespace U.Mobile
                                 {
                                     info.UnloadIng = true;
                                     info.State = AppPakState.Uninstalling;
-                                    string str = AndriodTool.Instance().uninstallApk(Mobile.Formingmobile, info.ComPkgName);
+                                    string output = AndriodTool.Instance().uninstallApk(Mobile.Formingmobile, info.ComPkgName);
                                     // The uninstall counts as successful only if the tool's output
                                     // contains "Success".
-                                    if (str.IndexOf("Success") != -1)
+                                    if (output.IndexOf("Success") != -1)
                                     {
                                         info.UnloadIng = false;
                                         info.State = AppPakState.Uninstalled;
@@ -358,7 +358,7 @@ namespace U.Mobile
                                     }
                                     else
                                     {
-                                        ULogger.Error("卸载失败" + info.ComPkgName + str);
+                                        ULogger.Error("卸载失败" + info.ComPkgName + output);
                                         info.UnloadIng = false;
                                         info.State = AppPakState.Normal;
                                         OnDeleteApkevent(this, new DeleteApkEventArgs(info, 0, obj));
@@ -402,8 +402,8 @@ namespace U.Mobile
                     {
                         foreach (KeyValuePair<string, string> kvp in Applist)
                         {
-                            string str = AndriodTool.Instance().uninstallApk(Mobile.Formingmobile, kvp.Key);
-                            if (str.IndexOf("Success") != -1)
+                            string output = AndriodTool.Instance().uninstallApk(Mobile.Formingmobile, kvp.Key);
+                            if (output.IndexOf("Success") != -1)
                             {
                                 if (DeleteSuccess != null)
                                     DeleteSuccess(SelectInfo(kvp.Key));
