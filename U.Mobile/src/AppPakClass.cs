@@ -21,8 +21,8 @@ namespace U.Mobile
             // Retries the compare-exchange until no other thread has replaced the handler list
             // between the read and the write, so concurrent subscriptions are not lost. Remove
             // works the same way.
-            add { DeleteApkHandler handler = this.deleteApkevent; DeleteApkHandler handler2; do { handler2 = handler; DeleteApkHandler handler3 = (DeleteApkHandler)Delegate.Combine(handler2, value); handler = Interlocked.CompareExchange<DeleteApkHandler>(ref this.deleteApkevent, handler3, handler2); } while (handler != handler2); }
-            remove { DeleteApkHandler handler = this.deleteApkevent; DeleteApkHandler handler2; do { handler2 = handler; DeleteApkHandler handler3 = (DeleteApkHandler)Delegate.Remove(handler2, value); handler = Interlocked.CompareExchange<DeleteApkHandler>(ref this.deleteApkevent, handler3, handler2); } while (handler != handler2); }
+            add { DeleteApkHandler handler = this.deleteApkevent; DeleteApkHandler expected; do { expected = handler; DeleteApkHandler updated = (DeleteApkHandler)Delegate.Combine(expected, value); handler = Interlocked.CompareExchange<DeleteApkHandler>(ref this.deleteApkevent, updated, expected); } while (handler != expected); }
+            remove { DeleteApkHandler handler = this.deleteApkevent; DeleteApkHandler expected; do { expected = handler; DeleteApkHandler updated = (DeleteApkHandler)Delegate.Remove(expected, value); handler = Interlocked.CompareExchange<DeleteApkHandler>(ref this.deleteApkevent, updated, expected); } while (handler != expected); }
         }
         public void OnDeleteApkevent(object o, DeleteApkEventArgs arg)
         {
