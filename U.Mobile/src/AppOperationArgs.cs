@@ -194,10 +194,10 @@ namespace U.Mobile
             _upLoadState = _UpLoadState;
         }
 
-        public DeleteApkEventArgs(AppPakInfo info, int _UpLoadState, object obj)
+        public DeleteApkEventArgs(AppPakInfo info, int _UpLoadState, object tag)
         {
             _appInfo = info;
-            _tag = obj;
+            _tag = tag;
             _upLoadState = _UpLoadState;
         }
 
