@@ -210,8 +210,8 @@ namespace U.Mobile
             try
             {
                 var subhid = Device.Hid.Replace("USB\\", "");
-                var item = subhid.Split('\\');
-                hInfo = HttpWebInterfaceTool.Instance().GetHardwar(item[0]);
+                var ids = subhid.Split('\\');
+                hInfo = HttpWebInterfaceTool.Instance().GetHardwar(ids[0]);
             }
             catch
             {
@@ -245,21 +245,21 @@ namespace U.Mobile
                             mobile.BaseDevice = Url + "/64.zip";
                         }
                         var os = Environment.OSVersion.Version;
-                        string str = string.Empty;
+                        string driver = string.Empty;
                         if (os.Major == 5 && os.Minor == 1)
                         {
-                            str =  hwinfo[0];
+                            driver =  hwinfo[0];
                         }
                         else if (os.Major == 6 && os.Minor == 0)
                         {
-                            str = hwinfo[1];
+                            driver = hwinfo[1];
                         }
                         else if (os.Major == 6 && os.Minor == 1)
                         {
-                            str = hwinfo[2];
+                            driver = hwinfo[2];
                         }
-                        else { str = hwinfo[0]; }
-                        var hwdevice = str.Split('|');
+                        else { driver = hwinfo[0]; }
+                        var hwdevice = driver.Split('|');
                         mobile.DeviceFileName=hwdevice[1];
                         mobile.DeviceFile = Url + "/" + hwdevice[0];
                     }
