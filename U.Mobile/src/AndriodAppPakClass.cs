@@ -26,7 +26,7 @@ namespace U.Mobile
         {
         }
 
-        object upobj = new object();
+        object unloadLock = new object();
 
         MobileFileTool filetool;
 
@@ -50,12 +50,11 @@ namespace U.Mobile
         {
             ThreadService<Mobile>.InstanceControl((ar) =>
             {
-                delegateSendAction sendAction = (s, r) =>
+                delegateSendAction sendAction = (size, countsize) =>
                 {
-                    // If s and r are integers the division truncates, so s/r is 0 until the
-                    // transfer completes and the reported value only jumps from 0 to 100; a zero r
-                    // divides by zero for integers or yields NaN or infinity for doubles.
-                    int intresult = (int)((s / r) * 100);
+                    // The division is in doubles, so a zero countsize yields NaN or infinity rather
+                    // than an exception; the cast result is then clamped below.
+                    int intresult = (int)((size / countsize) * 100);
                     if (intresult <= 0)
                         intresult = 0;
                     if (SendAction != null)
@@ -138,12 +137,12 @@ namespace U.Mobile
                                 {
                                     // app.xml holds the package name as UTF-8 text; a failure
                                     // writing it is ignored and the zip is made without it.
-                                    FileStream docstm2 = new FileStream(Apppath + "\\" + "app.xml", FileMode.Create, FileAccess.ReadWrite);
-                                    byte[] buffer2 = Encoding.UTF8.GetBytes(com.ComPkgName);
+                                    FileStream docstm = new FileStream(Apppath + "\\" + "app.xml", FileMode.Create, FileAccess.ReadWrite);
+                                    byte[] buffer = Encoding.UTF8.GetBytes(com.ComPkgName);
                                     //将数据写入文件
-                                    docstm2.Write(buffer2, 0, buffer2.Length);
+                                    docstm.Write(buffer, 0, buffer.Length);
                                     //写入完成后关闭文件
-                                    docstm2.Close();
+                                    docstm.Close();
                                 }
                                 catch
                                 {
@@ -335,7 +334,7 @@ namespace U.Mobile
                         ar =>
                         {
                             // The lock makes uninstalls on this instance run one at a time.
-                            lock (upobj)
+                            lock (unloadLock)
                             {
                                 // The USB connection is checked again inside the worker, since the
                                 // phone may have been unplugged after the request was queued.
@@ -343,10 +342,10 @@ namespace U.Mobile
                                 {
                                     info.UnloadIng = true;
                                     info.State = AppPakState.Uninstalling;
-                                    string str = AndriodTool.Instance().uninstallApk(Mobile.Formingmobile, info.ComPkgName);
+                                    string output = AndriodTool.Instance().uninstallApk(Mobile.Formingmobile, info.ComPkgName);
                                     // The uninstall counts as successful only if the tool's output
                                     // contains "Success".
-                                    if (str.IndexOf("Success") != -1)
+                                    if (output.IndexOf("Success") != -1)
                                     {
                                         info.UnloadIng = false;
                                         info.State = AppPakState.Uninstalled;
@@ -359,7 +358,7 @@ namespace U.Mobile
                                     }
                                     else
                                     {
-                                        ULogger.Error("卸载失败" + info.ComPkgName + str);
+                                        ULogger.Error("卸载失败" + info.ComPkgName + output);
                                         info.UnloadIng = false;
                                         info.State = AppPakState.Normal;
                                         OnDeleteApkevent(this, new DeleteApkEventArgs(info, 0, obj));
@@ -403,8 +402,8 @@ namespace U.Mobile
                     {
                         foreach (KeyValuePair<string, string> kvp in Applist)
                         {
-                            string str = AndriodTool.Instance().uninstallApk(Mobile.Formingmobile, kvp.Key);
-                            if (str.IndexOf("Success") != -1)
+                            string output = AndriodTool.Instance().uninstallApk(Mobile.Formingmobile, kvp.Key);
+                            if (output.IndexOf("Success") != -1)
                             {
                                 if (DeleteSuccess != null)
                                     DeleteSuccess(SelectInfo(kvp.Key));

@@ -18,7 +18,7 @@ namespace U.Mobile
     {
         public delegate bool CheckTheequipmentDelegate(Mobile mobole);
 
-        public delegate void delegateContactprogress(int a, string b, int c, int d);
+        public delegate void delegateContactprogress(int percentage, string name, int index, int count);
 
         private static string Url = "http://dl.driver-downloads.example/qudong";
 
@@ -85,7 +85,7 @@ namespace U.Mobile
         private bool webMode;
         public Action<Mobile> YesRendBase;
         private string sdpath;
-        private PropertyChangedEventHandler cc;
+        private PropertyChangedEventHandler propertyChanged;
 
         public List<AppPakInfo> comparison(List<AppPakInfo> minuend, List<AppPakInfo> subtrahend)
         {
@@ -136,19 +136,19 @@ namespace U.Mobile
             [MethodImpl(MethodImplOptions.Synchronized)]
             add
             {
-                this.cc = (PropertyChangedEventHandler) System.Delegate.Combine(this.cc, value);
+                this.propertyChanged = (PropertyChangedEventHandler) System.Delegate.Combine(this.propertyChanged, value);
             }
             [MethodImpl(MethodImplOptions.Synchronized)]
             remove
             {
-                this.cc = (PropertyChangedEventHandler) System.Delegate.Remove(this.cc, value);
+                this.propertyChanged = (PropertyChangedEventHandler) System.Delegate.Remove(this.propertyChanged, value);
             }
         }
 
         public void OnPropertyChanged(string propertyName)
         {
-            if (cc != null)
-                cc(this, new PropertyChangedEventArgs(propertyName));
+            if (propertyChanged != null)
+                propertyChanged(this, new PropertyChangedEventArgs(propertyName));
         }
 
         #endregion
@@ -210,8 +210,8 @@ namespace U.Mobile
             try
             {
                 var subhid = Device.Hid.Replace("USB\\", "");
-                var item = subhid.Split('\\');
-                hInfo = HttpWebInterfaceTool.Instance().GetHardwar(item[0]);
+                var ids = subhid.Split('\\');
+                hInfo = HttpWebInterfaceTool.Instance().GetHardwar(ids[0]);
             }
             catch
             {
@@ -245,21 +245,21 @@ namespace U.Mobile
                             mobile.BaseDevice = Url + "/64.zip";
                         }
                         var os = Environment.OSVersion.Version;
-                        string str = string.Empty;
+                        string driver = string.Empty;
                         if (os.Major == 5 && os.Minor == 1)
                         {
-                            str =  hwinfo[0];
+                            driver =  hwinfo[0];
                         }
                         else if (os.Major == 6 && os.Minor == 0)
                         {
-                            str = hwinfo[1];
+                            driver = hwinfo[1];
                         }
                         else if (os.Major == 6 && os.Minor == 1)
                         {
-                            str = hwinfo[2];
+                            driver = hwinfo[2];
                         }
-                        else { str = hwinfo[0]; }
-                        var hwdevice = str.Split('|');
+                        else { driver = hwinfo[0]; }
+                        var hwdevice = driver.Split('|');
                         mobile.DeviceFileName=hwdevice[1];
                         mobile.DeviceFile = Url + "/" + hwdevice[0];
                     }
@@ -412,7 +412,7 @@ namespace U.Mobile
 
         public abstract void Import(string filelist);
 
-        public abstract void InstallationApk(string FileName, object o);
+        public abstract void InstallationApk(string FileName, object changeObj);
 
         public abstract bool Installationdriver(string DeviceFile);
 
@@ -443,9 +443,9 @@ namespace U.Mobile
 
         private void NotifyPropertyChanged(string info)
         {
-            if (cc != null)
+            if (propertyChanged != null)
             {
-                cc(this, new PropertyChangedEventArgs(info));
+                propertyChanged(this, new PropertyChangedEventArgs(info));
             }
         }
 
