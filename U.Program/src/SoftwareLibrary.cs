@@ -199,7 +199,7 @@ namespace U.Program
 
                 if (UTool.UnZipFile(filename, path, apkname, apkname))
                 {
-                    string apkInfo = UTool.GetApkInfo(path + "\\" + apkname);
+                    string apkInfo = UTool.GetApkInfo(Path.Combine(path, apkname));
                     try
                     {
                         Directory.Delete(path, true);

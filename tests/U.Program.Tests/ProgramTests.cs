@@ -126,6 +126,20 @@ namespace U.Program.Tests
                 Assert.Equal(Color.FromArgb(200, 30, 30).ToArgb(), icon.GetPixel(0, 0).ToArgb());
             }
 
+            // An .ntpk package (app.xml naming the APK, and the APK) reads as the APK it holds.
+            string ntpk = Path.Combine(NewFolder(), "tiny.ntpk");
+            using (ZipOutputStream zip = new ZipOutputStream(File.Create(ntpk)))
+            {
+                zip.PutNextEntry(new ZipEntry("app.xml"));
+                byte[] data = System.Text.Encoding.UTF8.GetBytes("tiny");
+                zip.Write(data, 0, data.Length);
+                zip.PutNextEntry(new ZipEntry("tiny.apk"));
+                data = File.ReadAllBytes("tiny.apk");
+                zip.Write(data, 0, data.Length);
+            }
+            SoftwareInfo packed = library.LoadFile(ntpk);
+            Assert.Equal(new[] { apk.ComPkgName, apk.Version }, new[] { packed.ComPkgName, packed.Version });
+
             library.SoftwareUpdate(new SoftwareLibraryInfo { Path = NewFolder(), SoftwaredName = "apps" });
             library.LoadSoftwareList();
             Assert.Empty(library.SoftwareList.Single(l => l.SoftwaredName == "apps").List);
